@@ -129,7 +129,7 @@ namespace QuataZo
 
         /// <summary>Send a tester's bug/feedback note to the feedback hook on the co-op
         /// server. Fire-and-forget; onDone gets a status string.</summary>
-        public void SendFeedback(string note, string scene, int level, Action<string> onDone)
+        public void SendFeedback(string note, string scene, int level, Action<string> onDone = null)
         {
             if (string.IsNullOrEmpty(ServerUrl)) { if (onDone != null) onDone("no server set (Settings → Co-op)"); return; }
             StartCoroutine(FeedbackCo(note, scene, level, onDone));

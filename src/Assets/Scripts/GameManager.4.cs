@@ -31,8 +31,8 @@ namespace QuataZo
         enum Menu { None, Shop, Inn, Dialogue, Blacksmith, Forge, Vendor, Gear, Armory, Alchemy, Brew, Inventory, Mystic, Business, Market, Contracts, Pause, Settings, Leaderboard, Lobby, Epilogue, WorldMap, Feedback, Empire, Rival, Quests, Rift, Pet, Dungeon, Training }
         struct ToastMsg { public string text; public float until; }
         readonly List<ToastMsg> _toasts = new List<ToastMsg>();
-        readonly List<System.ValueTuple<QuataZo.Professions.Ware, int>> _buyback =
-            new List<System.ValueTuple<QuataZo.Professions.Ware, int>>();
+        readonly List<(QuataZo.Professions.Ware Ware, int Price)> _buyback =
+            new List<(QuataZo.Professions.Ware Ware, int Price)>();
         string _onlineLine = "◉ alone in the realm";
         readonly List<CoopSession.PartyFrame> _partyFrames = new List<CoopSession.PartyFrame>();
         readonly List<string> _objGoals = new List<string>();

@@ -49,7 +49,7 @@ namespace QuataZo
                             maxHP = 40, maxMP = 15,
                             attack = 10, defense = 5,
                             magic = 8, speed = 8
-                        }, level: 1, xp: 0, player: true),
+                        }, level: 1, xpReward: 0, isPlayer: true),
                         Potions = 3
                     };
                 }
@@ -244,7 +244,7 @@ namespace QuataZo
             if (data == null) return false;
 
             // Build hero from saved data
-            var hero = new Combatant(HeroName, data.stats, data.level, 0, player: true);
+            var hero = new Combatant(HeroName, data.stats, data.level, 0, isPlayer: true);
             hero.XP = data.xp;
             hero.MP = data.mp;
 

@@ -42,7 +42,7 @@ namespace QuataZo
         public static QuestDef Get(string id)
         {
             foreach (var q in All) if (q.Id == id) return q;
-            return null;
+            return default;
         }
 
         // ---- Quest WAYPOINTS --------------------------------------------------

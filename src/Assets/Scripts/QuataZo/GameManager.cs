@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using QuataZo.Combat;
 using QuataZo.Data;
-using QuataZo.Data.Businesses;
-using QuataZo.Data.Items;
-using QuataZo.Ui;
 using QuataZo.World;
 
 namespace QuataZo

@@ -45,7 +45,6 @@ namespace QuataZo
         string _vendorTitle;
         List<Interactable> _interactables;
         List<ResourceNode> _nodes;     // gathering nodes — mine / harvest
-        enum Menu { None, Shop, Vendor, Inn, Blacksmith, Alchemy, Mystic, Armory, Business, Market, Contracts, Quests, Dungeon, Rift, Petforge, Crate, Training, Scribe, Empire, CoopLobby, CoopBattle, Dialogue }
         Menu _menu = Menu.None;
         string _promptLabel;
         /// <summary>Hides world labels + the HUD + minimap while a panel is open, so the

@@ -570,8 +570,6 @@ namespace QuataZo.World
         [Tooltip("Chance a ground cell uses one of its detail variants instead of the plain tile.")]
         [Range(0f, 0.5f)] public float groundVariation = 0.15f;
 
-        public enum Biome { Grassland, Forest, Desert, Snow }
-
         private enum Terr : byte { Grass, Water, Dirt, Border }
     }
 }

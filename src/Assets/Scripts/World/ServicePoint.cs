@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace QuataZo.World
 {
-    public enum ServiceKind { Shop, Inn }
+    public enum ServiceKind { Shop, Inn, Blacksmith, Weaponsmith, Armoursmith, Outfitter, Alchemist, Mystic, Steward, Market, JobBoard, QuestBoard, QuestGiver, Rift, Trainer }
 
     /// <summary>
     /// A service in the world — a Shop (buy potions with gold) or an Inn (pay to rest to

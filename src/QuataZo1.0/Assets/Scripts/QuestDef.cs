@@ -11,6 +11,8 @@ namespace QuataZo
         Deliver,        // carry N of a material back to the giver
         ClearNest,      // take one Overworld zone (the lair dissolves when the count is met)
         DefeatGatekeeper, // beat the wall guard in a Gateway, then step through the gate
+        Gate,           // beat a gate's champion (by GateId)
+        Visit,          // set foot in a scene
     }
 
     /// <summary>One quest. Static data — the ledger holds ids and counts only.</summary>

@@ -12,7 +12,7 @@ namespace QuataZo.Combat
         {
             var c = new Combatant("Skeleton", new Data.Stats { maxHP = 22, maxMP = 0, attack = 7, defense = 3, magic = 0, speed = 6 }, level: 1, xpReward: 16);
             c.GoldReward = 11;
-            c.Portrait = LpcArt.LoadFrame("LPC/lpc_entry/png/walkcycle/BODY_skeleton", 2, 0, 9, rowHeight: 4);
+            c.Portrait = LpcArt.LoadFrame("LPC/lpc_entry/png/walkcycle/BODY_skeleton", 2, 0, 9, rows: 4);
             c.Trophy = "Bone Dust"; c.TrophyChance = 0.35f;
             return c;
         }
@@ -21,7 +21,7 @@ namespace QuataZo.Combat
         {
             var c = new Combatant("Goblin", new Data.Stats { maxHP = 18, maxMP = 0, attack = 6, defense = 2, magic = 0, speed = 7 }, level: 1, xpReward: 11);
             c.GoldReward = 8;
-            c.Portrait = LpcArt.LoadFrame("LPC/enemies/goblin", FaceRow, IdleCol, 13, rowHeight: 54);
+            c.Portrait = LpcArt.LoadFrame("LPC/enemies/goblin", FaceRow, IdleCol, 13, rows: 54);
             c.Trophy = "Goblin Trinket"; c.TrophyChance = 0.30f;
             return c;
         }
@@ -30,7 +30,7 @@ namespace QuataZo.Combat
         {
             var c = new Combatant("Orc", new Data.Stats { maxHP = 30, maxMP = 0, attack = 8, defense = 4, magic = 0, speed = 5 }, level: 2, xpReward: 19);
             c.GoldReward = 16;
-            c.Portrait = LpcArt.LoadFrame("LPC/enemies/orc", FaceRow, IdleCol, 18, rowHeight: 66);
+            c.Portrait = LpcArt.LoadFrame("LPC/enemies/orc", FaceRow, IdleCol, 18, rows: 66);
             c.Trophy = "Goblin Trinket"; c.TrophyChance = 0.25f; // a raider's baubles
             return c;
         }
@@ -39,7 +39,7 @@ namespace QuataZo.Combat
         {
             var c = new Combatant("Troll", new Data.Stats { maxHP = 45, maxMP = 0, attack = 9, defense = 6, magic = 0, speed = 3 }, level: 2, xpReward: 27);
             c.GoldReward = 29;
-            c.Portrait = LpcArt.LoadFrame("LPC/enemies/troll", FaceRow, IdleCol, 13, rowHeight: 54);
+            c.Portrait = LpcArt.LoadFrame("LPC/enemies/troll", FaceRow, IdleCol, 13, rows: 54);
             c.Trophy = "Troll Tusk"; c.TrophyChance = 0.40f;
             return c;
         }
