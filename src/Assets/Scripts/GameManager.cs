@@ -434,6 +434,7 @@ namespace QuataZo
             _fadeAlpha = 1f;
             while (_fadeAlpha > 0f)
             {
+                if (_loadingScene) yield break;   // a fade-out has taken over
                 _fadeAlpha -= Time.unscaledDeltaTime / FadeSeconds;
                 yield return null;
             }
