@@ -155,6 +155,8 @@ namespace QuataZo.World
                 if (solid != null) solid.SetTile(c, null);
                 if (overhead != null) overhead.SetTile(c, null);
             }
+            foreach (Transform t in GetComponentsInChildren<Transform>())
+                if (t.name == "GeneratedEnemies") Destroy(t.gameObject);
         }
 
         /// The "Overhead" layer (raised tree foliage), found by name on the grid.
@@ -337,6 +339,26 @@ namespace QuataZo.World
                 if (HasArray(bt) && r < tD) { Place(objects, c, Pick(bt, rng)); if (treesBlock && !dry) MarkSolid(c, grassTile); }   // trees go on objects
                 else if (HasArray(rockTiles) && r < tD + rD) { Place(above, c, Pick(rockTiles, rng)); }
                 else if (HasArray(flowerTiles) && r < tD + rD + fD) { Place(above, c, Pick(flowerTiles, rng)); }
+            }
+
+            // ---- 5. enemy markers on open, unblocked ground ----
+            if (scatterEnemies != null && scatterEnemies.Length > 0 && water.Count > 0)
+            {
+                Transform pack = new GameObject("GeneratedEnemies").transform;
+                pack.SetParent(transform, false);
+                foreach (EnemyScatter es in scatterEnemies)
+                    for (int i = 0, tries = 0; i < es.count && tries < es.count * 20; tries++)
+                    {
+                        Vector3Int c = water[rng.Next(water.Count)];
+                        if (occupied[c.x - a.xMin, c.y - a.yMin] || (solid != null && solid.HasTile(c))) continue;
+                        occupied[c.x - a.xMin, c.y - a.yMin] = true;
+                        var spawn = new GameObject(es.kind + "Spawn").AddComponent<EnemySpawn>();
+                        spawn.transform.SetParent(pack, false);
+                        spawn.transform.position = ground.GetCellCenterWorld(c);
+                        spawn.kind = es.kind;
+                        spawn.wanderRadius = es.wanderRadius > 0f ? es.wanderRadius : 2.5f;
+                        i++;
+                    }
             }
 
             Debug.Log($"OverworldGenerator: painted a {W}x{H} map (seed {seed}). Refine by hand or change the seed.");
