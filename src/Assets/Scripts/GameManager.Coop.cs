@@ -141,11 +141,16 @@ namespace QuataZo
             {
                 GUILayout.Label("YOUR TURN", _invHead);
                 foreach (var (label, action) in CoopActions)
+                {
+                    GUI.enabled = action != "item" || _party.Potions > 0;   // a potion comes out of this hero's bag
                     if (GUILayout.Button(label, _invBtn, GUILayout.Height(32f)))
                     {
+                        if (action == "item") _party.Potions--;
                         coop.BattleAction(action);
                         AudioManager.Instance.PlaySfx("menu");
                     }
+                    GUI.enabled = true;
+                }
             }
             else
             {
