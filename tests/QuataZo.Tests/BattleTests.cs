@@ -4,7 +4,6 @@ using System.Linq;
 using QuataZo.Combat;
 using QuataZo.World;
 using UnityEngine;
-using UnityEngine.Tilemaps;
 using Xunit;
 
 namespace QuataZo.Tests
@@ -154,47 +153,22 @@ namespace QuataZo.Tests
 
         // ---- helpers ----
 
-        /// <summary>A painted scene: a floor round the hero (he starts at 0.5,0.5), and a foe's marker
-        /// `foeX` cells to his right, and a Battle Trainer's ServicePoint where he stands if asked.</summary>
+        /// <summary>The painted Field with a foe's marker `foeX` cells right of the hero,
+        /// and a Battle Trainer's ServicePoint where he stands if asked.</summary>
         void PlayPainted(EnemyKind foe, float foeX, bool trainer = false, int tier = 1)
         {
-            SceneExtras = _ =>
+            Painted(_ =>
             {
-                var floor = ScriptableObject.CreateInstance<Tile>();
-                var grid = new GameObject("Grid").AddComponent<Grid>();
-                foreach (var name in new[] { "Ground", "Solid" })
-                {
-                    var go = new GameObject(name);
-                    go.transform.SetParent(grid.transform);
-                    go.AddComponent<TilemapRenderer>();
-                    var map = go.AddComponent<Tilemap>();
-                    if (name == "Ground")
-                        for (int x = -10; x < 10; x++)
-                            for (int y = -6; y < 6; y++)
-                                map.SetTile(new Vector3Int(x, y, 0), floor);
-                }
-                var spawn = new GameObject("Foe").AddComponent<EnemySpawn>();
-                spawn.transform.position = new Vector3(0.5f + foeX, 0.5f, 0f);
+                var spawn = Put<EnemySpawn>(0.5f + foeX, 0.5f);
                 spawn.kind = foe;
                 spawn.tier = tier;
                 spawn.wanderRadius = 0f;
-                if (trainer) new GameObject("Trainer") { transform = { position = new Vector3(0.5f, 0.5f, 0f) } }.AddComponent<ServicePoint>().kind = ServiceKind.Trainer;
-                UnityEngine.Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-            };
+                if (trainer) Put<ServicePoint>(0.5f, 0.5f).kind = ServiceKind.Trainer;
+            });
             Play("Field");
         }
 
         /// <summary>The foe's health as its bar reads (the first bar drawn).</summary>
         static string FoeHP() => Host.Drawn.First(d => d.Kind == "label" && d.Text.StartsWith("HP  ")).Text;
-
-        /// <summary>Walks right until the foe's battle screen is up.</summary>
-        static void WalkIntoFoe()
-        {
-            Host.Hold("d", true);
-            for (int i = 0; i < 60 && !Host.Screen().Contains("Attack"); i++) Host.Frame();
-            Host.Hold("d", false);
-            Host.Run(1f);
-            Assert.Contains(Host.Drawn, d => d.Kind == "button" && d.Text.Contains("Attack"));
-        }
     }
 }

@@ -74,11 +74,7 @@ namespace QuataZo.Tests
         [Fact]
         public void ADungeonGateLeadsThePartyThroughFourRoomsToItsEnd()
         {
-            SceneExtras = scene =>
-            {
-                UnityEngine.Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-                new GameObject("Gate").AddComponent<DungeonGate>().dungeonIndex = 1;
-            };
+            Painted(_ => Put<DungeonGate>(0f, 0f).dungeonIndex = 1, floor: false);
             Play("Town");
             Until(() => CoopSession.Instance.State == CoopSession.Conn.Online);
             Press("e");
@@ -98,11 +94,7 @@ namespace QuataZo.Tests
         [Fact]
         public async Task ARiftVictoryWoundsTheWorldBossAndItsSpoilsPayOnce()
         {
-            SceneExtras = scene =>
-            {
-                UnityEngine.Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-                new GameObject("Rift").AddComponent<ServicePoint>().kind = ServiceKind.Rift;
-            };
+            Painted(_ => Put<ServicePoint>(0f, 0f).kind = ServiceKind.Rift, floor: false);
             using (var http = new HttpClient())                   // another hero has bled the beast nearly dry
                 (await http.PostAsync(_url + "/worldboss/hit", new StringContent("{\"id\":\"brann\",\"name\":\"Brann\",\"dmg\":19900}"))).EnsureSuccessStatusCode();
             Play("Town");

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuataZo.Combat;
@@ -374,41 +373,6 @@ namespace QuataZo.Tests
         // ---- helpers ----
 
         static Transform Hero => GameObject.Find("Player").transform;
-
-        static Tile New() => ScriptableObject.CreateInstance<Tile>();
-
-        /// <summary>Painted scenes: Ground cells x -10..9, y -6..5 (the hero starts at 0.5,0.5)
-        /// over an empty Solid layer, then the scene's own objects.</summary>
-        void Painted(Action<string> props)
-        {
-            var floor = New();
-            SceneExtras = scene =>
-            {
-                Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-                var grid = new GameObject("Grid").AddComponent<Grid>();
-                var ground = Layer(grid, "Ground");
-                for (int x = -10; x < 10; x++)
-                    for (int y = -6; y < 6; y++)
-                        ground.SetTile(new Vector3Int(x, y, 0), floor);
-                Layer(grid, "Solid");
-                props?.Invoke(scene);
-            };
-        }
-
-        static Tilemap Layer(Grid grid, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(grid.transform);
-            go.AddComponent<TilemapRenderer>();
-            return go.AddComponent<Tilemap>();
-        }
-
-        static T Put<T>(float x, float y) where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.transform.position = new Vector3(x, y, 0f);
-            return go.AddComponent<T>();
-        }
 
         /// <summary>Clicks whatever button lies under a drawn label.</summary>
         static bool ClickOn(string label)

@@ -10,8 +10,6 @@ namespace QuataZo.Tests
     /// <summary>Field enemies of a painted scene: contact, the battle screen, and what each outcome leaves behind.</summary>
     public class FieldBattleTests : GameTest
     {
-        Tilemap _solid;
-
         [Fact]
         public void WalkingIntoAFoeOpensTheBattleAndWinningItPaysAndCountsForTheHunt()
         {
@@ -38,7 +36,7 @@ namespace QuataZo.Tests
             PlayPainted(s => { s.gateId = "test_ford"; s.recommendedLevel = 3; s.gateCellX = 5; s.gateCellY = -1; s.gateCellW = 1; s.gateCellH = 3; });
             var party = Party;
             party.Hero.Stats.attack = 400;                        // one blow, whatever the boss rolls
-            Assert.True(_solid.HasTile(new Vector3Int(5, 0, 0)));
+            Assert.True(Solid.HasTile(new Vector3Int(5, 0, 0)));
             Assert.NotNull(GameObject.Find("GateBarrier_test_ford"));
             Assert.Contains("GATEKEEPER  —  recommended Level 3", Host.Screen());
 
@@ -47,13 +45,13 @@ namespace QuataZo.Tests
             Fight("Attack");
 
             Assert.Contains("test_ford", GameSession.Instance.DefeatedGates);
-            Assert.False(_solid.HasTile(new Vector3Int(5, 0, 0)));
+            Assert.False(Solid.HasTile(new Vector3Int(5, 0, 0)));
             Assert.Null(GameObject.Find("GateBarrier_test_ford"));
             Assert.Contains(party.Wares, w => w.Name == "Champion's Spoils");
 
             Play("Field");                                        // come back: the gatekeeper stays gone
             Assert.Empty(UnityEngine.Object.FindObjectsByType<OverworldEnemy>(FindObjectsSortMode.None));
-            Assert.False(_solid.HasTile(new Vector3Int(5, 0, 0)));
+            Assert.False(Solid.HasTile(new Vector3Int(5, 0, 0)));
         }
 
         [Fact]
@@ -76,45 +74,21 @@ namespace QuataZo.Tests
 
         // ---- helpers ----
 
-        /// <summary>A painted scene: Ground cells x -10..9, y -6..5 (the hero starts at the middle cell,
-        /// 0.5,0.5), an empty Solid layer, and a giant rat's marker three cells to the right.</summary>
+        /// <summary>The painted Field with a giant rat's marker three cells right of the hero.</summary>
         void PlayPainted(Action<EnemySpawn> marker = null)
         {
-            var floor = ScriptableObject.CreateInstance<Tile>();
-            SceneExtras = _ =>
+            Painted(_ =>
             {
-                var grid = new GameObject("Grid").AddComponent<Grid>();
-                var ground = Layer("Ground", grid);
-                for (int x = -10; x < 10; x++)
-                    for (int y = -6; y < 6; y++)
-                        ground.SetTile(new Vector3Int(x, y, 0), floor);
-                _solid = Layer("Solid", grid);
-                var spawn = new GameObject("RatSpawn").AddComponent<EnemySpawn>();
-                spawn.transform.position = new Vector3(3.5f, 0.5f, 0f);
+                var spawn = Put<EnemySpawn>(3.5f, 0.5f);
                 spawn.kind = EnemyKind.Rat;
                 spawn.wanderRadius = 0f;
                 marker?.Invoke(spawn);
-                UnityEngine.Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-            };
+            });
             Play("Field");
         }
 
-        static Tilemap Layer(string name, Grid grid)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(grid.transform);
-            go.AddComponent<TilemapRenderer>();
-            return go.AddComponent<Tilemap>();
-        }
-
-        /// <summary>Walks right until the foe's battle screen is up.</summary>
-        static void WalkIntoFoe()
-        {
-            Host.Hold("d", true);
-            for (int i = 0; i < 60 && !Host.Screen().Contains("Attack"); i++) Host.Frame();
-            Host.Hold("d", false);
-            Assert.Contains(Host.Drawn, d => d.Kind == "button" && d.Text.Contains("Attack"));
-        }
+        /// <summary>The scene's Solid layer.</summary>
+        static Tilemap Solid => GameObject.Find("Solid").GetComponent<Tilemap>();
 
         /// <summary>Takes the same action every turn until the battle is over, then Continue.</summary>
         static void Fight(string action)

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using QuataZo.Combat;
 using UnityEngine;
+using UnityEngine.Tilemaps;
+using Xunit;
 
 namespace QuataZo.Tests
 {
@@ -56,6 +58,57 @@ namespace QuataZo.Tests
             Host.Press(key);
             Host.Frame();
             Host.Frame();
+        }
+
+        /// <summary>A blank tile.</summary>
+        protected static Tile New() => ScriptableObject.CreateInstance<Tile>();
+
+        /// <summary>Painted scenes: Ground cells x -10..9, y -6..5 (the hero starts at 0.5,0.5)
+        /// over an empty Solid layer (with no floor, no grid: all is walkable), then the scene's own objects.</summary>
+        protected void Painted(Action<string> props, bool floor = true)
+        {
+            var tile = New();
+            SceneExtras = scene =>
+            {
+                UnityEngine.Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
+                if (floor)
+                {
+                    var grid = new GameObject("Grid").AddComponent<Grid>();
+                    var ground = Layer(grid, "Ground");
+                    for (int x = -10; x < 10; x++)
+                        for (int y = -6; y < 6; y++)
+                            ground.SetTile(new Vector3Int(x, y, 0), tile);
+                    Layer(grid, "Solid");
+                }
+                props?.Invoke(scene);
+            };
+        }
+
+        /// <summary>A named tilemap layer under the grid.</summary>
+        protected static Tilemap Layer(Grid grid, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(grid.transform);
+            go.AddComponent<TilemapRenderer>();
+            return go.AddComponent<Tilemap>();
+        }
+
+        /// <summary>A scene object of its own with that component, at x,y.</summary>
+        protected static T Put<T>(float x, float y) where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.transform.position = new Vector3(x, y, 0f);
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>Walks right until the foe's battle screen is up, and lets it settle a second.</summary>
+        protected static void WalkIntoFoe()
+        {
+            Host.Hold("d", true);
+            for (int i = 0; i < 60 && !Host.Screen().Contains("Attack"); i++) Host.Frame();
+            Host.Hold("d", false);
+            Host.Run(1f);
+            Assert.Contains(Host.Drawn, d => d.Kind == "button" && d.Text.Contains("Attack"));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace QuataZo.Tests
         [Fact]
         public void TheStewardSellsASmelteryThatRefinesOreAndGrowsFromMyBusinesses()
         {
-            Painted(ServiceKind.Steward);
+            Painted(_ => Put<ServicePoint>(0f, 0f).kind = ServiceKind.Steward, floor: false);
             Party.Gold = 2000;
             Play("Town");
             Press("e");
@@ -49,7 +49,7 @@ namespace QuataZo.Tests
         [Fact]
         public void TheMarketSellsOneAllAndEveryTrophyAtTheGuildsBonus()
         {
-            Painted(ServiceKind.Market);
+            Painted(_ => Put<ServicePoint>(0f, 0f).kind = ServiceKind.Market, floor: false);
             Party.GuildStanding = 450;                               // Craftsman: +8%
             Play("Town");
             Press("e");
@@ -75,7 +75,7 @@ namespace QuataZo.Tests
         [Fact]
         public void TheJobBoardPaysAContractAndARankPostsAnother()
         {
-            Painted(ServiceKind.JobBoard);
+            Painted(_ => Put<ServicePoint>(0f, 0f).kind = ServiceKind.JobBoard, floor: false);
             Party.GuildStanding = 140;
             Play("Town");
             Press("e");
@@ -99,7 +99,7 @@ namespace QuataZo.Tests
         [Fact]
         public void ARivalHouseCanBeSabotagedThenBoughtOut()
         {
-            Painted();
+            Painted(null, floor: false);
             Party.Gold = 300;
             Party.GuildStanding = 20;
             Play("Town");
@@ -131,13 +131,11 @@ namespace QuataZo.Tests
         [Fact]
         public void QuestsAreAcceptedTrackedProgressedAndTurnedIn()
         {
-            Painted(ServiceKind.QuestBoard);
-            SceneExtras += scene =>
+            Painted(_ =>
             {
-                var portal = new GameObject("ToGreenwood").AddComponent<ScenePortal>();
-                portal.TargetScene = "Greenwood";
-                portal.transform.position = new Vector3(30f, 0f, 0f);
-            };
+                Put<ServicePoint>(0f, 0f).kind = ServiceKind.QuestBoard;
+                Put<ScenePortal>(30f, 0f).TargetScene = "Greenwood";
+            }, floor: false);
             Party.QuestsDone.Add("rats_meadow");
             Party.Hero.Level = 5;
             Play("Town");
@@ -178,7 +176,7 @@ namespace QuataZo.Tests
         [Fact]
         public void AClearedInfestationStaysCleared()
         {
-            Painted();
+            Painted(null, floor: false);
             var hunt = Quests.Get("rats_meadow");
             Quests.Accept(Party, hunt);
             Party.QuestProgress[hunt.Id] = 2;
@@ -200,12 +198,5 @@ namespace QuataZo.Tests
 
         static OverworldEnemy[] RatPack() => Object.FindObjectsByType<OverworldEnemy>(FindObjectsSortMode.None)
             .Where(e => e.name.StartsWith("Infest_rats_meadow")).ToArray();
-
-        /// <summary>Every scene loads painted, with the given services where the hero starts.</summary>
-        void Painted(params ServiceKind[] services) => SceneExtras = scene =>
-        {
-            Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-            foreach (var k in services) new GameObject(k.ToString()).AddComponent<ServicePoint>().kind = k;
-        };
     }
 }

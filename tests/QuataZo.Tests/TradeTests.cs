@@ -189,16 +189,10 @@ namespace QuataZo.Tests
         /// <summary>Town as a painted scene with these services in a row from where the hero stands; E opens the first.</summary>
         void Open(params ServiceKind[] kinds)
         {
-            SceneExtras = _ =>
+            Painted(_ =>
             {
-                Object.FindFirstObjectByType<GameManager>().usePaintedWorld = true;
-                for (int i = 0; i < kinds.Length; i++)
-                {
-                    var s = new GameObject(kinds[i].ToString()).AddComponent<ServicePoint>();
-                    s.kind = kinds[i];
-                    s.transform.position = new Vector3(4f * i, 0f, 0f);
-                }
-            };
+                for (int i = 0; i < kinds.Length; i++) Put<ServicePoint>(4f * i, 0f).kind = kinds[i];
+            }, floor: false);
             Play();
             Assert.Contains("Press E — ", Host.Screen());
             Press("e");

@@ -34,7 +34,7 @@ namespace QuataZo.Tests
         public void TouchedShrinesPayWhatTheySayAndStaySpent()
         {
             var shrines = new List<Shrine>();
-            SceneExtras = _ => { for (int i = 0; i < 6; i++) shrines.Add(Put<Shrine>(0.6f, 0f)); };
+            SceneExtras = _ => { for (int i = 0; i < 6; i++) shrines.Add(Prop<Shrine>(0.6f, 0f)); };
             Play("Field");
             for (int i = 1; i <= shrines.Count; i++)
             {
@@ -53,8 +53,8 @@ namespace QuataZo.Tests
             SceneExtras = _ =>
             {
                 foreach (var k in new[] { Container.Kind.Crate, Container.Kind.Barrel, Container.Kind.Sarcophagus })
-                    Put<Container>(-0.6f, 0f).kind = k;
-                Put<Container>(1.6f, 0f).kind = Container.Kind.GoldPile;
+                    Prop<Container>(-0.6f, 0f).kind = k;
+                Prop<Container>(1.6f, 0f).kind = Container.Kind.GoldPile;
             };
             Play("Field");
             for (int i = 0; i < 3; i++)
@@ -73,12 +73,12 @@ namespace QuataZo.Tests
             Assert.Empty(Object.FindObjectsByType<Container>(FindObjectsSortMode.None));
         }
 
-        static T Put<T>(float x, float y) where T : Component
+        /// <summary>Put, with a SpriteRenderer beside it.</summary>
+        static T Prop<T>(float x, float y) where T : Component
         {
-            var go = new GameObject(typeof(T).Name);
-            go.transform.position = new Vector3(x, y, 0f);
-            go.AddComponent<SpriteRenderer>();
-            return go.AddComponent<T>();
+            var c = Put<T>(x, y);
+            c.gameObject.AddComponent<SpriteRenderer>();
+            return c;
         }
 
         // Toasts are drawn newest first.
