@@ -28,7 +28,6 @@ namespace CoopServer
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             var board = new Dictionary<string, CoopEntry>();
-            var notes = new List<FeedbackMsg>();
             var boss = new WorldBoss(app.Configuration.GetValue("respawnHours", 6.0));
             var realm = new Realm();
 
@@ -47,7 +46,6 @@ namespace CoopServer
             {
                 var f = await Read<FeedbackMsg>(req);
                 if (f == null) return Results.BadRequest();
-                lock (notes) notes.Add(f);
                 Console.WriteLine("[feedback] " + f.name + " (" + f.id + ", Lv " + f.level + ", " + f.scene + ", v" + f.version + "): " + f.note);
                 return Reply(new { ok = true });
             });

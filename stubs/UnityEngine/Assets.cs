@@ -163,7 +163,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }

@@ -13,8 +13,7 @@ namespace UnityEngine
 
     public class RectOffset
     {
-        public int left, right, top, bottom;
-        public RectOffset() { }
+        internal readonly int left, right, top, bottom;
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
     }
@@ -33,7 +32,7 @@ namespace UnityEngine
         public TextAnchor alignment;
         public bool wordWrap;
         public TextClipping clipping;
-        public RectOffset margin = new RectOffset(), padding = new RectOffset();
+        public RectOffset margin = new RectOffset(0, 0, 0, 0), padding = new RectOffset(0, 0, 0, 0);
 
         public GUIStyle() { }
 

@@ -22,11 +22,7 @@ namespace UnityEngine.Tilemaps
 {
     public abstract class TileBase : ScriptableObject { }
 
-    public class Tile : TileBase
-    {
-        public Sprite sprite;
-        public Color color = Color.white;
-    }
+    public class Tile : TileBase { }
 
     public sealed class Tilemap : GridLayout
     {

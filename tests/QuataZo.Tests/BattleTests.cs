@@ -14,7 +14,7 @@ namespace QuataZo.Tests
         [Fact]
         public void TheTrainerTeachesAndUpgradesAnAbilityTheBattleThenUses()
         {
-            PlayPainted(EnemyKind.Rat, 3f, trainer: true);
+            PlayPainted(_ => Put<ServicePoint>(0.5f, 0.5f).kind = ServiceKind.Trainer);
             Party.Hero.Level = 2;
             Party.Gold = 100;
             Press("e");
@@ -43,7 +43,7 @@ namespace QuataZo.Tests
         [Fact]
         public void TheBattleCommandsDoWhatTheySay()
         {
-            PlayPainted(EnemyKind.Bear, 0f, tier: 3);                        // a Champion bear, on the hero
+            PlayPainted(s => { s.kind = EnemyKind.Bear; s.tier = 3; s.transform.position = new Vector3(0.5f, 0.5f, 0f); });   // a Champion bear, on the hero
             var hero = Party.Hero;
             hero.Stats.maxHP = hero.HP = 500;
             Host.Run(1f);
@@ -96,7 +96,7 @@ namespace QuataZo.Tests
         [Fact]
         public void TheStableKeepsCompanionsAndTheOneOutFightsBesideTheHero()
         {
-            PlayPainted(EnemyKind.Rat, 3f);
+            PlayPainted();
             Party.Pets.Add(new PlayerParty.PetRecord { Kind = "Rat", Name = "Squeak" });
             Party.Pets.Add(new PlayerParty.PetRecord { Kind = "Wolf", Name = "Fang" });
             Press("escape");
@@ -125,12 +125,7 @@ namespace QuataZo.Tests
             Click("Defend");                                                 // the hero stands guard, the pet bites
             Host.Run(1f);
             Assert.Contains("Nibbles savages the Giant Rat", Host.Screen());
-            for (int i = 0; i < 30 && !Host.Click("Continue"); i++)
-            {
-                Host.Click("Defend");
-                Host.Run(1f);
-            }
-            Host.Run(0.1f);
+            Fight("Defend");
             Assert.Equal(1, Party.Pets[0].Kills);
         }
 
@@ -149,23 +144,6 @@ namespace QuataZo.Tests
             Assert.Equal("<b>A wild Goblin ambushes you!</b>", log[0]);
             Assert.Contains(log, l => l.StartsWith("Hero attacks Goblin for "));
             Assert.Contains("You defeated the Goblin and gained 8 XP.", log.Last());
-        }
-
-        // ---- helpers ----
-
-        /// <summary>The painted Field with a foe's marker `foeX` cells right of the hero,
-        /// and a Battle Trainer's ServicePoint where he stands if asked.</summary>
-        void PlayPainted(EnemyKind foe, float foeX, bool trainer = false, int tier = 1)
-        {
-            Painted(_ =>
-            {
-                var spawn = Put<EnemySpawn>(0.5f + foeX, 0.5f);
-                spawn.kind = foe;
-                spawn.tier = tier;
-                spawn.wanderRadius = 0f;
-                if (trainer) Put<ServicePoint>(0.5f, 0.5f).kind = ServiceKind.Trainer;
-            });
-            Play("Field");
         }
 
         /// <summary>The foe's health as its bar reads (the first bar drawn).</summary>

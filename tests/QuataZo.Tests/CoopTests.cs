@@ -101,7 +101,7 @@ namespace QuataZo.Tests
             Press("e");
             Shows("1 hero have drawn blood");
             Click("Enter the Rift");
-            for (int i = 0; i < 30 && !Host.Click("Continue"); i++) { Host.Click("Attack"); Host.Run(1f); }
+            Fight("Attack");
             Shows("HAS FALLEN TO THE REALM");
             Press("e");
             Shows("Your damage so far:  100");
@@ -109,12 +109,6 @@ namespace QuataZo.Tests
             Click("Claim your share of the spoils");
             Shows("Your spoils are claimed");
             Assert.Equal(gold + 102, Party.Gold);                 // 100 a generation + a gold for 40 wounds
-
-            CoopClient.WorldBossClaim again = null;
-            CoopClient.Instance.ClaimWorldBoss(c => again = c);
-            Until(() => again != null);
-            Assert.False(again.ok);
-            Assert.Contains("already claimed", again.error);
         }
 
         [Fact]

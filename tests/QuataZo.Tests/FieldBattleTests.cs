@@ -1,4 +1,3 @@
-using System;
 using QuataZo;
 using QuataZo.World;
 using UnityEngine;
@@ -72,34 +71,7 @@ namespace QuataZo.Tests
             Assert.Single(UnityEngine.Object.FindObjectsByType<OverworldEnemy>(FindObjectsSortMode.None));
         }
 
-        // ---- helpers ----
-
-        /// <summary>The painted Field with a giant rat's marker three cells right of the hero.</summary>
-        void PlayPainted(Action<EnemySpawn> marker = null)
-        {
-            Painted(_ =>
-            {
-                var spawn = Put<EnemySpawn>(3.5f, 0.5f);
-                spawn.kind = EnemyKind.Rat;
-                spawn.wanderRadius = 0f;
-                marker?.Invoke(spawn);
-            });
-            Play("Field");
-        }
-
         /// <summary>The scene's Solid layer.</summary>
         static Tilemap Solid => GameObject.Find("Solid").GetComponent<Tilemap>();
-
-        /// <summary>Takes the same action every turn until the battle is over, then Continue.</summary>
-        static void Fight(string action)
-        {
-            for (int i = 0; i < 30 && !Host.Click("Continue"); i++)
-            {
-                Host.Click(action);
-                Host.Run(1f);
-            }
-            Host.Run(2 * Host.FrameSeconds);                      // the click lands, then the field is drawn again
-            Assert.DoesNotContain("Continue", Host.Screen());
-        }
     }
 }

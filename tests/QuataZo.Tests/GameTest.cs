@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using QuataZo.Combat;
+using QuataZo.World;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using Xunit;
@@ -84,6 +85,20 @@ namespace QuataZo.Tests
             };
         }
 
+        /// <summary>The painted Field with a giant rat's marker three cells right of the hero;
+        /// `marker` changes the marker, or places the scene's other objects beside it.</summary>
+        protected void PlayPainted(Action<EnemySpawn> marker = null)
+        {
+            Painted(_ =>
+            {
+                var spawn = Put<EnemySpawn>(3.5f, 0.5f);
+                spawn.kind = EnemyKind.Rat;
+                spawn.wanderRadius = 0f;
+                marker?.Invoke(spawn);
+            });
+            Play("Field");
+        }
+
         /// <summary>A named tilemap layer under the grid.</summary>
         protected static Tilemap Layer(Grid grid, string name)
         {
@@ -109,6 +124,18 @@ namespace QuataZo.Tests
             Host.Hold("d", false);
             Host.Run(1f);
             Assert.Contains(Host.Drawn, d => d.Kind == "button" && d.Text.Contains("Attack"));
+        }
+
+        /// <summary>Takes the same action every turn until the battle is over, then Continue.</summary>
+        protected static void Fight(string action)
+        {
+            for (int i = 0; i < 30 && !Host.Click("Continue"); i++)
+            {
+                Host.Click(action);
+                Host.Run(1f);
+            }
+            Host.Run(2 * Host.FrameSeconds);                      // the click lands, then the field is drawn again
+            Assert.DoesNotContain("Continue", Host.Screen());
         }
     }
 }

@@ -185,8 +185,7 @@ namespace QuataZo.Tests
             Party.Hero.Stats.attack = 400;
             GameObject.Find("Player").transform.position = RatPack()[0].transform.position;
             Host.Frame();
-            for (int i = 0; i < 30 && !Host.Click("Continue"); i++) { Host.Click("Attack"); Host.Run(1f); }
-            Host.Run(0.1f);
+            Fight("Attack");
             Assert.Contains("The area is cleared — it will stay that way.", Host.Screen());
             Assert.Empty(RatPack());
 

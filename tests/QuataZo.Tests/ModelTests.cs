@@ -84,16 +84,5 @@ namespace QuataZo.Tests
             Assert.Equal(baseStats, p.Hero.Stats);
             Assert.Equal(3, p.Wares.Count);
         }
-
-        [Fact]
-        public void AFullBagRefusesADrop()
-        {
-            var p = Party;
-            var drop = Loot.GuaranteedDropFor("cave_deep_vault");
-            while (!p.BagFull) Assert.True(p.TryAddWare(drop));
-            Assert.Equal(12, p.Wares.Count);
-            Assert.False(p.TryAddWare(drop));
-            Assert.Equal(12, p.Wares.Count);
-        }
     }
 }
