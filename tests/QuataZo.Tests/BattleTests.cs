@@ -81,16 +81,6 @@ namespace QuataZo.Tests
             Host.Run(3f);
             Assert.Contains("Auto-battle OFF", Host.Screen());
             Assert.Contains("Auto-battle: off", Host.Screen());
-
-            hero.HP = 500;
-            for (int i = 0; i < 20 && !Host.Screen().Contains("ESCAPED"); i++)
-            {
-                Host.Click("Run");
-                Host.Run(2f);
-            }
-            Click("Continue");
-            Assert.DoesNotContain("Attack", Host.Screen());
-            Assert.Single(UnityEngine.Object.FindObjectsByType<OverworldEnemy>(FindObjectsSortMode.None));
         }
 
         [Fact]

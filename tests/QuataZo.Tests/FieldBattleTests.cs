@@ -71,6 +71,27 @@ namespace QuataZo.Tests
             Assert.Single(UnityEngine.Object.FindObjectsByType<OverworldEnemy>(FindObjectsSortMode.None));
         }
 
+        [Fact]
+        public void FleeingSendsTheFoeHomeAndItHoldsOffForItsFullGrace()
+        {
+            PlayPainted();
+            var hero = Party.Hero;
+            hero.Stats.maxHP = hero.HP = 500;
+            WalkIntoFoe();
+            for (int i = 0; i < 20 && !Host.Screen().Contains("ESCAPED"); i++)
+            {
+                Host.Click("Run");
+                Host.Run(2f);
+            }
+            Click("Continue");
+            Assert.Equal(new Vector3(3.5f, 0.5f, 0f), Assert.Single(UnityEngine.Object.FindObjectsByType<OverworldEnemy>(FindObjectsSortMode.None)).transform.position);
+
+            Host.Run(2f);                                         // the hero stands by it: no ambush yet
+            Assert.DoesNotContain("Attack", Host.Screen());
+            Host.Run(1.5f);
+            Assert.Contains("Attack", Host.Screen());
+        }
+
         /// <summary>The scene's Solid layer.</summary>
         static Tilemap Solid => GameObject.Find("Solid").GetComponent<Tilemap>();
     }

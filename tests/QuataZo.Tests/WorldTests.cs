@@ -28,6 +28,15 @@ namespace QuataZo.Tests
             var trees = Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Tree").ToList();
             Assert.NotEmpty(trees);                                     // no LPC tree sheet: code art
             Assert.All(trees, t => Assert.Same(Art.GetSprite("tree"), t.sprite));
+
+            var hunt = Quests.Get("orcs_at_the_gates");              // an orc felled here counts as an orc
+            Party.QuestsDone.Add(hunt.Prereq);
+            Quests.Accept(Party, hunt);
+            Party.Hero.Stats.attack = 400;
+            GameObject.Find("Player").transform.position = enemies.First(e => e.GetComponent<SpriteRenderer>().sprite.texture.name == "orc").transform.position;
+            Host.Frame();
+            Fight("Attack");
+            Assert.Equal(1, Quests.Progress(Party, hunt));
         }
 
         [Fact]

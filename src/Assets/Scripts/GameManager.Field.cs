@@ -34,6 +34,7 @@ namespace QuataZo
             _battle.enabled = false;
             var e = _activeEnemy;
             _activeEnemy = null;
+            FreezeField(false);
             if (_battle.LastBattleWon)
             {
                 foreach (var line in Quests.OnKill(_party, e.Kind)) Toast("◈ " + line, 4.5f);
@@ -72,7 +73,6 @@ namespace QuataZo
                 e.ResetToHome();
                 e.SetGrace(3f);
             }
-            FreezeField(false);
         }
 
         /// <summary>Stops the hero and every field enemy for a battle (battle music on), or lets

@@ -458,10 +458,11 @@ namespace QuataZo
             _enemies = new List<OverworldEnemy>();
             int count = 9, attempts = 0;
             var rng = new System.Random(777);
-            var kinds = new Func<Combatant>[]
+            var kinds = new (Func<Combatant> Make, EnemyKind Kind)[]
             {
-                EnemyFactory.Goblin, EnemyFactory.Goblin, EnemyFactory.Skeleton, EnemyFactory.Skeleton,
-                EnemyFactory.Orc, EnemyFactory.Troll
+                (EnemyFactory.Goblin, EnemyKind.Goblin), (EnemyFactory.Goblin, EnemyKind.Goblin),
+                (EnemyFactory.Skeleton, EnemyKind.Skeleton), (EnemyFactory.Skeleton, EnemyKind.Skeleton),
+                (EnemyFactory.Orc, EnemyKind.Orc), (EnemyFactory.Troll, EnemyKind.Troll)
             };
 
             var taken = new List<Vector2>();
@@ -472,7 +473,7 @@ namespace QuataZo
                 if (pos.magnitude < 12f) continue;
                 if (TooClose(pos, 2f) || !FarEnough(pos, taken, 8f)) continue;   // walkable ring + spread out
 
-                var factory = kinds[rng.Next(kinds.Length)];
+                var (factory, kind) = kinds[rng.Next(kinds.Length)];
                 var sample = factory();
                 var sprite = sample.Portrait != null ? sample.Portrait : (sample.PortraitFrames != null && sample.PortraitFrames.Length > 0 ? sample.PortraitFrames[0] : null);
                 if (sprite == null) continue;
@@ -482,6 +483,7 @@ namespace QuataZo
                 go.transform.localScale = Vector3.one * 1.1f;
                 var e = go.AddComponent<OverworldEnemy>();
                 e.CreateCombatant = factory;
+                e.Kind = kind;
                 e.Init(pos, sprite, _player, OnEnemyContact);
                 e.wanderRadius = 3f;
                 _enemies.Add(e);
@@ -514,6 +516,7 @@ namespace QuataZo
             go.transform.localScale = Vector3.one * 2.2f;
             var e = go.AddComponent<OverworldEnemy>();
             e.CreateCombatant = EnemyFactory.Dragon;
+            e.Kind = EnemyKind.Dragon;
             e.wanderRadius = 2.5f;
             e.speed = 1f;              // it can land on you, but it can't outrun you
             e.triggerDistance = 1.2f;
