@@ -49,6 +49,9 @@ namespace QuataZo.Tests
             Assert.Equal(gold + c.RewardGold, p.Gold);
             Assert.Equal(c.RewardStanding, p.GuildStanding);
             Assert.Equal(Guild.MaxContracts(0) - 1, p.Contracts.Count);
+
+            var low = ContractGen.Make(-1, 1);                       // a negative seed asks as much as any
+            Assert.True(low.Count >= 6 && low.RewardGold > 0);
         }
 
         [Fact]

@@ -39,6 +39,13 @@ namespace QuataZo.Tests
             Assert.Equal("Town", SceneManager.GetActiveScene().name);
             Assert.Equal(321, Party.Gold);
             Assert.Contains("Level 4", Host.Screen());
+
+            SceneManager.LoadScene("Mirefen");                      // a road this hero walked
+            Host.Run(0.1f);
+            SceneManager.LoadScene("Title");
+            Host.Run(0.1f);
+            ClickSlot(1, "New Game");
+            Assert.DoesNotContain("Mirefen", GameSession.Instance.VisitedScenes);
         }
 
         [Fact]

@@ -390,6 +390,7 @@ namespace QuataZo
             SaveSystem.Delete();
             _party = null;
             DefeatedGates.Clear();
+            VisitedScenes = new HashSet<string> { "Town", "NewWorld" };
         }
 
         /// <summary>
