@@ -22,6 +22,8 @@ namespace UnityEngine
         public static Action<string> SceneLoader;
         public static float FrameSeconds = 1f / 30f;
         public static bool QuitRequested;
+        /// <summary>For tests: the editor outside play mode (Application.isPlaying false, Destroy refused).</summary>
+        public static bool EditMode;
 
         static readonly List<GameObject> _objects = new List<GameObject>();
         static readonly List<Coroutine> _coroutines = new List<Coroutine>();
@@ -171,7 +173,7 @@ namespace UnityEngine
             Keyboard.current.Clear();
             SceneManager._name = "";
             UnityEngine.Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
-            QuitRequested = false;
+            QuitRequested = EditMode = false;
         }
 
         // ---- objects ----
@@ -202,7 +204,7 @@ namespace UnityEngine
             }
         }
 
-        static void DestroyNow(Object o)
+        internal static void DestroyNow(Object o)
         {
             if (o._destroyed) return;
             if (o is GameObject go)
@@ -332,6 +334,7 @@ namespace UnityEngine
         internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
 
         public static bool isEditor => false;
+        public static bool isPlaying => !Host.EditMode;
         public static string version => "1.0";
 
         /// <summary>PERSISTENT_DATA_PATH, or a folder under the user's local app data.</summary>

@@ -26,8 +26,9 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name + " (" + GetType().Name + ")";
 
-        /// <summary>Destroys the object at the end of the frame.</summary>
-        public static void Destroy(Object obj) { if (!(obj is null)) Host.QueueDestroy(obj); }
+        /// <summary>Destroys the object at the end of the frame; refused outside play mode.</summary>
+        public static void Destroy(Object obj) { if (!(obj is null) && Application.isPlaying) Host.QueueDestroy(obj); }
+        public static void DestroyImmediate(Object obj) { if (!(obj is null)) Host.DestroyNow(obj); }
 
         public static void DontDestroyOnLoad(Object target)
         {

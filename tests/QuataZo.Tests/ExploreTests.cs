@@ -368,6 +368,11 @@ namespace QuataZo.Tests
             Host.Frame();
             Assert.All(new[] { gen.ground, gen.overlay, gen.objects, gen.solid }, t => Assert.DoesNotContain(cells, t.HasTile));
             Assert.Empty(Object.FindObjectsByType<EnemySpawn>(FindObjectsSortMode.None));
+
+            Host.EditMode = true;                                                    // painting again in the editor
+            gen.Generate();
+            gen.Generate();
+            Assert.Equal(4, Object.FindObjectsByType<EnemySpawn>(FindObjectsSortMode.None).Length);
         }
 
         // ---- helpers ----

@@ -156,7 +156,11 @@ namespace QuataZo.World
                 if (overhead != null) overhead.SetTile(c, null);
             }
             foreach (Transform t in GetComponentsInChildren<Transform>())
-                if (t.name == "GeneratedEnemies") Destroy(t.gameObject);
+                if (t != null && t.name == "GeneratedEnemies")
+                {
+                    if (Application.isPlaying) Destroy(t.gameObject);
+                    else DestroyImmediate(t.gameObject);   // the painter runs in the editor, where Destroy is refused
+                }
         }
 
         /// The "Overhead" layer (raised tree foliage), found by name on the grid.

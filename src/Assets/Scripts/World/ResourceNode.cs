@@ -36,7 +36,7 @@ namespace QuataZo.World
 
         void OnDrawGizmos()
         {
-            Gizmos.color = Depleted ? new Color(0.4f, 0.4f, 0.4f, 0.6f) : new Color(0.75f, 0.62f, 0.3f, 0.9f);
+            Gizmos.color = Application.isPlaying && Depleted ? new Color(0.4f, 0.4f, 0.4f, 0.6f) : new Color(0.75f, 0.62f, 0.3f, 0.9f);
             Gizmos.DrawWireSphere(transform.position, radius);
         }
     }
