@@ -325,8 +325,13 @@ namespace QuataZo.Tests
                 Assert.NotNull(Object.FindFirstObjectByType<AmbientLife>());
                 Assert.DoesNotContain("failed to load", Host.Screen());
                 Assert.Empty(errors);
+
+                AmbientLife.PhaseOffset = 0.8199f - Time.unscaledTime / AmbientLife.DayLengthSec;   // dawn, as the day wraps
+                float dawn = AmbientLife.NightAmount;
+                AmbientLife.PhaseOffset += 0.002f;
+                Assert.True(Mathf.Abs(AmbientLife.NightAmount - dawn) < 0.05f);
             }
-            finally { Application.logMessageReceived -= log; }
+            finally { Application.logMessageReceived -= log; AmbientLife.PhaseOffset = 0f; }
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace QuataZo.World
             get
             {
                 float p = Phase01;
-                if (p < 0.44f) return Mathf.Clamp01((0.06f - p) / 0.06f) * 0.85f; // noche cerrada justo tras el alba, se disipa
+                if (p < 0.44f) return 0f;                                          // de día, tras el amanecer
                 if (p < 0.56f) return Mathf.InverseLerp(0.44f, 0.56f, p);          // al caer el día, sube hasta 100 %
                 if (p < 0.92f) return 1f;                                          // noche plena larga
                 return 1f - Mathf.InverseLerp(0.92f, 1f, p);                       // se disipa hasta el amanecer
