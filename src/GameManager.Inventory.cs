@@ -221,7 +221,7 @@ namespace QuataZo
                                (w.Mag > 0 ? "+" + w.Mag + "mag " : "") +
                                (w.Spd > 0 ? "+" + w.Spd + "spd" : "");
                 var rowRect = new Rect(0, ry, bagArea.width - 28, bagRow);
-                if (rowRect.Contains(Event.current.mousePosition)) hoverIdx = i;
+                if (rowRect.Contains(Event.current.mousePosition) && bagArea.Contains(mse)) hoverIdx = i;
                 GUI.Label(new Rect(2, ry, bagArea.width - 244, bagRow), w.Name + "  " + stats, Styled(RarityColor(w.Name)));
                 bool can = p.CanEquip(w);
                 if (!can) GUI.Label(new Rect(bagArea.width - 240, ry, 44, bagRow), "Lv " + w.ReqLevel, Styled(new Color(0.90f, 0.40f, 0.35f)));
@@ -233,8 +233,6 @@ namespace QuataZo
             GUI.EndScrollView();
             if (p.Wares.Count == 0)
                 GUI.Label(new Rect(bagArea.x + 10, bagArea.y + 12, bagArea.width, 20), "(empty — forge or loot some gear)", _invSmall);
-            // Draw the tooltip now, after every row, so it overlaps the equipped/materials panels.
-            if (hoverIdx >= 0 && hoverIdx < p.Wares.Count) DrawItemTooltip(p.Wares[hoverIdx], mse, p);
 
             // -------------------------------------------------- Materials + Consumables side-by-side.
             float matTop = bagArea.yMax + 12;
@@ -285,6 +283,8 @@ namespace QuataZo
 
             // ------------------------------------------------ Help line + close hint.
             GUI.Label(new Rect(px, py + phd - 26, pw, 20), "[ I ] / [ Esc ] close      •      Equip to wear (look changes!)      •      Sell here for 70%", new GUIStyle(_invSmall) { alignment = TextAnchor.MiddleCenter });
+            // Draw the tooltip now, after every panel, so it overlaps the equipped/materials panels.
+            if (hoverIdx >= 0 && hoverIdx < p.Wares.Count) DrawItemTooltip(p.Wares[hoverIdx], mse, p);
 
             // Act on any click this frame (modal, so it's safe to mutate stats here).
             if (removeIdx >= 0) { p.Unequip((PlayerParty.EquipPos)removeIdx); return; }

@@ -220,7 +220,7 @@ namespace QuataZo
                 yield return req.SendWebRequest();
                 if (req.result == UnityWebRequest.Result.Success)
                 {
-                    try { Boss = JsonUtility.FromJson<WorldBossState>(req.downloadHandler.text); } catch { }
+                    try { Boss = JsonUtility.FromJson<WorldBossState>(req.downloadHandler.text); } catch { Boss = null; }
                     if (onDone != null) onDone(Boss);
                 }
                 else if (onDone != null) onDone(null);
@@ -250,7 +250,7 @@ namespace QuataZo
                 yield return req.SendWebRequest();
                 if (req.result == UnityWebRequest.Result.Success)
                 {
-                    try { Boss = JsonUtility.FromJson<WorldBossState>(req.downloadHandler.text); } catch { }
+                    try { Boss = JsonUtility.FromJson<WorldBossState>(req.downloadHandler.text); } catch { Boss = null; }
                     if (onDone != null) onDone(Boss);
                 }
                 else if (onDone != null) onDone(null);

@@ -426,7 +426,8 @@ namespace QuataZo
             {
                 State = Conn.Offline;
                 Status = _socketError != null ? "lost: " + _socketError : "disconnected";
-                RoomCode = null; Members.Clear();
+                RoomCode = null; LeaderId = null; InBattle = false; Members.Clear();
+                ClearBattle();
             }
             if (State == Conn.Connecting && _socketError != null) { State = Conn.Offline; Status = "failed: " + _socketError; }
 
@@ -787,6 +788,7 @@ namespace QuataZo
             string weapon = Get(6);
             a.hasWeapon = !string.IsNullOrEmpty(weapon);
             a.weaponMagic = weapon == "s";
+            if (a.weaponSr != null) a.weaponSr.sprite = HeroPaperdoll.WeaponSprite(a.weaponMagic);
         }
 
         static void LoadWalkFrames()

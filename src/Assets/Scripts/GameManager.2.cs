@@ -75,7 +75,7 @@ namespace QuataZo
             if (_overworld != null && _overworld.enabled) CheckPortals();
             if (_loadingScene) return;
 
-            if (kb != null && kb.escapeKey.wasPressedThisFrame) { OpenMenu(Menu.Pause); return; }
+            if (kb != null && kb.escapeKey.wasPressedThisFrame && !_quickChat) { OpenMenu(Menu.Pause); return; }
             if (kb != null && kb.mKey.wasPressedThisFrame) { OpenMenu(Menu.WorldMap); return; }
 
             if (kb != null && kb.nKey.wasPressedThisFrame)
@@ -318,7 +318,7 @@ namespace QuataZo
             if (_hammerPos >= 1f) { _hammerPos = 1f; _hammerDir = -1f; }
             else if (_hammerPos <= 0f) { _hammerPos = 0f; _hammerDir = 1f; }
             if (kb == null) return;
-            if (kb.escapeKey.wasPressedThisFrame) { _menu = Menu.Blacksmith; return; }
+            if (kb.escapeKey.wasPressedThisFrame) { _party.AddMaterial(_forgeRecipe.Input, _forgeRecipe.InputCount); _menu = Menu.Blacksmith; return; }
             if (kb.spaceKey.wasPressedThisFrame || kb.eKey.wasPressedThisFrame)
             {
                 float quality = Mathf.Clamp01(1f - Mathf.Abs(_hammerPos - 0.5f) / 0.5f);
@@ -384,7 +384,7 @@ namespace QuataZo
             if (_hammerPos >= 1f) { _hammerPos = 1f; _hammerDir = -1f; }
             else if (_hammerPos <= 0f) { _hammerPos = 0f; _hammerDir = 1f; }
             if (kb == null) return;
-            if (kb.escapeKey.wasPressedThisFrame) { _menu = Menu.Alchemy; return; }
+            if (kb.escapeKey.wasPressedThisFrame) { _party.AddMaterial(_brewRecipe.Input, _brewRecipe.InputCount); _menu = Menu.Alchemy; return; }
             if (kb.spaceKey.wasPressedThisFrame || kb.eKey.wasPressedThisFrame)
             {
                 float half = BrewZoneHalfWidth();
