@@ -67,7 +67,7 @@ namespace QuataZo.Professions
             foreach (var g in Goods) if (g.Item3 <= maxTier) pool.Add(g);
             if (pool.Count == 0) pool.Add(Goods[0]);
             var pick = pool[((seed % pool.Count) + pool.Count) % pool.Count];
-            int count = 4 + ((seed * 7) % 9 + 9) % 9 + pick.Item3 * 2;              // bigger asks for rarer goods
+            int count = 4 + ((seed * 7) % 9 + 9) % 9 + pick.Item3 * 2;    // bigger asks for rarer goods
             int gold = Mathf.RoundToInt(pick.Item2 * count * 1.6f);       // priced above the market
             int standing = 15 + pick.Item3 * 12 + count;
             return new Contract { Material = pick.Item1, Count = count, RewardGold = gold, RewardStanding = standing };
