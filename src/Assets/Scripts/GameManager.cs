@@ -1,581 +1,501 @@
 using System;
 using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Tilemaps;
+using UnityEngine.SceneManagement;
 using QuataZo.Combat;
 using QuataZo.World;
-using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
+using QuataZo.Professions;
 
 namespace QuataZo
 {
+    /// <summary>Sets up the scene it sits in: the painted or procedural world, the
+    /// hero and camera, services, enemies, portals and ambience.</summary>
     public partial class GameManager : MonoBehaviour
     {
-        // ===== PORTAL COMPASS — where an off-screen doorway / quest waypoint lies ========
-        //
-        // A ScenePortal's label sits over the portal while it is on screen; when it's not,
-        // the label rides the screen EDGE on the side of the real direction.
-        //
-        // Quests get the same edge-pin for their objective's scene (or the portal that
-        // leads towards it).
-        //
-        // The EmberdeepMine label rides its "Enter" door rather than the portal itself.
-        // ===============================================================================
+        PlayerParty _party;
+        [Tooltip("Use a hand-painted Tilemap world (Ground/Solid) instead of the procedural one.")]
+        public bool usePaintedWorld;
 
-        private void DrawPortalCompass()
+        [Tooltip("Seconds before a defeated enemy respawns at its marker (0 = never respawn).")]
+        public float enemyRespawnSeconds;
+
+        [Tooltip("Save the game when this scene loads. Tick on the safe Town hub.")]
+        public bool autosaveOnEnter;
+
+        Overworld _overworld;
+        BattleSystem _battle;
+        bool _inCoopBattle;
+        bool _coopResultApplied;
+        Vector2 _coopLogScroll;
+        Transform _player; IWalkAnimator _playerAnim; SpriteRenderer _heroSpriteR;
+        List<Vector3> _obstacles;
+        Sprite[] _rockSprites;
+        List<OverworldEnemy> _enemies;
+        OverworldEnemy _activeEnemy;
+
+        // ---- Painted-world scenes (read hand-painted Ground/Solid Tilemaps) ----
+        Tilemap _ground;
+        Tilemap _solid;
+        List<ScenePortal> _portals;
+        bool _loadingScene;
+        List<DoorWarp> _doorWarps;     // thresholds that TP between floors of a building
+        float _warpGraceUntil;         // no step-on warps for a moment after arriving
+        WareType _vendorType;
+        string _vendorTitle;
+        List<Interactable> _interactables;
+        List<ResourceNode> _nodes;     // gathering nodes — mine / harvest
+        Menu _menu = Menu.None;
+        string _promptLabel;
+        /// <summary>Hides world labels + the HUD + minimap while a panel is open, so the
+        /// modal stands on its own instead of fighting the scene.</summary>
+        public static bool HudHidden;
+
+        string _dialogueText;
+        string _dialogueSpeaker;
+
+        GUIStyle _menuStyle;
+        float _toastUntil;
+
+        // ---------- Forge timing minigame ---------- //
+        /// <summary>The forge takes ForgeStrikes hammer beats; quality is the average
+        /// of the strikes.</summary>
+        const int ForgeStrikes = 3;
+        CraftRecipe _forgeRecipe;
+        BrewRecipe _brewRecipe;
+        float _hammerPos;
+        int _strikesLeft;
+        float _qualitySum;
+        string _strikeFlash;
+        float _strikeFlashUntil;
+
+        // ---------- Scene fade ---------- //
+        /// <summary>Fade in on every scene entry, fade out before a scene change, so
+        /// floor-to-floor travel doesn't pop.</summary>
+        const float FadeSeconds = 0.35f;
+        Texture2D _fadeTex;
+
+        // ---------- Inn / shop prices ---------- //
+        const int PotionPrice = 12;
+        const int InnPrice = 8;
+
+        AmbientLife _ambient;
+        WeatherController _weather;
+        Vector3 _entrancePos;
+        static bool _welcomeShown;
+        float _nextTipAt;
+
+        GUIStyle _doorBeaconStyle;
+
+        List<Shrine> _shrines;
+        List<Container> _containers;
+        System.Random _uniqueRoll;
+        TileBase _solidMarker;      // a blank tile in the Solid layer = "force solid"
+        static Sprite _barrierSprite;
+        static Sprite _waymarkerSprite;
+        static Sprite _goldPileSprite;
+
+        // Minimap texture and the tile bounds it covers.
+        Texture2D _mmTex;
+        BoundsInt _mmBounds;
+        bool _mmOn;
+
+        // Menu gets a guard after opening so the same E/click that opens it can't
+        // immediately close it.
+        float _menuOpenedAt;
+
+        GUIStyle _hudStyle;
+        GUIStyle _badgeStyle;
+
+        int _onlineCount;
+        float _onlineLineNext;
+        bool _quickChat;
+        GUIStyle _promptStyle;
+        float _objNext;
+        Vector2 _questScroll;
+        bool _qmAvail;
+        bool _qmReady;
+        float _qmNext;
+        bool _questsRemote;
+        int _riftAvatarHP;
+        static bool _bossRallied;
+        const float AutosaveSeconds = 180f;
+        float _nextAutosave;
+        string _petNameEdit;
+        Vector2 _stableScroll;
+        Vector2 _lbScroll;
+        GUIStyle _floatStyleCoop;
+        Vector2 _lobbyScroll;
+        float _bannerUntil;
+        string _bannerText;
+        float _encounterFlashUntil;
+        int _rivalSel;
+        Vector2 _empireScroll;
+        Vector2 _trainScroll;
+        GUIStyle _toastStyle;
+        GUIStyle _qmStyle;
+        GUIStyle _pcStyle;
+        GUIStyle _pcShadow;
+        GUIStyle _onlineStyle;
+        GUIStyle _bannerStyle;
+        GUIStyle _bannerShadow;
+        Texture2D _uiTex;
+        Sprite _heroPortrait;
+        GUIStyle _invTitle;
+        GUIStyle _invHead;
+        GUIStyle _invText;
+        GUIStyle _invSmall;
+        GUIStyle _invGold;
+        GUIStyle _invBtn;
+        GUIStyle _invCard;
+        Texture2D _cardTex;
+        Vector2 _invBagScroll;
+        Vector2 _invMatScroll;
+        Vector2 _invBuybackScroll;
+        Vector2 _marketScroll;
+        Vector2 _bizScroll;
+
+        void Start()
         {
-            if (_portals == null || Camera.main == null) return;
-            EnsureInvStyles();
-            if (_pcStyle == null)
+            _party = GameSession.Instance.Party;
+            GameSession.Instance.VisitedScenes.Add(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            if (autosaveOnEnter) GameSession.Instance.SaveGame();
+            if (!string.IsNullOrEmpty(musicTrack)) AudioManager.Instance.PlayMusic(musicTrack);
+            _bannerText = RegionDisplayName(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            if (_bannerText != null) _bannerUntil = Time.unscaledTime + 4f;
+            var deedMsg = QuataZo.Professions.Rivals.TickPressure(_party);
+            if (deedMsg != null) Toast(deedMsg, 5f);
+            foreach (var q in Quests.OnVisitScene(_party, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name))
+                Toast("◈ " + q, 4.5f);
+            // Tell the hero about the world boss: spoils waiting to be claimed, or a
+            // fight in progress (once per session).
+            CoopSession.Instance.EnsureWorld();
+            CoopClient.Instance.FetchWorldBoss(b =>
             {
-                _pcStyle = new GUIStyle(_invHead) { alignment = TextAnchor.MiddleCenter, fontSize = 13 };
-                _pcStyle.normal.textColor = new Color(1f, 0.85f, 0.4f);
-                _pcShadow = new GUIStyle(_pcStyle);
-                _pcShadow.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
+                if (b == null) return;
+                if (b.defeated && b.yourDamage > 0 && !b.yourClaimed)
+                    Toast("★ The realm has slain " + b.name + "! Claim your spoils at the Rift in Town.", 6f);
+                else if (!b.defeated && b.pct < 100f && !_bossRallied)
+                {
+                    _bossRallied = true;
+                    Toast($"★ {b.name} bleeds at {b.pct:0.#}% — the realm needs you at the Rift in Town!", 6f);
+                }
+            });
+            // A first-time player gets one pointer to the Quest Board.
+            if (_party.QuestsDone.Count == 0 && _party.QuestsActive.Count == 0
+                && !PlayerPrefs.HasKey("tip_quests"))
+            {
+                PlayerPrefs.SetInt("tip_quests", 1);
+                _tips.Enqueue("The QUEST BOARD in the Town plaza has work for a hero — look for the ! marker.");
             }
-            var lbl = _pcStyle;
-
-            // Collect every on-screen call-out first, then SPACE them — two markers pinned
-            // to the same point would draw on top of each other unreadably.
-            _pcQueue.Clear();
-
-            // --- portal landmarks ---
-            foreach (var p in _portals)
+            ApplyDisplayPrefs();
+            if (!_welcomeShown && _party.Businesses.Count > 0)
             {
-                if (p == null || string.IsNullOrEmpty(p.TargetScene)) continue;
-                if (!_pcNames.TryGetValue(p.TargetScene, out var nm))
-                {
-                    var n = (RegionDisplayName(p.TargetScene) ?? p.TargetScene).ToUpperInvariant();
-                    _pcNames[p.TargetScene] = nm = new PcLabel { on = "◆ " + n, l = "← " + n, r = "→ " + n, u = "↑ " + n, d = "↓ " + n };
-                }
-                Vector3 worldPos = p.transform.position;
-                if (p.TargetScene == "EmberdeepMine" && _doorWarps != null)
-                    foreach (var dw in _doorWarps)
-                        if (dw != null && dw.gameObject.name.StartsWith("Enter"))
-                        {
-                            worldPos = dw.transform.position;
-                            break;
-                        }
-                var s = Camera.main.WorldToScreenPoint(worldPos + new Vector3(0f, 1.4f, 0f));
-                float x = s.x / UiScale, y = (Screen.height - s.y) / UiScale;
-                bool onScreen = x >= 20f && x <= SW - 20f && y >= 50f && y <= SH - 60f;
-                string label;
-                if (onScreen) label = nm.on;
-                else
-                {
-                    // Off-screen: clamp to the screen edge, point back along the bearing.
-                    float ex = Mathf.Clamp(x, 70f, SW - 70f), ey = Mathf.Clamp(y, 70f, SH - 90f);
-                    label = Mathf.Abs(x - ex) > Mathf.Abs(y - ey) ? (x > ex ? nm.r : nm.l) : (y > ey ? nm.d : nm.u);
-                    x = ex; y = ey;
-                }
-                var rect = new Rect(x - 100, y, 200, 20);
-                // Dodge the panels: the wide card at the top right (SW−264..SW, top 200)
-                // and the region banner at the top left.
-                if (rect.Overlaps(new Rect(SW - 264f, 0f, 264f, 200f))) y = 204f;
-                if (rect.Overlaps(new Rect(0f, 0f, 360f, 120f))) y = 124f;
-                if (_mmOn) { var mm2 = new Rect(SW - 240f, SH - 178f, 240f, 178f); if (new Rect(x - 100, y, 200, 20).Overlaps(mm2)) y = SH - 200f; }
-                _pcQueue.Add((x, y, label));
+                _welcomeShown = true;
+                int gold = 0, mats = 0;
+                foreach (var b in _party.Businesses) { gold += b.PendingGold; mats += b.PendingMaterial; }
+                if (gold > 0 || mats > 0)
+                    Toast($"While you were away your businesses earned ~{gold}g" + (mats > 0 ? $" and {mats} materials" : "") + " — collect at the Steward.");
             }
-
-            // --- quest waypoint: the tracked objective's place, when it isn't on this screen ---
-            var q0 = Quests.Get(_party != null ? _party.TrackedQuest : "");
-            if (!string.IsNullOrEmpty(q0.Id) && Quests.IsActive(_party, q0.Id) && Quests.TargetFor(_party, q0, out string retScene, out Vector2 here, out bool coordsOk))
+            if (!PlayerPrefs.HasKey("tips_seen"))
             {
-                string curS = SceneManager.GetActiveScene().name;
-                Vector3 wt = default;
-                bool have = false;
-                string qlabel = null;
-                if (retScene == curS && coordsOk)
-                {
-                    wt = new Vector3(here.x, here.y, 0f); qlabel = "◆ QUEST"; have = true;
-                }
-                else if (retScene != curS)
-                {
-                    // Regions reached through a neighbour: point at the neighbour's portal
-                    // when no portal leads straight there.
-                    string[] via = retScene == "Rivermoot" ? new[] { "Greenwood" }
-                                 : retScene == "Duskmoor" ? new[] { "Rivermoot", "Greenwood" }
-                                 : retScene == "Mirefen" ? new[] { "Sunmeadow" }
-                                 : retScene == "Ashfall" ? new[] { "Ironpeak" }
-                                 : new string[0];
-                    ScenePortal gotTo = null, fallback = null;
-                    var viaPortals = new ScenePortal[via.Length];
-                    foreach (var p in _portals)
-                    {
-                        if (p == null) continue;
-                        if (p.TargetScene == retScene) { gotTo = p; break; }
-                        for (int v = 0; v < via.Length; v++)
-                            if (p.TargetScene == via[v]) viaPortals[v] = p;
-                        if (p.TargetScene == "NewWorld") fallback = p;
-                    }
-                    if (gotTo == null)
-                        foreach (var vp in viaPortals)
-                            if (vp != null) { gotTo = vp; break; }
-                    if (gotTo == null) gotTo = fallback;
-                    if (gotTo != null) { wt = gotTo.transform.position; qlabel = "◆ QUEST → " + (RegionDisplayName(retScene) ?? retScene).ToUpperInvariant(); have = true; }
-                }
-                if (have)
-                {
-                    var s = Camera.main.WorldToScreenPoint(wt + new Vector3(0f, 2.2f, 0f));
-                    float x = s.x / UiScale, y = (Screen.height - s.y) / UiScale;
-                    if (x < 20f || x > SW - 20f || y < 50f || y > SH - 60f)
-                    {
-                        float ex = Mathf.Clamp(x, 70f, SW - 70f), ey = Mathf.Clamp(y, 70f, SH - 90f);
-                        qlabel = (Mathf.Abs(x - ex) > Mathf.Abs(y - ey) ? (x > ex ? "→ " : "← ") : (y > ey ? "↓ " : "↑ ")) + qlabel;
-                        x = ex; y = ey;
-                    }
-                    var qr = new Rect(x - 100, y, 200, 20);
-                    if (qr.Overlaps(new Rect(SW - 264f, 0f, 264f, 200f))) y = 204f;
-                    if (qr.Overlaps(new Rect(0f, 0f, 360f, 120f))) y = 124f;
-                    if (_mmOn) { var mm2 = new Rect(SW - 240f, SH - 178f, 240f, 178f); if (new Rect(x - 100, y, 200, 20).Overlaps(mm2)) y = SH - 200f; }
-                    _pcQueue.Add((x, y, qlabel));
-                }
+                _tips.Enqueue("Welcome to QuataZo! Move with W A S D.");
+                _tips.Enqueue("Walk up to people and signs, then press E to talk.");
+                _tips.Enqueue("Follow the GOLD waymarkers (◆ / arrows) to travel to other regions!");
+                _tips.Enqueue("Press M for the world map — roads lead to every region.");
+                _tips.Enqueue("Esc = menu · I = inventory · G = gear. Good luck, hero!");
+            }
+            LpcArt.HalfRes = false;
+            QuataZo.World.Overworld.CustomAxisSort = usePaintedWorld;
+            if (usePaintedWorld)
+            {
+                _obstacles = new List<Vector3>();
+                StartCoroutine(FadeIn());
+                // Each of these talks to the scene's art — if one fails, the rest
+                // still have to run.
+                Safe(BuildPlayer, "hero");
+                Safe(EnsureCamera, "camera");
+                // Overworld handles movement; random encounters are switched off.
+                _overworld = gameObject.AddComponent<Overworld>();
+                _overworld.Init(_player, _playerAnim, null);
+                _overworld.SetObstacles(_obstacles);
+                _overworld.encounterChancePerTile = 0f;
+                _overworld.worldBound = 9999f;   // bounded by painted Solid collision instead
+
+                Safe(SetupPaintedWorld, "map layout");
+                _battle = gameObject.AddComponent<BattleSystem>();
+                _battle.enabled = false;
+                _enemies = new List<OverworldEnemy>();
+                Safe(ShuffleDungeonContents, "dungeon shuffle");
+                if (spawnEnemies) Safe(BuildEnemiesFromMarkers, "enemy spawns");
+                Safe(BuildPaintedInteractables, "interactables");
+                Safe(RebuildBusinessPlots, "business plots");
+                Safe(SpawnPetFollower, "pet follower");
+                Safe(GatherPortals, "portals");
+                Safe(BuildMinimap, "minimap");
+                Safe(SetupAmbient, "ambience");
+                Safe(SpawnInfestations, "infestations");
+                return;
             }
 
-            // Top-down, left-to-right, then nudge anything that landed within the label's
-            // width AND close above its neighbour — height-direction only, so markers
-            // spread SIDEWAYS in a corner stay exactly where their doorway is.
-            _pcQueue.Sort((a, b) => a.Item2 != b.Item2 ? a.Item2.CompareTo(b.Item2) : a.Item1.CompareTo(b.Item1));
-            for (int i = 1; i < _pcQueue.Count; i++)
-            {
-                var prev = _pcQueue[i - 1]; var cur = _pcQueue[i];
-                if (Mathf.Abs(cur.Item1 - prev.Item1) < 190f && cur.Item2 - prev.Item2 < 22f)
-                    _pcQueue[i] = (cur.Item1, prev.Item2 + 22f, cur.Item3);
-            }
-            foreach (var item in _pcQueue)
-            {
-                float x = item.Item1, y = item.Item2;
-                string label = item.Item3;
+            StartCoroutine(FadeIn());
+            BuildGround();
+            BuildProps();
+            BuildTown();
+            BuildDecorations();
+            BuildPlayer();
+            EnsureCamera();
 
-                float lw = lbl.CalcSize(new GUIContent(label)).x + 16f;
-                var pill = new Rect(x - lw / 2f, y, lw, 18f);
-                DrawRect(pill, new Color(0.06f, 0.05f, 0.04f, 0.72f));
-                DrawRect(new Rect(pill.x, pill.yMax - 1f, pill.width, 1f), new Color(0.78f, 0.6f, 0.26f, 0.8f));
-                // GUI.Label directly (GUI.* normal state) so alignment + padding behave.
-                GUI.Label(new Rect(pill.x, pill.y - 1f, pill.width, 20), label, lbl);
+            _overworld = gameObject.AddComponent<Overworld>();
+            _overworld.Init(_player, _playerAnim, null);
+            _overworld.SetObstacles(_obstacles);
+            _overworld.encounterChancePerTile = 0f;
+
+            _battle = gameObject.AddComponent<BattleSystem>();
+            _battle.enabled = false;
+
+            _enemies = new List<OverworldEnemy>();
+            if (spawnEnemies) BuildEnemies();
+
+            GatherPortals();
+            Safe(SetupAmbient, "ambience");
+        }
+
+        /// <summary>Wire up the ambient effects. The Biome on the scene's
+        /// WeatherController decides what they look like.</summary>
+        void SetupAmbient()
+        {
+            var weather = UnityEngine.Object.FindFirstObjectByType<WeatherController>();
+            _ambient = gameObject.AddComponent<AmbientLife>();
+            _ambient.Setup(SceneManager.GetActiveScene().name, weather != null ? weather.biome : Biome.VeridianField);
+
+            // Tiny warm glows for architectural details — portals, services,
+            // interactables. Adds the "magical world" feel without per-scene art.
+            var glowSpots = new List<Vector3>();
+            if (_doorWarps != null)
+                foreach (var w in _doorWarps)
+                    if (w != null) glowSpots.Add(w.transform.position);
+            if (_interactables != null)
+                foreach (var i in _interactables)
+                    glowSpots.Add(new Vector3(i.pos.x, i.pos.y, 0f));
+            _ambient.SetGlowSpots(glowSpots);
+
+            // Chimney smoke only in Town, over the shop, inn, smithy and alchemist.
+            if (SceneManager.GetActiveScene().name == "Town" && _interactables != null)
+            {
+                var smokeSpots = new List<Vector3>();
+                foreach (var i in _interactables)
+                {
+                    if (i.kind == Menu.Shop || i.kind == Menu.Inn ||
+                        i.kind == Menu.Blacksmith || i.kind == Menu.Alchemy)
+                        smokeSpots.Add(new Vector3(i.pos.x + 0.8f, i.pos.y + 2.6f, 0f));
+                }
+                _ambient.SetSmokeSpots(smokeSpots);
             }
         }
 
-        // ===== DOOR BEACONS — a gentle gold pulse over in-scene doorways ===================
-        //
-        // Every DoorWarp within reach wears a small shimmering gold lozenge over its
-        // threshold, and, once the player is close, the name of where it leads.
-        // ==================================================================================
+        // ---------- Painted world mode ---------- //
 
-        private void DrawDoorBeacons()
+        void SetupPaintedWorld()
         {
-            if (_doorWarps == null || _player == null || Camera.main == null) return;
-            EnsureInvStyles();
-            foreach (var d in _doorWarps)
+            var ground = GameObject.Find("Ground");
+            var groundMap = ground != null ? ground.GetComponent<Tilemap>() : null;
+            var solidGo = GameObject.Find("Solid");
+            var solidMap = solidGo != null ? solidGo.GetComponent<Tilemap>() : null;
+
+            if (groundMap != null)
             {
-                if (d == null || string.IsNullOrEmpty(d.targetSpawnId)) continue;
-                float dist = Vector2.Distance(d.transform.position, _player.position);
-                if (dist > 34f) continue;
-                var s = Camera.main.WorldToScreenPoint(d.transform.position + new Vector3(0f, 0.9f, 0f));
-                if (s.z < 0f) continue;
-                float x = s.x / UiScale, y = (Screen.height - s.y) / UiScale;
-                if (x < 20f || x > SW - 20f || y < 30f || y > SH - 30f) continue;
-                var r = new Rect(x - 60, y - 24, 120, 46);
-                if (r.Overlaps(new Rect(0f, 0f, 360f, 120f)) || r.Overlaps(new Rect(SW - 264f, 0f, 264f, 200f))) continue;
-                if (_mmOn && r.Overlaps(new Rect(SW - 240f, SH - 178f, 240f, 178f))) continue;
-                float pulse = 0.55f + 0.35f * Mathf.Sin(Time.unscaledTime * 3.2f + x * 0.01f);
-                var gold = new Color(1f, 0.82f, 0.30f, pulse);
-                if (_doorBeaconStyle == null)
-                    _doorBeaconStyle = new GUIStyle(_invHead) { alignment = TextAnchor.MiddleCenter, fontSize = 16 };
-                _doorBeaconStyle.normal.textColor = gold;
-                GUI.Label(new Rect(x - 12, y - 22, 24, 20), "◆", _doorBeaconStyle);
-                // The destination, once you're close enough that the gate matters.
-                if (dist < 18f)
-                {
-                    string what = d.gameObject.name.Replace('_', ' ');
-                    int arrow = what.IndexOf("->", StringComparison.Ordinal);
-                    if (arrow >= 0) what = what.Substring(arrow + 2).Trim();
-                    if (what.StartsWith("In ")) what = what.Substring(3);
-                    float lw = _pcStyle != null ? _pcStyle.CalcSize(new GUIContent(what)).x + 14f : 120f;
-                    var lr = new Rect(x - lw / 2f, y - 2, lw, 17);
-                    DrawRect(lr, new Color(0.06f, 0.05f, 0.04f, 0.7f));
-                    if (_pcStyle != null) GUI.Label(new Rect(lr.x, lr.y - 1, lr.width, 18), what, _pcStyle);
-                }
+                // Pin the ground layer to be drawn first, behind everything else,
+                // so it can never get sorted above a fence, a tower or a tree.
+                var gr = groundMap.GetComponent<TilemapRenderer>();
+                if (gr != null) gr.sortingOrder = -10000;
+
+                // CompressBounds trims the tilemap's editor bounds down to just the
+                // painted area, so the hero starts in the middle of what was drawn.
+                groundMap.CompressBounds();
+                var b = groundMap.cellBounds;
+                var mid = new Vector3Int((b.xMin + b.xMax) / 2, (b.yMin + b.yMax) / 2, 0);
+                var centre = groundMap.GetCellCenterWorld(mid);
+                PlaceHeroAtEntrance(new Vector3(centre.x, centre.y, 0f));
             }
+            else
+            {
+                Debug.LogWarning("Painted world ON, but no Tilemap named 'Ground' was found.");
+            }
+
+            if (solidMap != null)
+            {
+                var sr = solidMap.GetComponent<TilemapRenderer>();
+                if (sr != null) sr.enabled = false;   // collision layer only — don't draw it
+                // Compress so a single “force-solid” tile near the world edge can't
+                // balloon the walkable bounds.
+                solidMap.CompressBounds();
+                Debug.Log($"Painted world: Solid collision layer found ({solidMap.GetUsedTilesCount()} tiles paint = walls).");
+            }
+            else
+            {
+                Debug.Log("Painted world: no 'Solid' tilemap found — nothing will block movement. Add a Tilemap named 'Solid' and paint walls/water on it.");
+            }
+
+            _ground = groundMap;
+            _solid = solidMap;
+            _overworld.SetTilemaps(groundMap, solidMap);
+            ConfigurePaintedSorting();
         }
 
-        /// Camera framing per area (Diablo reads wider than a world; castle interiors
-        /// want it tighter). Pixel-perfect authored rooms keep their own framing — a
-        /// hand-composed interior must not silently widen any more than a castle does.
-        private void SetCameraForArea(float size)
+        void ConfigurePaintedSorting()
         {
             var cam = Camera.main;
-            if (cam == null) return;
-            Behaviour pp = null;
-            foreach (var c in cam.GetComponents<Behaviour>())
-                if (c.GetType().Name == "PixelPerfectCamera") { pp = c; break; }
-            if (size > 0f)
+            if (cam != null)
             {
-                // OFF — an explicit size for this area wins over pixel-perfect framing.
-                if (pp != null) pp.enabled = false;
-                cam.orthographicSize = size;
+                cam.transparencySortMode = TransparencySortMode.CustomAxis;
+                cam.transparencySortAxis = new Vector3(0f, 1f, 0f);
             }
-            else if (pp != null) pp.enabled = true;
+            var objects = GameObject.Find("Objects");
+            var objR = objects != null ? objects.GetComponent<TilemapRenderer>() : null;
+            if (objR != null)
+            {
+                objR.mode = TilemapRenderer.Mode.Individual;   // per-tile Y-sort
+                objR.sortingOrder = 0;
+            }
+            var overhead = GameObject.Find("Overhead");
+            var ohR = overhead != null ? overhead.GetComponent<TilemapRenderer>() : null;
+            if (ohR != null) ohR.sortingOrder = 30000;   // canopy/eaves always over the hero
         }
 
-        // ===== DOOR WARPS (interior transitions without loading a new scene) ===============
-
-        private bool CheckDoorWarps(Keyboard kb)
+        /// <summary>Puts the hero at the requested spawn point, else at the "Start"
+        /// marker, else at the spawn nearest the fallback, else at the fallback.</summary>
+        void PlaceHeroAtEntrance(Vector3 fallback)
         {
-            if (_doorWarps == null || _player == null) return false;
-            if (Time.time < _warpGraceUntil) return false;
+            var spawnPoints = UnityEngine.Object.FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None);
 
-            Vector2 pp = _player.position;
-            foreach (var d in _doorWarps)
+            // Targeted travel: a door set a name, honour it (matching interior→exterior ids).
+            string want = GameSession.Instance.NextSpawnId;
+            if (!string.IsNullOrEmpty(want))
             {
-                if (d == null || string.IsNullOrEmpty(d.targetSpawnId)) continue;
-                if ((((Vector2)d.transform.position) - pp).sqrMagnitude > d.radius * d.radius) continue;
-
-                if (!string.IsNullOrEmpty(d.requiresGate) && !GameSession.Instance.DefeatedGates.Contains(d.requiresGate))
-                {
-                    _promptLabel = "◆ Sealed — the way opens once its warden below has fallen.";
-                    return true;
-                }
-
-                _promptLabel = "Press E — " + d.prompt;
-                if (kb != null && kb.eKey.wasPressedThisFrame)
-                {
-                    var spawns = FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None);
-                    foreach (var sp in spawns)
-                        if (sp.Id == d.targetSpawnId)
-                        {
-                            _player.position = sp.transform.position;
-                            _warpGraceUntil = Time.time + 0.4f;
-                            SetCameraForArea(d.cameraSize);
-                            if (Camera.main != null)
-                            {
-                                var cp = Camera.main.transform.position;
-                                Camera.main.transform.position = new Vector3(sp.transform.position.x, sp.transform.position.y, cp.z);
-                            }
-                            _promptLabel = null;
-                            return true;
-                        }
-                    Debug.LogWarning("DoorWarp: no SpawnPoint '" + d.targetSpawnId + "' in this scene.");
-                }
-                return true;
+                foreach (var s in spawnPoints)
+                    if (s.Id == want) { _player.position = _entrancePos = new Vector3(s.transform.position.x, s.transform.position.y, 0f); GameSession.Instance.NextSpawnId = null; return; }
+                Debug.LogWarning("No SpawnPoint with Id '" + want + "' in this scene — using the default spawn.");
             }
-            return false;
+
+            // Prefer the "Start" marker, else the spawn nearest the fallback. "In_"
+            // and "Out_" markers belong to door travel and are skipped.
+            SpawnPoint best = null;
+            float bestDist = float.MaxValue;
+            foreach (var s in spawnPoints)
+            {
+                if (s.Id != null && (s.Id.StartsWith("In_") || s.Id.StartsWith("Out_"))) continue;
+                if (s.Id == "Start") { best = s; break; }
+                Vector3 d = s.transform.position - fallback;
+                float dist = d.sqrMagnitude;
+                if (dist < bestDist) { bestDist = dist; best = s; }
+            }
+            if (best != null) _player.position = _entrancePos = new Vector3(best.transform.position.x, best.transform.position.y, 0f);
+            else _player.position = _entrancePos = fallback;
         }
 
-        // ===== LOOT LAYER: shrines + gold piles + crates + barrels + sarcophagi =====================
-
-        // Keyboard, by parameter — never re-read Keyboard.current inside the check.
-        private bool CheckLootables(Keyboard kb)
+        void Safe(Action step, string what)
         {
-            if (_player == null) return false;
-            Vector2 pp = _player.position;
-
-            // Shrines first (E to touch).
-            if (_shrines != null)
-                foreach (var s in _shrines)
-                {
-                    if (s == null || s.used) continue;
-                    if ((((Vector2)s.transform.position) - pp).sqrMagnitude > 1.6f) continue;
-                    _promptLabel = "Press E — Touch the shrine";
-                    if (kb != null && kb.eKey.wasPressedThisFrame) TouchShrine(s);
-                    return true;
-                }
-
-            // Containers (walk into a pile to take it, or break / pry them with E).
-            if (_containers != null)
+            try { step(); }
+            catch (Exception e)
             {
-                // Walk-overs first: these are passive.
-                for (int i = _containers.Count - 1; i >= 0; i--)
-                {
-                    var c = _containers[i];
-                    if (c == null || c.kind != Container.Kind.GoldPile) continue;
-                    if ((((Vector2)c.transform.position) - pp).sqrMagnitude > 0.8f) continue;
-                    int g = 4 * c.depth + UnityEngine.Random.Range(2, 7 * c.depth);
-                    _party.Gold += g;
-                    AudioManager.Instance.PlaySfx("gold");
-                    Toast($"+{g}g", 1.6f);
-                    _containers.RemoveAt(i);
-                    Destroy(c.gameObject);
-                }
-                foreach (var c in _containers)
-                {
-                    if (c == null || c.kind == Container.Kind.GoldPile) continue;
-                    if ((((Vector2)c.transform.position) - pp).sqrMagnitude > 1.2f * 1.2f) continue;
-                    _promptLabel = c.kind == Container.Kind.Sarcophagus ? "Press E — Pry open the sarcophagus"
-                               : c.kind == Container.Kind.Crate        ? "Press E — Break open the crate"
-                               : "Press E — Smash the barrel";
-                    if (kb != null && kb.eKey.wasPressedThisFrame) OpenContainer(c);
-                    return true;
-                }
+                Debug.LogException(e);
+                Toast("⚠ Part of this area failed to load (" + what + ") — it was reported automatically.", 5f);
             }
-            return false;
         }
 
-        private void TouchShrine(Shrine s)
+        void BuildPaintedInteractables()
         {
-            s.Consume();
-            var h = _party.Hero;
-            int depth = Mathf.Max(1, s.depth);
-            float r = UnityEngine.Random.value;
-            if (r < 0.20f)
+            _interactables = new List<Interactable>();
+            foreach (var s in UnityEngine.Object.FindObjectsByType<ServicePoint>(FindObjectsSortMode.None))
             {
-                h.Heal(h.Stats.maxHP);
-                Toast("✦ FADED SHRINE — warmth knits your wounds closed.  (full HP)", 4.5f);
+                // ServicePoint is open to designers; anything unrecognized is treated
+                // as the shop rather than silently doing nothing on approach.
+                Menu menu; string verb; var vendor = WareType.Weapon;
+                switch (s.kind)
+                {
+                    case ServiceKind.Inn:        menu = Menu.Inn;        verb = "Press E — Rest at the Inn"; break;
+                    case ServiceKind.Blacksmith: menu = Menu.Blacksmith; verb = "Press E — Blacksmith (forge)"; break;
+                    case ServiceKind.Weaponsmith:  menu = Menu.Vendor; verb = "Press E — Weaponsmith (sell weapons)"; vendor = WareType.Weapon; break;
+                    case ServiceKind.Armoursmith:  menu = Menu.Vendor; verb = "Press E — Armoursmith (sell armour)"; vendor = WareType.Armor; break;
+                    case ServiceKind.Outfitter:    menu = Menu.Armory; verb = "Press E — Outfitter (buy gear)"; break;
+                    case ServiceKind.Alchemist:  menu = Menu.Alchemy;    verb = "Press E — Alchemist (brew potions)"; break;
+                    case ServiceKind.Mystic:     menu = Menu.Mystic;     verb = "Press E — Mysterious Trader"; break;
+                    case ServiceKind.Steward:    menu = Menu.Business;   verb = "Press E — Steward (manage businesses)"; break;
+                    case ServiceKind.Market:     menu = Menu.Market;     verb = "Press E — Market (sell goods)"; break;
+                    case ServiceKind.JobBoard:   menu = Menu.Contracts;  verb = "Press E — Job Board (guild contracts)"; break;
+                    case ServiceKind.QuestBoard: menu = Menu.Quests;     verb = "Press E — Quest Board"; break;
+                    case ServiceKind.QuestGiver: menu = Menu.Quests;     verb = "Press E — Talk (quests)"; break;
+                    case ServiceKind.Rift:       menu = Menu.Rift;       verb = "Press E — World Boss Rift"; break;
+                    case ServiceKind.Trainer:    menu = Menu.Training;   verb = "Press E — Battle Trainer (learn abilities)"; break;
+                    default:                     menu = Menu.Shop;       verb = "Press E — Shop"; break;
+                }
+                _interactables.Add(new Interactable { pos = s.transform.position, radius = s.radius, kind = menu, label = verb, vendor = vendor });
+                if (s.kind == ServiceKind.Rift)
+                {
+                    // The place reads as a thing, not a legend on a map.
+                    var vis = new GameObject("RiftVisual") { transform = { position = s.transform.position, localScale = new Vector3(1.4f, 2.0f, 1f) } };
+                    var rsr = vis.AddComponent<SpriteRenderer>();
+                    rsr.sprite = BarrierSprite();
+                    rsr.color = new Color(0.6f, 0.15f, 0.95f, 0.55f);
+                    rsr.sortingOrder = Overworld.CustomAxisSort ? 0 : 400;
+                    vis.AddComponent<GatePulse>();
+                }
             }
-            else if (r < 0.34f)
+            _nodes = new List<ResourceNode>(UnityEngine.Object.FindObjectsByType<ResourceNode>(FindObjectsSortMode.None));
+            foreach (var g in UnityEngine.Object.FindObjectsByType<DungeonGate>(FindObjectsSortMode.None))
             {
-                h.MP = h.Stats.maxMP;
-                Toast("✦ AZURE SHRINE — cold light floods your veins.  (full MP)", 4.5f);
+                _interactables.Add(new Interactable { pos = g.transform.position, radius = g.radius, kind = Menu.Dungeon,
+                    label = "Press E — Enter " + g.displayName + "  (dungeon)", index = g.dungeonIndex });
+                // A visible purple glow around each gate so it reads as a portal.
+                var portal = new GameObject("DungeonMaw") { transform = {
+                    position = g.transform.position, localScale = new Vector3(1.6f, 1.2f, 1f) } };
+                var gsr = portal.AddComponent<SpriteRenderer>();
+                gsr.sprite = BarrierSprite();
+                gsr.color = new Color(0.15f, 0.05f, 0.3f, 0.6f);
+                gsr.sortingOrder = Overworld.CustomAxisSort ? 0 : 350;
+                portal.AddComponent<GatePulse>();
             }
-            else if (r < 0.49f)
-            {
-                int gold = 30 * depth + UnityEngine.Random.Range(10, 30 * depth);
-                _party.Gold += gold;
-                AudioManager.Instance.PlaySfx("gold");
-                Toast($"✦ GILDED SHRINE — it pays its debts in old coin.  (+{gold}g)", 4.5f);
-            }
-            else if (r < 0.63f)
-            {
-                int xp = 15 * depth + h.Level * 6;
-                int lv = h.GainXP(xp);
-                Toast($"✦ FASCINATING SHRINE — knowledge floods in like cold water.  (+{xp} XP){(lv > 0 ? "  LEVEL UP!" : "")}", 4.5f);
-            }
-            else if (r < 0.73f)
-            {
-                int which = UnityEngine.Random.Range(0, 3);
-                if (which == 0) _party.Potions++;
-                else if (which == 1) _party.GreaterPotions++;
-                else _party.ManaPotions++;
-                Toast("✦ ORNATE SHRINE — a gift, left for whoever dared.  (+1 potion)", 4.5f);
-            }
-            else if (r < 0.81f)
-            {
-                h.Stats.maxHP += 2; h.HP += 2;
-                GameSession.Instance.SaveGame();        // permanent growth never lives by idle RAM
-                Toast("✦ ENCHANTED SHRINE — something in you is permanently MORE.  (+2 max HP)", 5f);
-            }
-            else if (r < 0.87f)
-            {
-                h.Stats.magic += 1;
-                GameSession.Instance.SaveGame();
-                Toast("✦ ARCANE SHRINE — the Word whispers one syllable you may keep.  (+1 magic)", 5f);
-            }
-            else if (r < 0.94f)
-            {
-                int bleed = h.HP / 2;
-                int gold = 90 * depth + UnityEngine.Random.Range(0, 60 * depth);
-                h.HP = Mathf.Max(1, h.HP - bleed);
-                _party.Gold += gold;
-                AudioManager.Instance.PlaySfx("gold");
-                Toast($"✦ TAINTED SHRINE — it takes its price in red.  (-{bleed} HP, +{gold}g)", 5f);
-            }
-            else
-            {
-                Toast("✦ CRACKED SHRINE — silence. Perhaps it already gave everything it had.", 4.5f);
-            }
-            AudioManager.Instance.PlaySfx("levelup");
+            foreach (var p in UnityEngine.Object.FindObjectsByType<SignPost>(FindObjectsSortMode.None))
+                _interactables.Add(new Interactable { pos = p.transform.position, radius = p.radius, kind = Menu.Dialogue, label = string.IsNullOrEmpty(p.speaker) ? "Press E — Read" : "Press E — Talk", text = p.text, speaker = p.speaker });
         }
 
-        private void OpenContainer(Container c)
+        void GatherPortals()
         {
-            int depth = Mathf.Max(1, c.depth);
-            bool sarc = c.kind == Container.Kind.Sarcophagus;
-            float r = UnityEngine.Random.value;
-            string what;
-            if (r < (sarc ? 0.50f : 0.55f))
-            {
-                int g = (sarc ? 14 : 7) * depth + UnityEngine.Random.Range(2, (sarc ? 12 : 7) * depth);
-                _party.Gold += g;
-                AudioManager.Instance.PlaySfx("gold");
-                what = $"+{g}g";
-            }
-            else if (r < 0.70f)
-            {
-                if (UnityEngine.Random.value < 0.7f) { _party.Potions++; what = "a Healing Potion"; }
-                else { _party.ManaPotions++; what = "a Mana Potion"; }
-            }
-            else if (r < 0.78f)
-            {
-                _party.PassageScrolls++;
-                what = "a Scroll of Passage  (T = warp to Town)";
-            }
-            else if (r < 0.88f)
-            {
-                string mat = sarc ? "Bone Dust" : "Iron Ore";
-                _party.AddMaterial(mat, 1);
-                what = "1 × " + mat;
-            }
-            else
-            {
-                what = sarc ? "stale air and old regrets — empty" : "splinters — empty";
-            }
-            Toast((sarc ? "◆ The sarcophagus grinds open:  " : c.kind == Container.Kind.Crate ? "◆ The crate cracks apart:  " : "◆ The barrel bursts:  ") + what, 4f);
-            _containers.Remove(c);
-            Destroy(c.gameObject);
-        }
-
-        private void CheckPortals()
-        {
-            if (_loadingScene || _portals == null || _player == null) return;
-            Vector2 pp = _player.position;
+            _portals = new List<ScenePortal>(UnityEngine.Object.FindObjectsByType<ScenePortal>(FindObjectsSortMode.None));
+            _doorWarps = new List<DoorWarp>(UnityEngine.Object.FindObjectsByType<DoorWarp>(FindObjectsSortMode.None));
+            _shrines = new List<Shrine>(UnityEngine.Object.FindObjectsByType<Shrine>(FindObjectsSortMode.None));
+            _containers = new List<Container>(UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None));
+            // Gold piles placed without art get the generated gold-pile sprite.
+            foreach (var c in _containers)
+                if (c.kind == Container.Kind.GoldPile)
+                {
+                    var pileR = c.GetComponent<SpriteRenderer>();
+                    if (pileR != null && pileR.sprite == null) pileR.sprite = GoldPileSprite();
+                }
             foreach (var p in _portals)
             {
                 if (p == null || string.IsNullOrEmpty(p.TargetScene)) continue;
-                var center = (Vector2)p.transform.position;
-                if ((pp - center).sqrMagnitude > p.Radius * p.Radius) continue;
-
-                _loadingScene = true;
-                StartCoroutine(FadeOutAndLoad(p.TargetScene, p.TargetSpawnId));
-                break;
+                var marker = new GameObject("Waymarker_" + p.TargetScene);
+                marker.transform.position = p.transform.position + new Vector3(0f, -0.45f, 0f);
+                marker.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+                var msr = marker.AddComponent<SpriteRenderer>();
+                msr.sprite = WaymarkerSprite();
+                // Y-sorted in the painted world, drawn high in the procedural one.
+                msr.sortingOrder = Overworld.CustomAxisSort ? 0 : 380;
+                // A gold sigil floating a head above the step: scene signage,
+                // not a character thing.
+                var glow = new GameObject("WaymarkerGlow");
+                glow.transform.SetParent(marker.transform, false);
+                glow.transform.localPosition = new Vector3(0f, 0.88f, 0f);
+                glow.transform.localRotation = Quaternion.Euler(0f, 0f, 45f);
+                glow.transform.localScale = new Vector3(0.16f, 0.16f, 1f);
+                var gsr = glow.AddComponent<SpriteRenderer>();
+                gsr.sprite = BarrierSprite();
+                gsr.color = new Color(1f, 0.82f, 0.3f, 0.85f);
+                gsr.sortingOrder = msr.sortingOrder + 1;
+                glow.AddComponent<GatePulse>();
             }
-        }
-
-        private System.Collections.IEnumerator FadeIn()
-        {
-            _fadeAlpha = 1f;
-            while (_fadeAlpha > 0f)
-            {
-                if (_loadingScene) yield break;   // a fade-out has taken over
-                _fadeAlpha -= Time.unscaledDeltaTime / FadeSeconds;
-                yield return null;
-            }
-            _fadeAlpha = 0f;
-        }
-
-        private System.Collections.IEnumerator FadeOutAndLoad(string scene, string spawnId)
-        {
-            while (_fadeAlpha < 1f)
-            {
-                _fadeAlpha += Time.unscaledDeltaTime / FadeSeconds;
-                yield return null;
-            }
-            _fadeAlpha = 1f;
-            GameSession.Instance.NextSpawnId = spawnId;
-            SceneManager.LoadScene(scene);
-        }
-
-        private void BuildEnemies()
-        {
-            _enemies = new List<OverworldEnemy>();
-            int count = 9, attempts = 0;
-            var rng = new System.Random(777);
-            var kinds = new (Func<Combatant> Make, EnemyKind Kind)[]
-            {
-                (EnemyFactory.Goblin, EnemyKind.Goblin), (EnemyFactory.Goblin, EnemyKind.Goblin),
-                (EnemyFactory.Skeleton, EnemyKind.Skeleton), (EnemyFactory.Skeleton, EnemyKind.Skeleton),
-                (EnemyFactory.Orc, EnemyKind.Orc), (EnemyFactory.Troll, EnemyKind.Troll)
-            };
-
-            var taken = new List<Vector2>();
-            while (_enemies.Count < count && attempts < 800)
-            {
-                attempts++;
-                Vector2 pos = new Vector2((float)(rng.NextDouble() * 2 - 1) * 24f, (float)(rng.NextDouble() * 2 - 1) * 24f);
-                if (pos.magnitude < 12f) continue;
-                if (TooClose(pos, 2f) || !FarEnough(pos, taken, 8f)) continue;   // walkable ring + spread out
-
-                var (factory, kind) = kinds[rng.Next(kinds.Length)];
-                var sample = factory();
-                var sprite = sample.Portrait != null ? sample.Portrait : (sample.PortraitFrames != null && sample.PortraitFrames.Length > 0 ? sample.PortraitFrames[0] : null);
-                if (sprite == null) continue;
-
-                var go = new GameObject("Enemy");
-                go.AddComponent<SpriteRenderer>();
-                go.transform.localScale = Vector3.one * 1.1f;
-                var e = go.AddComponent<OverworldEnemy>();
-                e.CreateCombatant = factory;
-                e.Kind = kind;
-                e.Init(pos, sprite, _player, OnEnemyContact);
-                e.wanderRadius = 3f;
-                _enemies.Add(e);
-                taken.Add(pos);
-            }
-
-            SpawnDragonBoss(taken);
-        }
-
-        /// <summary>One Dragon on the plains, drawn from its animated portrait frames,
-        /// kept clear of the other enemies' spots.</summary>
-        private void SpawnDragonBoss(List<Vector2> taken)
-        {
-            var sample = EnemyFactory.Dragon();
-            var frames = sample.PortraitFrames;
-            if (frames == null || frames.Length == 0) return;
-            var rng = new System.Random(4242);
-            Vector2 pos = new Vector2(18f, 14f);
-            for (int attempt = 0; attempt < 250; attempt++)
-            {
-                Vector2 tryPos = new Vector2((float)(rng.NextDouble() * 2 - 1) * 26f,
-                                             (float)(rng.NextDouble() * 2 - 1) * 26f);
-                if (tryPos.magnitude < 15f) continue;
-                if (TooClose(tryPos, 2.5f) || !FarEnough(tryPos, taken, 8f)) continue;
-                pos = tryPos;
-                break;
-            }
-            var go = new GameObject("Dragon");
-            go.AddComponent<SpriteRenderer>();
-            go.transform.localScale = Vector3.one * 2.2f;
-            var e = go.AddComponent<OverworldEnemy>();
-            e.CreateCombatant = EnemyFactory.Dragon;
-            e.Kind = EnemyKind.Dragon;
-            e.wanderRadius = 2.5f;
-            e.speed = 1f;              // it can land on you, but it can't outrun you
-            e.triggerDistance = 1.2f;
-            e.Init(pos, frames[0], _player, OnEnemyContact);
-            e.SetAnimation(frames, 6.7f);
-            _enemies.Add(e);
-        }
-
-        private static bool FarEnough(Vector2 pos, List<Vector2> others, float minDist)
-        {
-            float min2 = minDist * minDist;
-            for (int i = 0; i < others.Count; i++)
-                if ((pos - others[i]).sqrMagnitude < min2) return false;
-            return true;
-        }
-
-        /// <summary>Is the active scene one of the dungeons whose contents get shuffled?</summary>
-        private static bool IsDungeonScene()
-        {
-            string sc = SceneManager.GetActiveScene().name;
-            return sc == "CryptDepths" || sc == "EmberdeepMine" || sc == "BogBarrow"
-                || sc == "HollowHalls" || sc == "CinderDepths";
-        }
-
-        private void ShuffleDungeonContents()
-        {
-            // Only dungeons with a painted floor get shuffled, so no two visits look identical.
-            if (!IsDungeonScene() || _ground == null) return;
-
-            var rng = new System.Random();
-
-            Func<Vector3, float, float, Vector3> near = (home, rx, ry) =>
-            {
-                for (int i = 0; i < 18; i++)
-                {
-                    Vector2 off = new Vector2(home.x + (float)(rng.NextDouble() * 2 - 1) * rx,
-                                               home.y + (float)(rng.NextDouble() * 2 - 1) * ry);
-                    if (!IsWalkablePainted(off)) continue;
-                    bool nearWarp = false;
-                    foreach (var d in FindObjectsByType<DoorWarp>(FindObjectsSortMode.None))
-                        if (((Vector2)d.transform.position - off).sqrMagnitude < 4f) { nearWarp = true; break; }
-                    if (nearWarp) continue;
-                    var c = _ground.WorldToCell(off);
-                    return new Vector3(c.x + 0.5f, c.y + 0.5f, 0f);
-                }
-                return home;
-            };
-
-            // Bosses and gated waves are excluded from the shuffle — they must stay at the
-            // spot their gate placed them.
-            foreach (var spawn in FindObjectsByType<EnemySpawn>(FindObjectsSortMode.None))
-                if (!spawn.boss && string.IsNullOrEmpty(spawn.gateId))
-                    spawn.transform.position = near(spawn.transform.position, 8f, 5f);
-
-            foreach (var item in FindObjectsByType<Shrine>(FindObjectsSortMode.None))
-                item.transform.position = near(item.transform.position, 6f, 4f);
-
-            foreach (var item in FindObjectsByType<Container>(FindObjectsSortMode.None))
-                item.transform.position = near(item.transform.position, 7f, 4f);
         }
     }
 }
