@@ -321,7 +321,7 @@ namespace QuataZo
                 var w = p.Equipped[(int)pos];
                 return (w.HasValue && !string.IsNullOrEmpty(w.Value.Art)) ? w.Value.Art : "";
             }
-            var w0 = p.Equipped[0];
+            var w0 = p.Equipped[(int)PlayerParty.EquipPos.Weapon];
             string weapon = !w0.HasValue ? "" : (w0.Value.Mag > 0 && w0.Value.Mag >= w0.Value.Atk ? "s" : "b");
 
             return string.Join("|", new[] {
@@ -793,7 +793,7 @@ namespace QuataZo
 
         static void LoadWalkFrames()
         {
-            if (LpcArt.TryLoadWalk("Sprites/Hero2", out Sprite[] up, out Sprite[] left, out Sprite[] down, out Sprite[] right, 26, 78))
+            if (LpcArt.TryLoadWalk("Sprites/Hero2", out Sprite[] up, out Sprite[] left, out Sprite[] down, out Sprite[] right, LpcArt.HeroCols, LpcArt.HeroRows))
                 _walkFrames = new[] { up, left, down, right };
         }
 

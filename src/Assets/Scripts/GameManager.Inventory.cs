@@ -123,7 +123,7 @@ namespace QuataZo
 
             // Lazily grab the LPC idle spritesheet for the hero portrait.
             if (_heroPortrait == null
-                && LpcArt.TryLoadWalk("Sprites/Hero2", out _, out _, out var idleFrames, out _, 26, 78))
+                && LpcArt.TryLoadWalk("Sprites/Hero2", out _, out _, out var idleFrames, out _, LpcArt.HeroCols, LpcArt.HeroRows))
                 _heroPortrait = idleFrames != null && idleFrames.Length > 0 ? idleFrames[0] : null;
 
             // Dim the world.

@@ -92,9 +92,9 @@ namespace QuataZo
             GUILayout.Space(8);
             GUILayout.Label("Rest restores all HP and MP — and saves your game.", _invSmall);
             GUILayout.Space(6);
-            if (GUILayout.Button("Rest  —  8g", _invBtn) && _party.Gold >= 8)
+            if (GUILayout.Button($"Rest  —  {InnPrice}g", _invBtn) && _party.Gold >= InnPrice)
             {
-                _party.Gold -= 8;
+                _party.Gold -= InnPrice;
                 h.Heal(h.Stats.maxHP);
                 h.MP = h.Stats.maxMP;
                 GameSession.Instance.SaveGame();
@@ -307,7 +307,7 @@ namespace QuataZo
             {
                 // 2) LPC sprite sheet (fallback)
                 Sprite[] s, w, a, d;
-                if (LpcArt.TryLoadWalk("Sprites/Hero2", out s, out w, out a, out d, 26, 78))
+                if (LpcArt.TryLoadWalk("Sprites/Hero2", out s, out w, out a, out d, LpcArt.HeroCols, LpcArt.HeroRows))
                 {
                     Destroy(doll);
                     spriteObj.transform.localScale = Vector3.one * 1.3f;

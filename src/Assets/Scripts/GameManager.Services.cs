@@ -30,7 +30,7 @@ namespace QuataZo
                 string rate = b.IsRefiner
                     ? $"{(b.InputUnits > 1 ? b.InputUnits.ToString() + " " : "")}{d.Input} → {b.MaterialPerHour:0.#} {d.Material}/h"
                     : $"{b.GoldPerHour}g/h" + (string.IsNullOrEmpty(d.Material) ? "" : $" + {b.MaterialPerHour:0.#} {d.Material}/h");
-                float frac = Mathf.Clamp01((float)(b.HoursAccrued() / 6.0));
+                float frac = Mathf.Clamp01((float)(b.HoursAccrued() / Professions.BusinessCatalog.MaxAccrueHours));
                 GUILayout.Label("rate  " + rate, _invText);
                 var barR = GUILayoutUtility.GetRect(10, 12, GUILayout.ExpandWidth(true));
                 DrawRect(barR, new Color(0.05f, 0.05f, 0.06f, 0.9f));

@@ -27,7 +27,7 @@ public partial class GameManager : MonoBehaviour
         { _party.Gold -= 60; _party.PassageScrolls++; }
         GUILayout.Label($"Scrolls of Passage owned:  {_party.PassageScrolls}", _invSmall);
         GUILayout.Space(8);
-        GUILayout.Label("A potion restores 25 HP in battle.", _invSmall);
+        GUILayout.Label($"A potion restores {BattleSystem.PotionHeal} HP in battle.", _invSmall);
         GUILayout.FlexibleSpace();
         if (GUILayout.Button("Close   (Esc)", _invBtn)) CloseMenu();
         GUILayout.EndArea();
@@ -136,7 +136,7 @@ public partial class GameManager : MonoBehaviour
         int removeAt = -1;
         string[] names = { "Weapon", "Shield", "Helmet", "Amulet", "Chest", "Legs", "Boots", "Gloves", "Ring I", "Ring II" };
         GUILayout.Label("EQUIPPED", _invHead);
-        for (int s = 0; s < 10; s++)
+        for (int s = 0; s < p.Equipped.Length; s++)
         {
             Ware? worn = p.Equipped[s];
             GUILayout.BeginHorizontal();
@@ -367,7 +367,7 @@ public partial class GameManager : MonoBehaviour
         GUI.enabled = cd <= 0 && str > 25 && p.Gold >= sabCost;
         if (GUILayout.Button(str <= 25 ? "The house can sink no lower" :
                              cd > 0 ? $"Saboteurs regrouping…  ({cd:0}m)" :
-                             $"☠  Hire saboteurs  —  {sabCost}g  ({0.70f:P0} odds)", _invBtn, GUILayout.Height(30)))
+                             $"☠  Hire saboteurs  —  {sabCost}g  ({Rivals.SabotageSuccessChance:P0} odds)", _invBtn, GUILayout.Height(30)))
         {
             string msg = Rivals.Sabotage(p, r);
             AudioManager.Instance.PlaySfx(msg.Contains("CAUGHT") ? "hurt" : "sword");

@@ -117,24 +117,24 @@ namespace QuataZo
                 {
                     Toast("Already at full health.");
                 }
-                else if (_party.GreaterPotions > 0 && missing >= 60)
+                else if (_party.GreaterPotions > 0 && missing >= BattleSystem.GreaterHeal)
                 {
                     _party.GreaterPotions--;
-                    hero.Heal(60);
+                    hero.Heal(BattleSystem.GreaterHeal);
                     AudioManager.Instance.PlaySfx("gather");
-                    Toast(string.Format("Greater Potion  +{0} HP   ({1}/{2})", 60, hero.HP, hero.Stats.maxHP));
+                    Toast(string.Format("Greater Potion  +{0} HP   ({1}/{2})", BattleSystem.GreaterHeal, hero.HP, hero.Stats.maxHP));
                 }
                 else if (_party.Potions > 0)
                 {
                     _party.Potions--;
-                    hero.Heal(25);
+                    hero.Heal(BattleSystem.PotionHeal);
                     AudioManager.Instance.PlaySfx("gather");
-                    Toast(string.Format("Healing Potion  +{0} HP   ({1}/{2})", 25, hero.HP, hero.Stats.maxHP));
+                    Toast(string.Format("Healing Potion  +{0} HP   ({1}/{2})", BattleSystem.PotionHeal, hero.HP, hero.Stats.maxHP));
                 }
                 else if (_party.GreaterPotions > 0)
                 {
                     _party.GreaterPotions--;
-                    hero.Heal(60);
+                    hero.Heal(BattleSystem.GreaterHeal);
                     AudioManager.Instance.PlaySfx("gather");
                     Toast(string.Format("Greater Potion  +{0} HP   ({1}/{2})", missing, hero.HP, hero.Stats.maxHP));
                 }
@@ -304,7 +304,7 @@ namespace QuataZo
             }
             if (!_party.SpendMaterial(r.Input, r.InputCount)) return;
             _forgeRecipe = r;
-            _strikesLeft = 3;
+            _strikesLeft = ForgeStrikes;
             _qualitySum = 0f;
             _hammerPos = 0f;
             _hammerDir = 1f;
@@ -332,7 +332,7 @@ namespace QuataZo
         void FinishForge()
         {
             CraftRecipe r = _forgeRecipe;
-            float avg = _qualitySum / 3f;
+            float avg = _qualitySum / ForgeStrikes;
             int value = Mathf.RoundToInt(r.Value * (0.6f + 0.8f * avg));
             int xp = Mathf.RoundToInt(r.SmithXP * (0.5f + avg));
             int oldLevel = _party.SmithLevel;

@@ -626,7 +626,7 @@ namespace QuataZo.Combat
             {
                 // hero battle sheets: slash and cast
                 _heroSlash = LpcArt.LoadFrames("Sprites/Hero2", 27, 0, 6, 13, 39);
-                _heroCast = LpcArt.LoadFrames("Sprites/Hero2", 0, 0, 7, 26, 78);
+                _heroCast = LpcArt.LoadFrames("Sprites/Hero2", 0, 0, 7, LpcArt.HeroCols, LpcArt.HeroRows);
                 _heroAnimLoaded = true;
             }
 
@@ -649,7 +649,7 @@ namespace QuataZo.Combat
             {
                 Vector2 dir = this._heroCenter - this._enemyCenter;
                 dir = (dir.sqrMagnitude > 1f) ? dir.normalized : new Vector2(-0.4f, 1f);
-                float off = Mathf.Sin(eAtk / 0.5f * 3.1415927f) * 45f; // down to the hero and back
+                float off = Mathf.Sin(eAtk / 0.5f * Mathf.PI) * 45f; // down to the hero and back
                 eRect.x += dir.x * off; eRect.y += dir.y * off;
                 // step through the attack frames during the lunge
                 if (this._enemy.AttackFrames != null && this._enemy.AttackFrames.Length > 0)
@@ -710,7 +710,7 @@ namespace QuataZo.Combat
             if (!_heroPortraitTried)
             {
                 // hero battle portrait
-                _heroPortrait = LpcArt.LoadFrame("Sprites/Hero2", 10, 0, 26, 78);
+                _heroPortrait = LpcArt.LoadFrame("Sprites/Hero2", 10, 0, LpcArt.HeroCols, LpcArt.HeroRows);
                 _heroPortraitTried = true;
             }
             Rect rm = new Rect(GameManager.SW - 150f - 400f, GameManager.SH - 150f - 150f, 150f, 150f);

@@ -21,7 +21,7 @@ namespace QuataZo.Combat
         {
             var c = new Combatant("Goblin", new Data.Stats { maxHP = 18, maxMP = 0, attack = 6, defense = 2, magic = 0, speed = 7 }, level: 1, xpReward: 11);
             c.GoldReward = 8;
-            c.Portrait = LpcArt.LoadFrame("LPC/enemies/goblin", FaceRow, IdleCol, 13, rows: 54);
+            c.Portrait = LpcArt.LoadFrame("LPC/enemies/goblin", FaceRow, IdleCol, LpcArt.DefaultCols, rows: LpcArt.DefaultRows);
             c.Trophy = "Goblin Trinket"; c.TrophyChance = 0.30f;
             return c;
         }
@@ -39,7 +39,7 @@ namespace QuataZo.Combat
         {
             var c = new Combatant("Troll", new Data.Stats { maxHP = 45, maxMP = 0, attack = 9, defense = 6, magic = 0, speed = 3 }, level: 2, xpReward: 27);
             c.GoldReward = 29;
-            c.Portrait = LpcArt.LoadFrame("LPC/enemies/troll", FaceRow, IdleCol, 13, rows: 54);
+            c.Portrait = LpcArt.LoadFrame("LPC/enemies/troll", FaceRow, IdleCol, LpcArt.DefaultCols, rows: LpcArt.DefaultRows);
             c.Trophy = "Troll Tusk"; c.TrophyChance = 0.40f;
             return c;
         }
