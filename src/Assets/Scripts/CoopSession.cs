@@ -5,7 +5,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using QuataZo;
 using QuataZo.Combat;
 using QuataZo.World;
 using UnityEngine;

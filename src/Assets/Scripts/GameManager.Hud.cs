@@ -96,7 +96,7 @@ namespace QuataZo
             DrawBar(new Rect(bx, bytop + 20f, bw, 16f), h.Stats.maxMP > 0 ? (float)h.MP / h.Stats.maxMP : 0f, new Color(0.26f, 0.46f, 0.92f), "MP   " + h.MP + " / " + h.Stats.maxMP);
             DrawBar(new Rect(bx, bytop + 40f, bw, 16f), (float)h.XP / Mathf.Max(1, h.XPToNext), new Color(0.86f, 0.70f, 0.22f), "XP   " + h.XP + " / " + h.XPToNext);
             GUI.Label(new Rect(bx, bytop + 62f, bw, 20f), "◈ " + _party.Gold + " gold      ♥ " + _party.Potions + " potions", _invGold);
-            GUI.Label(new Rect(bx, bytop + 84f, bw, 16f), "Guild: " + QuataZo.Professions.Guild.RankName(_party.GuildStanding), _invSmall);
+            GUI.Label(new Rect(bx, bytop + 84f, bw, 16f), "Guild: " + Professions.Guild.RankName(_party.GuildStanding), _invSmall);
             if (_onlineStyle == null) _onlineStyle = new GUIStyle(_invSmall);
             _onlineStyle.normal.textColor = _onlineCount > 0 ? new Color(0.5f, 0.95f, 0.55f) : _invSmall.normal.textColor;
             GUI.Label(new Rect(bx, bytop + 102f, bw, 16f), _onlineLine, _onlineStyle);

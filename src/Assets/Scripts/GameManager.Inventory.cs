@@ -89,7 +89,7 @@ namespace QuataZo
 
             int rows = 0; for (int i = 0; i < 5; i++) if (incoming[i] != 0 || current[i] != 0) rows++;
             float ttW = 240, rowH = 18;
-            float ttH = 76 + rows * rowH + 18 + (has ? 16 : 16) + 12;
+            float ttH = 76 + rows * rowH + 18 + 16 + 12;
             float ttX = Mathf.Min(at.x + 16, SW - ttW - 8);
             float ttY = Mathf.Min(at.y + 12, SH - ttH - 8);
             DrawPanel(new Rect(ttX, ttY, ttW, ttH), new Color(0.08f, 0.07f, 0.06f, .99f), new Color(0.78f, 0.60f, 0.26f));

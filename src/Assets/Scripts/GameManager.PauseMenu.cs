@@ -143,7 +143,7 @@ namespace QuataZo
         private void DrawPet()
         {
             var party = _party;
-            GUILayout.BeginArea(BeginGuildPanel($"♥   C O M P A N I O N   S T A B L E   ({party.Pets.Count}/{6})   ♥", 500f, 540f));
+            GUILayout.BeginArea(BeginGuildPanel($"♥   C O M P A N I O N   S T A B L E   ({party.Pets.Count}/6)   ♥", 500f, 540f));
 
             if (party.Pets.Count == 0)
             {

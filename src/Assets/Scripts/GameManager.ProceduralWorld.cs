@@ -24,20 +24,20 @@ namespace QuataZo
         float _fadeAlpha = 1f;
         readonly Queue<string> _tips = new Queue<string>();
 
-        readonly List<System.ValueTuple<float, float, string>> _pcQueue = new List<System.ValueTuple<float, float, string>>();
+        readonly List<(float, float, string)> _pcQueue = new List<(float, float, string)>();
         readonly Dictionary<string, PcLabel> _pcNames = new Dictionary<string, PcLabel>();
         class PcLabel { public string on; public string l, r, u, d; }
         readonly List<Vector3> _mmAllies = new List<Vector3>();
         enum Menu { None, Shop, Inn, Dialogue, Blacksmith, Forge, Vendor, Gear, Armory, Alchemy, Brew, Inventory, Mystic, Business, Market, Contracts, Pause, Settings, Leaderboard, Lobby, Epilogue, WorldMap, Feedback, Empire, Rival, Quests, Rift, Pet, Dungeon, Training }
         struct ToastMsg { public string text; public float until; }
         readonly List<ToastMsg> _toasts = new List<ToastMsg>();
-        readonly List<(QuataZo.Professions.Ware Ware, int Price)> _buyback =
-            new List<(QuataZo.Professions.Ware Ware, int Price)>();
+        readonly List<(Ware Ware, int Price)> _buyback =
+            new List<(Ware Ware, int Price)>();
         string _onlineLine = "◉ alone in the realm";
         readonly List<CoopSession.PartyFrame> _partyFrames = new List<CoopSession.PartyFrame>();
         readonly List<string> _objGoals = new List<string>();
         readonly HashSet<string> _questExpanded = new HashSet<string>();
-        readonly List<System.ValueTuple<string, OverworldEnemy>> _infest = new List<System.ValueTuple<string, OverworldEnemy>>();
+        readonly List<(string, OverworldEnemy)> _infest = new List<(string, OverworldEnemy)>();
         string _joinCode = "";
         readonly List<RoomMember> _realmRoster = new List<RoomMember>();
         string _feedbackText = "";

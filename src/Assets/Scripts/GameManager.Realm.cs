@@ -223,7 +223,7 @@ namespace QuataZo
             GUILayout.BeginArea(BeginGuildPanel("✦   T H E   W O R D   I S   M E N D E D   ✦", 560, 470));
             GUILayout.Space(8);
             GUILayout.Label(
-                $"Long ago a broken oath sealed the realm's roads — its rivers barred, its vaults locked, its passes frozen, its tombs restless, its north asleep under the ice. Five wardens held the pieces of the Word. You have beaten them all, from the river ford to the frozen citadel, and mended the QuataZo. The realm is open, and it is yours.", _invText);
+                "Long ago a broken oath sealed the realm's roads — its rivers barred, its vaults locked, its passes frozen, its tombs restless, its north asleep under the ice. Five wardens held the pieces of the Word. You have beaten them all, from the river ford to the frozen citadel, and mended the QuataZo. The realm is open, and it is yours.", _invText);
             GUILayout.Space(14);
             GUILayout.Label("YOUR LEGEND", _invHead);
             int dungeonBosses = (seals.Contains("crypt_mordrath") ? 1 : 0) + (seals.Contains("mine_ironscale") ? 1 : 0);

@@ -8,7 +8,7 @@ namespace QuataZo
         private void DrawEmpire()
         {
             var party = _party;
-            GUILayout.BeginArea(BeginGuildPanel("◈   M Y   B U S I N E S S E S   ◈", 520 + 100, 460 + 100));
+            GUILayout.BeginArea(BeginGuildPanel("◈   M Y   B U S I N E S S E S   ◈", 620, 560));
             float income = 0; int pending = 0;
             foreach (var b in party.Businesses) { income += b.GoldPerHour; pending += b.PendingGold; }
             GUILayout.Label($"Gold  {party.Gold}      Empire income  {income:0}g/h      Ready to collect  {pending}g", _invGold);
@@ -72,7 +72,7 @@ namespace QuataZo
             if (changed) RebuildBusinessPlots();
         }
 
-        private void CollectBusiness(QuataZo.Professions.Business b)
+        private void CollectBusiness(Professions.Business b)
         {
             var (gold, amount) = b.Collect();
 
@@ -80,9 +80,9 @@ namespace QuataZo
             string flavour = null;
             if (gold > 5 || amount > 2)
             {
-                float roll = UnityEngine.Random.value;
-                if (roll < 0.12f) { gold = UnityEngine.Mathf.RoundToInt(gold * 1.4f); amount = UnityEngine.Mathf.RoundToInt(amount * 1.4f); flavour = $"A bumper stretch at the {b.Def.Name} (+40%)!"; }
-                else if (roll < 0.2f) { gold = UnityEngine.Mathf.RoundToInt(gold * 0.7f); amount = UnityEngine.Mathf.RoundToInt(amount * 0.7f); flavour = $"Spoilage at the {b.Def.Name} (−30%)."; }
+                float roll = Random.value;
+                if (roll < 0.12f) { gold = Mathf.RoundToInt(gold * 1.4f); amount = Mathf.RoundToInt(amount * 1.4f); flavour = $"A bumper stretch at the {b.Def.Name} (+40%)!"; }
+                else if (roll < 0.2f) { gold = Mathf.RoundToInt(gold * 0.7f); amount = Mathf.RoundToInt(amount * 0.7f); flavour = $"Spoilage at the {b.Def.Name} (−30%)."; }
                 else if (roll < 0.26f && !string.IsNullOrEmpty(b.Def.Material)) { _party.AddMaterial(b.Def.Material, 2); flavour = $"Your {b.Def.Name} staff set aside a little extra (+2 {b.Def.Material})."; }
             }
 
@@ -93,7 +93,7 @@ namespace QuataZo
                 if (b.IsRefiner)
                 {
                     int per = b.InputUnits;
-                    int made = UnityEngine.Mathf.Min(amount, _party.MaterialCount(b.Def.Input) / per);
+                    int made = Mathf.Min(amount, _party.MaterialCount(b.Def.Input) / per);
                     if (made > 0) { _party.SpendMaterial(b.Def.Input, made * per); _party.AddMaterial(mat, made); }
                     matGained = made;   // stock ran dry → the difference is wasted (empty pantry)
                 }
@@ -113,7 +113,7 @@ namespace QuataZo
         {
             var party = _party;
 
-            GUILayout.BeginArea(BeginGuildPanel("◈   S T E W A R D   ◈", 480 + 100, 460 + 100));
+            GUILayout.BeginArea(BeginGuildPanel("◈   S T E W A R D   ◈", 580, 560));
             GUILayout.Label($"Gold  {party.Gold}        Guild  {Professions.Guild.RankName(party.GuildStanding)}  ({party.GuildStanding})", _invGold);
             GUILayout.Label("Enterprises earn gold + materials while you're away (banks up to 6h).", _invSmall);
             GUILayout.Space(6);
@@ -165,7 +165,7 @@ namespace QuataZo
             // Shop listing.
             GUILayout.Space(8);
             GUILayout.Label("FOR SALE", _invHead);
-            foreach (var d in QuataZo.Professions.BusinessCatalog.All)
+            foreach (var d in Professions.BusinessCatalog.All)
             {
                 // Only unowned enterprises show.
                 if (party.OwnsBusiness(d.Kind)) continue;
@@ -200,8 +200,8 @@ namespace QuataZo
             }
             else if (buyKind >= 0)
             {
-                var d = QuataZo.Professions.BusinessCatalog.Get((QuataZo.Professions.BusinessKind)buyKind);
-                if (party.Gold >= d.BuyPrice) { party.Gold -= d.BuyPrice; party.Businesses.Add(new QuataZo.Professions.Business((QuataZo.Professions.BusinessKind)buyKind)); Toast($"Bought the {d.Name} — its stall just opened in town!"); changed = true; }
+                var d = Professions.BusinessCatalog.Get((Professions.BusinessKind)buyKind);
+                if (party.Gold >= d.BuyPrice) { party.Gold -= d.BuyPrice; party.Businesses.Add(new Professions.Business((Professions.BusinessKind)buyKind)); Toast($"Bought the {d.Name} — its stall just opened in town!"); changed = true; }
             }
             if (changed) RebuildBusinessPlots();
         }
@@ -210,7 +210,7 @@ namespace QuataZo
         {
             var party = _party;
 
-            GUILayout.BeginArea(BeginGuildPanel("◈   O U T F I T T E R   ◈", 400 + 100, 370 + 100));
+            GUILayout.BeginArea(BeginGuildPanel("◈   O U T F I T T E R   ◈", 500, 470));
             GUILayout.Label($"Gold  {party.Gold}        Bag  {party.Wares.Count}/{party.BagCapacity}", _invGold);
             GUILayout.Space(6);
             int buyIdx = -1;
@@ -226,7 +226,7 @@ namespace QuataZo
             // Backpack upgrade — the one permanent inventory investment.
             int nextTier = -1;
             for (int t = 0; t < Combat.PlayerParty.BackpackTiers.Length; t++)
-                if (Combat.PlayerParty.BackpackTiers[t].Item1 > party.BagCapacity) { nextTier = t; break; }
+                if (Combat.PlayerParty.BackpackTiers[t].slots > party.BagCapacity) { nextTier = t; break; }
             if (nextTier >= 0)
             {
                 var (slots, cost) = Combat.PlayerParty.BackpackTiers[nextTier];
@@ -257,7 +257,7 @@ namespace QuataZo
         private void DrawMystic()
         {
             var party = _party;
-            GUILayout.BeginArea(BeginGuildPanel("✦   M Y S T E R I O U S   T R A D E R   ✦", 420 + 100, 360 + 100));
+            GUILayout.BeginArea(BeginGuildPanel("✦   M Y S T E R I O U S   T R A D E R   ✦", 520, 460));
             GUILayout.Label("\"Rare wonders, drawn from the deep places of the world...\"", _invSmall);
             GUILayout.Label($"Gold  {party.Gold}        Bag  {party.Wares.Count}/{party.BagCapacity}", _invGold);
             GUILayout.Space(6);
@@ -277,7 +277,7 @@ namespace QuataZo
             // Sell crystals for gold.
             int crystals = party.MaterialCount("Crystal Shard");
             bool sellCrystals = false;
-            GUILayout.Label($"Crystal Shards: {crystals}   (I'll pay {25}g each)", _invText);
+            GUILayout.Label($"Crystal Shards: {crystals}   (I'll pay 25g each)", _invText);
             GUI.enabled = crystals > 0;
             if (GUILayout.Button($"Sell all crystals  (+{crystals * 25}g)", _invBtn)) sellCrystals = true;
             GUI.enabled = true;
@@ -299,7 +299,7 @@ namespace QuataZo
         private void DrawTraining()
         {
             var party = _party;
-            GUILayout.BeginArea(BeginGuildPanel("✦   B A T T L E   T R A I N E R   ✦", 460 + 100, 460 + 100));
+            GUILayout.BeginArea(BeginGuildPanel("✦   B A T T L E   T R A I N E R   ✦", 560, 560));
             GUILayout.Label("\"Strength is bought with sweat and gold. Bring both.\"", _invSmall);
             GUILayout.Label($"Gold  {party.Gold}        Level  {party.Hero.Level}", _invGold);
             GUILayout.Space(6);

@@ -158,14 +158,14 @@ namespace QuataZo
         void Start()
         {
             _party = GameSession.Instance.Party;
-            GameSession.Instance.VisitedScenes.Add(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            GameSession.Instance.VisitedScenes.Add(SceneManager.GetActiveScene().name);
             if (autosaveOnEnter) GameSession.Instance.SaveGame();
             if (!string.IsNullOrEmpty(musicTrack)) AudioManager.Instance.PlayMusic(musicTrack);
-            _bannerText = RegionDisplayName(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            _bannerText = RegionDisplayName(SceneManager.GetActiveScene().name);
             if (_bannerText != null) _bannerUntil = Time.unscaledTime + 4f;
-            var deedMsg = QuataZo.Professions.Rivals.TickPressure(_party);
+            var deedMsg = Rivals.TickPressure(_party);
             if (deedMsg != null) Toast(deedMsg, 5f);
-            foreach (var q in Quests.OnVisitScene(_party, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name))
+            foreach (var q in Quests.OnVisitScene(_party, SceneManager.GetActiveScene().name))
                 Toast("◈ " + q, 4.5f);
             // Tell the hero about the world boss: spoils waiting to be claimed, or a
             // fight in progress (once per session).
@@ -206,7 +206,7 @@ namespace QuataZo
                 _tips.Enqueue("Esc = menu · I = inventory · G = gear. Good luck, hero!");
             }
             LpcArt.HalfRes = false;
-            QuataZo.World.Overworld.CustomAxisSort = usePaintedWorld;
+            Overworld.CustomAxisSort = usePaintedWorld;
             if (usePaintedWorld)
             {
                 _obstacles = new List<Vector3>();
@@ -265,7 +265,7 @@ namespace QuataZo
         /// WeatherController decides what they look like.</summary>
         void SetupAmbient()
         {
-            var weather = UnityEngine.Object.FindFirstObjectByType<WeatherController>();
+            var weather = FindFirstObjectByType<WeatherController>();
             _ambient = gameObject.AddComponent<AmbientLife>();
             _ambient.Setup(SceneManager.GetActiveScene().name, weather != null ? weather.biome : Biome.VeridianField);
 
@@ -367,7 +367,7 @@ namespace QuataZo
         /// marker, else at the spawn nearest the fallback, else at the fallback.</summary>
         void PlaceHeroAtEntrance(Vector3 fallback)
         {
-            var spawnPoints = UnityEngine.Object.FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None);
+            var spawnPoints = FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None);
 
             // Targeted travel: a door set a name, honour it (matching interior→exterior ids).
             string want = GameSession.Instance.NextSpawnId;
@@ -407,7 +407,7 @@ namespace QuataZo
         void BuildPaintedInteractables()
         {
             _interactables = new List<Interactable>();
-            foreach (var s in UnityEngine.Object.FindObjectsByType<ServicePoint>(FindObjectsSortMode.None))
+            foreach (var s in FindObjectsByType<ServicePoint>(FindObjectsSortMode.None))
             {
                 // ServicePoint is open to designers; anything unrecognized is treated
                 // as the shop rather than silently doing nothing on approach.
@@ -442,8 +442,8 @@ namespace QuataZo
                     vis.AddComponent<GatePulse>();
                 }
             }
-            _nodes = new List<ResourceNode>(UnityEngine.Object.FindObjectsByType<ResourceNode>(FindObjectsSortMode.None));
-            foreach (var g in UnityEngine.Object.FindObjectsByType<DungeonGate>(FindObjectsSortMode.None))
+            _nodes = new List<ResourceNode>(FindObjectsByType<ResourceNode>(FindObjectsSortMode.None));
+            foreach (var g in FindObjectsByType<DungeonGate>(FindObjectsSortMode.None))
             {
                 _interactables.Add(new Interactable { pos = g.transform.position, radius = g.radius, kind = Menu.Dungeon,
                     label = "Press E — Enter " + g.displayName + "  (dungeon)", index = g.dungeonIndex });
@@ -456,16 +456,16 @@ namespace QuataZo
                 gsr.sortingOrder = Overworld.CustomAxisSort ? 0 : 350;
                 portal.AddComponent<GatePulse>();
             }
-            foreach (var p in UnityEngine.Object.FindObjectsByType<SignPost>(FindObjectsSortMode.None))
+            foreach (var p in FindObjectsByType<SignPost>(FindObjectsSortMode.None))
                 _interactables.Add(new Interactable { pos = p.transform.position, radius = p.radius, kind = Menu.Dialogue, label = string.IsNullOrEmpty(p.speaker) ? "Press E — Read" : "Press E — Talk", text = p.text, speaker = p.speaker });
         }
 
         void GatherPortals()
         {
-            _portals = new List<ScenePortal>(UnityEngine.Object.FindObjectsByType<ScenePortal>(FindObjectsSortMode.None));
-            _doorWarps = new List<DoorWarp>(UnityEngine.Object.FindObjectsByType<DoorWarp>(FindObjectsSortMode.None));
-            _shrines = new List<Shrine>(UnityEngine.Object.FindObjectsByType<Shrine>(FindObjectsSortMode.None));
-            _containers = new List<Container>(UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None));
+            _portals = new List<ScenePortal>(FindObjectsByType<ScenePortal>(FindObjectsSortMode.None));
+            _doorWarps = new List<DoorWarp>(FindObjectsByType<DoorWarp>(FindObjectsSortMode.None));
+            _shrines = new List<Shrine>(FindObjectsByType<Shrine>(FindObjectsSortMode.None));
+            _containers = new List<Container>(FindObjectsByType<Container>(FindObjectsSortMode.None));
             // Gold piles placed without art get the generated gold-pile sprite.
             foreach (var c in _containers)
                 if (c.kind == Container.Kind.GoldPile)

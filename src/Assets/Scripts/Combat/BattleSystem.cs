@@ -679,7 +679,7 @@ namespace QuataZo.Combat
                 if (etex != null) GUI.DrawTexture(ShakeRect(eRect, this._enemyHitTime), etex, ScaleMode.ScaleToFit, true);
             }
             GUI.Label(new Rect(eba.x, eba.y - 24f, 200f, 22f), $"{this._enemy.Name}  Lv {this._enemy.Level}", this._bSmall);
-            DrawBar(new Rect(eba.x + 30f, eba.yMax - 6f, 140f, 16f), (float)this._enemy.HP / (float)this._enemy.Stats.maxHP, new Color(0.85f, 0.2f, 0.2f));
+            DrawBar(new Rect(eba.x + 30f, eba.yMax - 6f, 140f, 16f), (float)this._enemy.HP / this._enemy.Stats.maxHP, new Color(0.85f, 0.2f, 0.2f));
 
             // the pet stands beside the hero and lunges at the foe
             if (_pet != null)
@@ -751,8 +751,8 @@ namespace QuataZo.Combat
                 Texture2D htex = Art.GetTexture("hero"); // Kenney portrait fallback
                 if (htex != null) GUI.DrawTexture(ShakeRect(hmr, this._heroHitTime), htex, ScaleMode.ScaleToFit, true);
             }
-            DrawBar(new Rect(rm.x + 15f, rm.yMax + 6f, 120f, 14f), (float)this._hero.HP / (float)this._hero.Stats.maxHP, new Color(0.3f, 0.8f, 0.3f));
-            float ehf = (this._hero.Stats.maxMP > 0) ? ((float)this._hero.MP / (float)this._hero.Stats.maxMP) : 0f;
+            DrawBar(new Rect(rm.x + 15f, rm.yMax + 6f, 120f, 14f), (float)this._hero.HP / this._hero.Stats.maxHP, new Color(0.3f, 0.8f, 0.3f));
+            float ehf = (this._hero.Stats.maxMP > 0) ? ((float)this._hero.MP / this._hero.Stats.maxMP) : 0f;
             DrawBar(new Rect(rm.x + 15f, rm.yMax + 24f, 120f, 10f), ehf, new Color(0.3f, 0.5f, 0.9f));
         }
 

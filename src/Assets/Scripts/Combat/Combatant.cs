@@ -9,12 +9,12 @@ namespace QuataZo.Combat
     {
         public string Name;
         // Portrait for the combat arena (resolved by EnemyFactory).
-        public UnityEngine.Sprite Portrait;
+        public Sprite Portrait;
         // Animated art. When PortraitFrames is set it plays at PortraitFps
         // (extra attack/death frames where provided).
-        public UnityEngine.Sprite[] PortraitFrames;
+        public Sprite[] PortraitFrames;
         public float PortraitFps;
-        public UnityEngine.Sprite[] AttackFrames, DeathFrames;
+        public Sprite[] AttackFrames, DeathFrames;
         // Ailment a melee bite inflicts, set by the elemental monster variants.
         public enum Bite { Venom, Burn, Frost }
         public Bite BiteAilment;

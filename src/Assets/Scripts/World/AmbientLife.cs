@@ -322,7 +322,7 @@ namespace QuataZo.World
             {
                 Vector3 camP = cam.transform.position;
                 float half = 85f;
-                foreach (int i in new[] { 0, 1, 2, 3 })
+                for (int i = 0; i < _cloudPos.Length; i++)
                 {
                     float wx = Mathf.Repeat(_cloudPos[i].x - camP.x + half, half * 2f) - half + camP.x;
                     float wy = Mathf.Repeat(_cloudPos[i].y - camP.y + half, half * 2f) - half + camP.y;

@@ -64,7 +64,7 @@ namespace QuataZo.World
 
         private void UpdateHeldWeapon()
         {
-            Ware? w = _party == null ? (Ware?)null : _party.Equipped[(int)PlayerParty.EquipPos.Weapon];
+            Ware? w = _party == null ? null : _party.Equipped[(int)PlayerParty.EquipPos.Weapon];
             bool held = w.HasValue;
 
             if (_weaponSr == null)
@@ -191,7 +191,7 @@ namespace QuataZo.World
         private static void CompositeLayers(List<string> parts, out Sprite[] up, out Sprite[] left, out Sprite[] down, out Sprite[] right)
         {
             up = left = down = right = null;
-            string key = string.Join("|", parts.ToArray());
+            string key = string.Join("|", parts);
             Sprite[][] cached;
             if (_cache.TryGetValue(key, out cached))
             {

@@ -243,10 +243,10 @@ namespace QuataZo.World
                 {
                     int gw = Mathf.Clamp(gateWidth, 2, Mathf.Max(2, W - 2 * thickness - 2));
                     int gCenter = W / 2;
-                    byte pave = hadDirt ? (byte)Terr.Dirt : (byte)Terr.Grass;   // open road (dirt path pavement)
+                    Terr pave = hadDirt ? Terr.Dirt : Terr.Grass;   // open road (dirt path pavement)
                     for (int x = gCenter - gw / 2; x <= gCenter + (gw - 1) / 2; x++)
                         for (int y = 0; y <= thickness + 2; y++)   // punch a couple of rows past the wall
-                            if (x >= 0 && x < W && y >= 0 && y < H) t[x, y] = (Terr)pave;
+                            if (x >= 0 && x < W && y >= 0 && y < H) t[x, y] = pave;
                 }
             }
 
