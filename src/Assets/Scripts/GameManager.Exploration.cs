@@ -32,7 +32,6 @@ namespace QuataZo
                 _pcShadow = new GUIStyle(_pcStyle);
                 _pcShadow.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
             }
-            var lbl = _pcStyle;
 
             // Collect every on-screen call-out first, then SPACE them — two markers pinned
             // to the same point would draw on top of each other unreadably.
@@ -146,12 +145,12 @@ namespace QuataZo
                 float x = item.Item1, y = item.Item2;
                 string label = item.Item3;
 
-                float lw = lbl.CalcSize(new GUIContent(label)).x + 16f;
+                float lw = _pcStyle.CalcSize(new GUIContent(label)).x + 16f;
                 var pill = new Rect(x - lw / 2f, y, lw, 18f);
                 DrawRect(pill, new Color(0.06f, 0.05f, 0.04f, 0.72f));
                 DrawRect(new Rect(pill.x, pill.yMax - 1f, pill.width, 1f), new Color(0.78f, 0.6f, 0.26f, 0.8f));
                 // GUI.Label directly (GUI.* normal state) so alignment + padding behave.
-                GUI.Label(new Rect(pill.x, pill.y - 1f, pill.width, 20), label, lbl);
+                GUI.Label(new Rect(pill.x, pill.y - 1f, pill.width, 20), label, _pcStyle);
             }
         }
 

@@ -152,12 +152,11 @@ namespace QuataZo
         {
             EnsureInvStyles();
             if (_promptStyle == null) _promptStyle = new GUIStyle(_invHead) { alignment = TextAnchor.MiddleCenter, fontSize = 14 };
-            var st = _promptStyle;
             _measure.text = label;
-            float pw = Mathf.Max(280f, st.CalcSize(_measure).x + 44f), ph = 38f;
+            float pw = Mathf.Max(280f, _promptStyle.CalcSize(_measure).x + 44f), ph = 38f;
             float px = SW / 2f - pw / 2f, py = SH - ph - 26f;
             DrawPanel(new Rect(px, py, pw, ph), new Color(0.1f, 0.09f, 0.08f, 0.94f), new Color(0.78f, 0.6f, 0.26f));
-            GUI.Label(new Rect(px, py, pw, ph), label, st);
+            GUI.Label(new Rect(px, py, pw, ph), label, _promptStyle);
         }
 
         /// <summary>Top-left objectives card: the next gate, guild goals and active quests. Clicking the
@@ -180,7 +179,6 @@ namespace QuataZo
 
         private void RebuildObjectives()
         {
-            PlayerParty party = _party;
             var session = GameSession.Instance;
             var goals = _objGoals;
             goals.Clear();
@@ -188,24 +186,24 @@ namespace QuataZo
             if (boss != null && !boss.defeated)
                 goals.Add(string.Format("★ {0}:  {1:0.#}% — Rift in Town plaza", boss.name, boss.pct));
             if (!session.DefeatedGates.Contains("overworld_river_pass"))
-                goals.Add(party.Hero.Level < 6 ? string.Format("Reach Level 6   ({0}/6)", party.Hero.Level) : "Cross the River Ford — beat Gortak");
+                goals.Add(_party.Hero.Level < 6 ? string.Format("Reach Level 6   ({0}/6)", _party.Hero.Level) : "Cross the River Ford — beat Gortak");
             else if (!session.DefeatedGates.Contains("cave_deep_vault"))
-                goals.Add(party.Hero.Level < 10 ? string.Format("Reach Level 10 for the Cave Vault   ({0}/10)", party.Hero.Level) : "Raid the Cave Vault — beat Wyrmfang");
+                goals.Add(_party.Hero.Level < 10 ? string.Format("Reach Level 10 for the Cave Vault   ({0}/10)", _party.Hero.Level) : "Raid the Cave Vault — beat Wyrmfang");
             else if (!session.DefeatedGates.Contains("overworld_frost_pass"))
-                goals.Add(party.Hero.Level < 14 ? string.Format("Reach Level 14 for the Frostmelt   ({0}/14)", party.Hero.Level) : "Cross the Frostmelt — beat Volkrast");
+                goals.Add(_party.Hero.Level < 14 ? string.Format("Reach Level 14 for the Frostmelt   ({0}/14)", _party.Hero.Level) : "Cross the Frostmelt — beat Volkrast");
             else
                 goals.Add("All gates open — you rule the realm!");
-            if (party.Businesses.Count == 0)
+            if (_party.Businesses.Count == 0)
                 goals.Add("Start a business at the Steward (plaza)");
-            else if (party.GuildStanding < 150)
-                goals.Add(string.Format("Earn 150 guild standing   ({0}/150)", party.GuildStanding));
+            else if (_party.GuildStanding < 150)
+                goals.Add(string.Format("Earn 150 guild standing   ({0}/150)", _party.GuildStanding));
             // the tracked quest first, with a hint where to go
-            QuestDef tracked = Quests.Get(party.TrackedQuest);
-            if (!string.IsNullOrEmpty(tracked.Id) && Quests.IsActive(party, tracked.Id))
+            QuestDef tracked = Quests.Get(_party.TrackedQuest);
+            if (!string.IsNullOrEmpty(tracked.Id) && Quests.IsActive(_party, tracked.Id))
             {
-                int prog = Quests.Progress(party, tracked);
+                int prog = Quests.Progress(_party, tracked);
                 string hint = "";
-                if (Quests.TargetFor(party, tracked, out string targetScene, out Vector2 _, out bool _))
+                if (Quests.TargetFor(_party, tracked, out string targetScene, out Vector2 _, out bool _))
                 {
                     string scene = SceneManager.GetActiveScene().name;
                     hint = targetScene == scene ? "  — follow the gold ◆" : "  — go to " + (RegionDisplayName(targetScene) ?? targetScene);
@@ -216,8 +214,8 @@ namespace QuataZo
             int shown = 0;
             foreach (var q in Quests.All)
             {
-                if (!Quests.IsActive(party, q.Id) || q.Id == party.TrackedQuest || shown >= 3) continue;
-                int prog = Quests.Progress(party, q);
+                if (!Quests.IsActive(_party, q.Id) || q.Id == _party.TrackedQuest || shown >= 3) continue;
+                int prog = Quests.Progress(_party, q);
                 goals.Add(prog >= q.Count ? "✓ " + q.Title + " — turn in at a quest board!" : string.Format("{0}   ({1}/{2})", q.Title, prog, q.Count));
                 shown++;
             }
@@ -241,8 +239,7 @@ namespace QuataZo
             if (!has && !turnIn) return;
             EnsureInvStyles();
             if (_qmStyle == null) _qmStyle = new GUIStyle(_invHead) { alignment = TextAnchor.MiddleCenter, fontSize = 22, fontStyle = FontStyle.Bold };
-            var st = _qmStyle;
-            st.normal.textColor = turnIn ? new Color(0.45f, 0.95f, 0.45f) : new Color(1f, 0.82f, 0.25f);
+            _qmStyle.normal.textColor = turnIn ? new Color(0.45f, 0.95f, 0.45f) : new Color(1f, 0.82f, 0.25f);
             string glyph = turnIn ? "✓" : "!";
             foreach (var q in _interactables)
             {
@@ -250,7 +247,7 @@ namespace QuataZo
                 var sp = Camera.main.WorldToScreenPoint(new Vector3(q.pos.x, q.pos.y + 1.1f, 0f));
                 if (sp.z < 0f) continue;
                 float bob = Mathf.Sin(Time.unscaledTime * 3f) * 4f;
-                GUI.Label(new Rect(sp.x / UiScale - 14f, (Screen.height - sp.y) / UiScale - 16f + bob, 28f, 26f), glyph, st);
+                GUI.Label(new Rect(sp.x / UiScale - 14f, (Screen.height - sp.y) / UiScale - 16f + bob, 28f, 26f), glyph, _qmStyle);
             }
         }
 
@@ -261,15 +258,14 @@ namespace QuataZo
             GUILayout.BeginArea(BeginGuildPanel(_questsRemote ? "◈   Q U E S T   L O G   ◈" : "◈   Q U E S T   B O A R D   ◈", 600f, 540f));
             if (_questsRemote) GUILayout.Label("Pick a quest and TRACK it — gold waymarkers will show the way. Accept & turn in at a quest board in town.", _invSmall);
             _questScroll = GUILayout.BeginScrollView(_questScroll);
-            PlayerParty party = _party;
             // 1) completed — turn in (deliverable only at a town board)
             foreach (var q in Quests.All)
             {
-                if (!Quests.CanTurnIn(party, q)) continue;
+                if (!Quests.CanTurnIn(_party, q)) continue;
                 DrawQuestCard(q, "✓ COMPLETE — " + q.Giver, new Color(0.2f, 0.5f, 0.2f, 0.35f));
                 if (!_questsRemote && GUILayout.Button(string.Format("Turn in  —  +{0}g  +{1} XP  +{2} standing", q.Gold, q.Xp, q.Standing), _invBtn, GUILayout.Height(30f)))
                 {
-                    string result = Quests.TurnIn(party, q);
+                    string result = Quests.TurnIn(_party, q);
                     if (result != null) { Toast(result, 5f); AudioManager.Instance.PlaySfx("gold"); GameSession.Instance.SaveGame(); }
                 }
                 GUILayout.Space(10f);
@@ -277,24 +273,24 @@ namespace QuataZo
             // 2) active
             foreach (var q in Quests.All)
             {
-                if (!Quests.IsActive(party, q.Id) || Quests.CanTurnIn(party, q)) continue;
-                int prog = Quests.Progress(party, q);
+                if (!Quests.IsActive(_party, q.Id) || Quests.CanTurnIn(_party, q)) continue;
+                int prog = Quests.Progress(_party, q);
                 DrawQuestCard(q, string.Format("IN PROGRESS   {0}/{1} — {2}", prog, q.Count, q.Giver), new Color(0.45f, 0.38f, 0.15f, 0.30f));
                 GUILayout.Space(10f);
             }
             // 3) available
             foreach (var q in Quests.All)
             {
-                if (!Quests.CanAccept(party, q)) continue;
+                if (!Quests.CanAccept(_party, q)) continue;
                 DrawQuestCard(q, "NEW — " + q.Giver, new Color(0.25f, 0.22f, 0.16f, 0.40f));
                 if (!_questsRemote && _questExpanded.Contains(q.Id) && GUILayout.Button(string.Format("Accept  —  reward {0}g, {1} XP", q.Gold, q.Xp), _invBtn, GUILayout.Height(28f)))
                 {
-                    Quests.Accept(party, q);
+                    Quests.Accept(_party, q);
                     Toast("Quest accepted: " + q.Title, 3.5f);
                 }
                 GUILayout.Space(10f);
             }
-            int doneTotal = party.QuestsDone.Count;
+            int doneTotal = _party.QuestsDone.Count;
             if (doneTotal >= Quests.All.Length) GUILayout.Label("Every posting settled. The town sleeps easier with you around, hero.", _invText);
             GUILayout.EndScrollView();
             GUILayout.Space(6f);

@@ -142,19 +142,18 @@ namespace QuataZo
 
         private void DrawPet()
         {
-            var party = _party;
-            GUILayout.BeginArea(BeginGuildPanel($"♥   C O M P A N I O N   S T A B L E   ({party.Pets.Count}/6)   ♥", 500f, 540f));
+            GUILayout.BeginArea(BeginGuildPanel($"♥   C O M P A N I O N   S T A B L E   ({_party.Pets.Count}/6)   ♥", 500f, 540f));
 
-            if (party.Pets.Count == 0)
+            if (_party.Pets.Count == 0)
             {
                 GUILayout.Space(12f);
                 GUILayout.Label("The stable stands empty. Defeated wild beasts — rats, bats, wolves, spiders, bears, even walking mushrooms — sometimes yield and join you. One kind of each; six stalls in all.", _invText);
             }
             else
             {
-                if (party.HasPet)
+                if (_party.HasPet)
                 {
-                    var companion = Pets.BuildCompanion(party);
+                    var companion = Pets.BuildCompanion(_party);
                     GUILayout.Space(4f);
                     if (companion != null && companion.Portrait != null)
                     {
@@ -164,27 +163,27 @@ namespace QuataZo
                         var s = companion.Portrait.rect;
                         GUI.DrawTextureWithTexCoords(r, tex, new Rect(s.x / tex.width, s.y / tex.height, s.width / tex.width, s.height / tex.height));
                     }
-                    GUILayout.Label(party.PetName + "  ·  " + party.PetKind + "   —  at your side",
+                    GUILayout.Label(_party.PetName + "  ·  " + _party.PetKind + "   —  at your side",
                         new GUIStyle(_invTitle) { fontSize = 19 });
                     if (companion != null)
                     {
-                        float loy = Pets.LoyaltyBonus(party);
-                        GUILayout.Label($"Attack {companion.Stats.attack}   ·   battles together: {party.PetKills}   ·   " +
+                        float loy = Pets.LoyaltyBonus(_party);
+                        GUILayout.Label($"Attack {companion.Stats.attack}   ·   battles together: {_party.PetKills}   ·   " +
                             (loy >= 0.4f ? "loyalty UNBREAKABLE (+40%)" : $"loyalty +{loy:P0}"), _invGold);
                     }
                     GUILayout.BeginHorizontal();
-                    if (_petNameEdit == null) _petNameEdit = party.PetName;
+                    if (_petNameEdit == null) _petNameEdit = _party.PetName;
                     _petNameEdit = GUILayout.TextField(_petNameEdit, 16, GUILayout.Height(26f));
                     if (GUILayout.Button("Rename", _invBtn, GUILayout.Width(84f), GUILayout.Height(26f)) && !string.IsNullOrEmpty(_petNameEdit.Trim()))
                     {
-                        party.ActivePetRecord.Name = _petNameEdit.Trim();
-                        Toast(party.PetName + " wags approvingly.");
+                        _party.ActivePetRecord.Name = _petNameEdit.Trim();
+                        Toast(_party.PetName + " wags approvingly.");
                         GameSession.Instance.SaveGame();
                     }
                     if (GUILayout.Button("Stable it", _invBtn, GUILayout.Width(84f), GUILayout.Height(26f)))
                     {
-                        Toast(party.PetName + " trots off to the stable.");
-                        party.ActivePet = -1;
+                        Toast(_party.PetName + " trots off to the stable.");
+                        _party.ActivePet = -1;
                         _petNameEdit = null;
                         SpawnPetFollower();
                         GameSession.Instance.SaveGame();
@@ -199,10 +198,10 @@ namespace QuataZo
 
                 int summonTarget = -1, releaseTarget = -1;
                 _stableScroll = GUILayout.BeginScrollView(_stableScroll);
-                for (int i = 0; i < party.Pets.Count; i++)
+                for (int i = 0; i < _party.Pets.Count; i++)
                 {
-                    var p = party.Pets[i];
-                    bool active = i == party.ActivePet;
+                    var p = _party.Pets[i];
+                    bool active = i == _party.ActivePet;
                     GUILayout.BeginHorizontal(GUI.skin.box);
                     float loy = Pets.LoyaltyOf(p);
                     GUILayout.Label($"{p.Name}  ·  {p.Kind}   ·   {p.Kills} battles  ·  +{loy:P0}" + (active ? "   ◄ out" : ""), _invText);
@@ -215,18 +214,18 @@ namespace QuataZo
 
                 if (summonTarget >= 0)
                 {
-                    party.ActivePet = summonTarget;
+                    _party.ActivePet = summonTarget;
                     _petNameEdit = null;
-                    Toast(party.PetName + " bounds to your side!");
+                    Toast(_party.PetName + " bounds to your side!");
                     SpawnPetFollower();
                     GameSession.Instance.SaveGame();
                 }
                 if (releaseTarget >= 0)
                 {
-                    Toast(party.Pets[releaseTarget].Name + " bounds away, free. (That kind may yield to you again.)", 5f);
-                    party.Pets.RemoveAt(releaseTarget);
-                    if (party.ActivePet == releaseTarget) party.ActivePet = -1;
-                    else if (party.ActivePet > releaseTarget) party.ActivePet--;
+                    Toast(_party.Pets[releaseTarget].Name + " bounds away, free. (That kind may yield to you again.)", 5f);
+                    _party.Pets.RemoveAt(releaseTarget);
+                    if (_party.ActivePet == releaseTarget) _party.ActivePet = -1;
+                    else if (_party.ActivePet > releaseTarget) _party.ActivePet--;
                     _petNameEdit = null;
                     SpawnPetFollower();
                     GameSession.Instance.SaveGame();

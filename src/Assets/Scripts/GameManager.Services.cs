@@ -7,21 +7,20 @@ namespace QuataZo
     {
         private void DrawEmpire()
         {
-            var party = _party;
             GUILayout.BeginArea(BeginGuildPanel("◈   M Y   B U S I N E S S E S   ◈", 620, 560));
             float income = 0; int pending = 0;
-            foreach (var b in party.Businesses) { income += b.GoldPerHour; pending += b.PendingGold; }
-            GUILayout.Label($"Gold  {party.Gold}      Empire income  {income:0}g/h      Ready to collect  {pending}g", _invGold);
+            foreach (var b in _party.Businesses) { income += b.GoldPerHour; pending += b.PendingGold; }
+            GUILayout.Label($"Gold  {_party.Gold}      Empire income  {income:0}g/h      Ready to collect  {pending}g", _invGold);
             GUILayout.Label("Your holdings appear as stalls around town — visit them, or manage everything here.", _invSmall);
             GUILayout.Space(6);
 
             int collectOne = -1, hireOne = -1, upgradeOne = -1; bool collectAll = false;
             _empireScroll = GUILayout.BeginScrollView(_empireScroll);
-            if (party.Businesses.Count == 0)
+            if (_party.Businesses.Count == 0)
                 GUILayout.Label("You own nothing yet. The Steward at the plaza sells enterprises.", _invText);
-            for (int i = 0; i < party.Businesses.Count; i++)
+            for (int i = 0; i < _party.Businesses.Count; i++)
             {
-                var b = party.Businesses[i]; var d = b.Def;
+                var b = _party.Businesses[i]; var d = b.Def;
                 GUILayout.BeginVertical(_invCard);
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(d.Name, _invHead, GUILayout.Width(180));
@@ -37,13 +36,13 @@ namespace QuataZo
                 DrawRect(new Rect(barR.x + 1, barR.y + 1, (barR.width - 2) * frac, barR.height - 2), frac >= 0.99f ? new Color(0.9f, 0.35f, 0.25f) : new Color(0.85f, 0.7f, 0.25f));
                 GUI.Label(barR, frac >= 0.99f ? "  bank FULL — collect!" : $"  bank {frac * 100:0}%", _invSmall);
                 GUILayout.Label(b.IsRefiner
-                    ? $"+{Mathf.Min(b.PendingMaterial, party.MaterialCount(d.Input) / b.InputUnits)} {d.Material} ready   (stock {party.MaterialCount(d.Input)} {d.Input})"
+                    ? $"+{Mathf.Min(b.PendingMaterial, _party.MaterialCount(d.Input) / b.InputUnits)} {d.Material} ready   (stock {_party.MaterialCount(d.Input)} {d.Input})"
                     : $"+{b.PendingGold}g ready" + (string.IsNullOrEmpty(d.Material) ? "" : $", +{b.PendingMaterial} {d.Material}"), _invText);
                 GUILayout.BeginHorizontal();
                 if (GUILayout.Button("Collect", _invBtn)) collectOne = i;
-                GUI.enabled = b.CanHire && party.Gold >= b.NextWorkerCost;
+                GUI.enabled = b.CanHire && _party.Gold >= b.NextWorkerCost;
                 if (GUILayout.Button(b.CanHire ? $"Hire staff ({b.NextWorkerCost}g)" : "Staff full", _invBtn)) hireOne = i;
-                GUI.enabled = party.Gold >= b.UpgradeCost;
+                GUI.enabled = _party.Gold >= b.UpgradeCost;
                 if (GUILayout.Button($"Upgrade ({b.UpgradeCost}g)", _invBtn)) upgradeOne = i;
                 GUI.enabled = true;
                 GUILayout.EndHorizontal();
@@ -51,23 +50,23 @@ namespace QuataZo
             }
             GUILayout.EndScrollView();
             GUILayout.BeginHorizontal();
-            if (party.Businesses.Count > 0 && GUILayout.Button("Collect ALL", _invBtn, GUILayout.Height(28))) collectAll = true;
+            if (_party.Businesses.Count > 0 && GUILayout.Button("Collect ALL", _invBtn, GUILayout.Height(28))) collectAll = true;
             if (GUILayout.Button("Close   (Esc)", _invBtn, GUILayout.Height(28))) CloseMenu();
             GUILayout.EndHorizontal();
             GUILayout.EndArea();
 
             bool changed = false;
-            if (collectOne >= 0) CollectBusiness(party.Businesses[collectOne]);
-            else if (collectAll) { foreach (var b in party.Businesses) CollectBusiness(b); }
+            if (collectOne >= 0) CollectBusiness(_party.Businesses[collectOne]);
+            else if (collectAll) { foreach (var b in _party.Businesses) CollectBusiness(b); }
             else if (hireOne >= 0)
             {
-                var b = party.Businesses[hireOne];
-                if (b.CanHire && party.Gold >= b.NextWorkerCost) { party.Gold -= b.NextWorkerCost; b.Workers++; Toast($"Hired a worker — {b.Def.Name} now has {b.Workers}."); changed = true; }
+                var b = _party.Businesses[hireOne];
+                if (b.CanHire && _party.Gold >= b.NextWorkerCost) { _party.Gold -= b.NextWorkerCost; b.Workers++; Toast($"Hired a worker — {b.Def.Name} now has {b.Workers}."); changed = true; }
             }
             else if (upgradeOne >= 0)
             {
-                var b = party.Businesses[upgradeOne];
-                if (party.Gold >= b.UpgradeCost) { party.Gold -= b.UpgradeCost; b.Level++; Toast($"{b.Def.Name} upgraded to Lv {b.Level}!"); changed = true; }
+                var b = _party.Businesses[upgradeOne];
+                if (_party.Gold >= b.UpgradeCost) { _party.Gold -= b.UpgradeCost; b.Level++; Toast($"{b.Def.Name} upgraded to Lv {b.Level}!"); changed = true; }
             }
             if (changed) RebuildBusinessPlots();
         }
@@ -111,24 +110,23 @@ namespace QuataZo
 
         private void DrawBusiness()
         {
-            var party = _party;
 
             GUILayout.BeginArea(BeginGuildPanel("◈   S T E W A R D   ◈", 580, 560));
-            GUILayout.Label($"Gold  {party.Gold}        Guild  {Professions.Guild.RankName(party.GuildStanding)}  ({party.GuildStanding})", _invGold);
+            GUILayout.Label($"Gold  {_party.Gold}        Guild  {Professions.Guild.RankName(_party.GuildStanding)}  ({_party.GuildStanding})", _invGold);
             GUILayout.Label("Enterprises earn gold + materials while you're away (banks up to 6h).", _invSmall);
             GUILayout.Space(6);
 
             _bizScroll = GUILayout.BeginScrollView(_bizScroll);
             int collectOne = -1, hireOne = -1, upgradeOne = -1; int buyKind = -1; bool collectAll = false;
 
-            if (party.Businesses.Count == 0)
+            if (_party.Businesses.Count == 0)
                 GUILayout.Label("You own no businesses yet — buy one below to earn passive income.", _invText);
             else
             {
                 GUILayout.Label("OWNED", _invHead);
-                for (int i = 0; i < party.Businesses.Count; i++)
+                for (int i = 0; i < _party.Businesses.Count; i++)
                 {
-                    var b = party.Businesses[i]; var d = b.Def;
+                    var b = _party.Businesses[i]; var d = b.Def;
                     GUILayout.BeginVertical(_invCard);
                     GUILayout.Label($"{d.Name}      Lv {b.Level}      Workers {b.Workers}/{b.MaxWorkers}", _invHead);
                     // Earning line varies by enterprise type.
@@ -144,16 +142,16 @@ namespace QuataZo
                     string ready;
                     if (b.IsRefiner)
                     {
-                        int stock = party.MaterialCount(d.Input);
+                        int stock = _party.MaterialCount(d.Input);
                         ready = $"+{Mathf.Min(b.PendingMaterial, stock / b.InputUnits)} {d.Material}   (stock: {stock} {d.Input})";
                     }
                     else ready = $"+{b.PendingGold}g" + (string.IsNullOrEmpty(d.Material) ? "" : $", +{b.PendingMaterial} {d.Material}");
                     GUILayout.Label("ready  " + ready + (b.IsFull && !b.IsRefiner ? "   (FULL!)" : ""), _invText);
                     GUILayout.BeginHorizontal();
                     if (GUILayout.Button("Collect", _invBtn)) collectOne = i;
-                    GUI.enabled = b.CanHire && party.Gold >= b.NextWorkerCost;
+                    GUI.enabled = b.CanHire && _party.Gold >= b.NextWorkerCost;
                     if (GUILayout.Button(b.CanHire ? $"Hire ({b.NextWorkerCost}g)" : "Staff full", _invBtn)) hireOne = i;
-                    GUI.enabled = party.Gold >= b.UpgradeCost;
+                    GUI.enabled = _party.Gold >= b.UpgradeCost;
                     if (GUILayout.Button($"Upgrade ({b.UpgradeCost}g)", _invBtn)) upgradeOne = i;
                     GUI.enabled = true;
                     GUILayout.EndHorizontal();
@@ -168,14 +166,14 @@ namespace QuataZo
             foreach (var d in Professions.BusinessCatalog.All)
             {
                 // Only unowned enterprises show.
-                if (party.OwnsBusiness(d.Kind)) continue;
+                if (_party.OwnsBusiness(d.Kind)) continue;
                 GUILayout.BeginVertical(_invCard);
                 GUILayout.Label($"{d.Name}      {d.BuyPrice}g", _invHead);
                 GUILayout.Label((!string.IsNullOrEmpty(d.Input)
                     ? $"{(d.InputCount > 1 ? d.InputCount.ToString() + " " : "")}{d.Input} → {d.MatPerHour:0.#} {d.Material}/h"
                     : $"{d.GoldPerHour}g/h" + (string.IsNullOrEmpty(d.Material) ? "" : $"   + {d.MatPerHour:0.#} {d.Material}/h"))
                     + $"   ·   {d.Desc}", _invText);
-                GUI.enabled = party.Gold >= d.BuyPrice;
+                GUI.enabled = _party.Gold >= d.BuyPrice;
                 if (GUILayout.Button($"Buy ({d.BuyPrice}g)", _invBtn)) buyKind = (int)d.Kind;
                 GUI.enabled = true;
                 GUILayout.EndVertical();
@@ -186,57 +184,56 @@ namespace QuataZo
             GUILayout.EndArea();
 
             bool changed = false;
-            if (collectOne >= 0) CollectBusiness(party.Businesses[collectOne]);
-            else if (collectAll) { foreach (var b in party.Businesses) CollectBusiness(b); }
+            if (collectOne >= 0) CollectBusiness(_party.Businesses[collectOne]);
+            else if (collectAll) { foreach (var b in _party.Businesses) CollectBusiness(b); }
             else if (hireOne >= 0)
             {
-                var b = party.Businesses[hireOne];
-                if (b.CanHire && party.Gold >= b.NextWorkerCost) { party.Gold -= b.NextWorkerCost; b.Workers++; Toast($"Hired a worker — {b.Def.Name} now has {b.Workers}."); changed = true; }
+                var b = _party.Businesses[hireOne];
+                if (b.CanHire && _party.Gold >= b.NextWorkerCost) { _party.Gold -= b.NextWorkerCost; b.Workers++; Toast($"Hired a worker — {b.Def.Name} now has {b.Workers}."); changed = true; }
             }
             else if (upgradeOne >= 0)
             {
-                var b = party.Businesses[upgradeOne];
-                if (party.Gold >= b.UpgradeCost) { party.Gold -= b.UpgradeCost; b.Level++; Toast($"{b.Def.Name} upgraded to Lv {b.Level}!"); changed = true; }
+                var b = _party.Businesses[upgradeOne];
+                if (_party.Gold >= b.UpgradeCost) { _party.Gold -= b.UpgradeCost; b.Level++; Toast($"{b.Def.Name} upgraded to Lv {b.Level}!"); changed = true; }
             }
             else if (buyKind >= 0)
             {
                 var d = Professions.BusinessCatalog.Get((Professions.BusinessKind)buyKind);
-                if (party.Gold >= d.BuyPrice) { party.Gold -= d.BuyPrice; party.Businesses.Add(new Professions.Business((Professions.BusinessKind)buyKind)); Toast($"Bought the {d.Name} — its stall just opened in town!"); changed = true; }
+                if (_party.Gold >= d.BuyPrice) { _party.Gold -= d.BuyPrice; _party.Businesses.Add(new Professions.Business((Professions.BusinessKind)buyKind)); Toast($"Bought the {d.Name} — its stall just opened in town!"); changed = true; }
             }
             if (changed) RebuildBusinessPlots();
         }
 
         private void DrawArmory()
         {
-            var party = _party;
 
             GUILayout.BeginArea(BeginGuildPanel("◈   O U T F I T T E R   ◈", 500, 470));
-            GUILayout.Label($"Gold  {party.Gold}        Bag  {party.Wares.Count}/{party.BagCapacity}", _invGold);
+            GUILayout.Label($"Gold  {_party.Gold}        Bag  {_party.Wares.Count}/{_party.BagCapacity}", _invGold);
             GUILayout.Space(6);
             int buyIdx = -1;
             _bizScroll = GUILayout.BeginScrollView(_bizScroll);
             for (int i = 0; i < Professions.Loot.Stock.Length; i++)
             {
                 var s = Professions.Loot.Stock[i]; var d = s.Ware;
-                if (party.Hero.Level < s.ReqLevel) { GUILayout.Label($"   · {d.Name}   (needs Level {s.ReqLevel})", _invSmall); continue; }
-                GUI.enabled = party.Gold >= s.Price && !party.BagFull;
+                if (_party.Hero.Level < s.ReqLevel) { GUILayout.Label($"   · {d.Name}   (needs Level {s.ReqLevel})", _invSmall); continue; }
+                GUI.enabled = _party.Gold >= s.Price && !_party.BagFull;
                 if (GUILayout.Button($"Buy {d.Name}  {WareBonusText(d.Atk, d.Def, d.Hp)}  —  {s.Price}g", _invBtn)) buyIdx = i;
                 GUI.enabled = true;
             }
             // Backpack upgrade — the one permanent inventory investment.
             int nextTier = -1;
             for (int t = 0; t < Combat.PlayerParty.BackpackTiers.Length; t++)
-                if (Combat.PlayerParty.BackpackTiers[t].slots > party.BagCapacity) { nextTier = t; break; }
+                if (Combat.PlayerParty.BackpackTiers[t].slots > _party.BagCapacity) { nextTier = t; break; }
             if (nextTier >= 0)
             {
                 var (slots, cost) = Combat.PlayerParty.BackpackTiers[nextTier];
-                GUI.enabled = party.Gold >= cost;
+                GUI.enabled = _party.Gold >= cost;
                 if (GUILayout.Button($"⊕ Bigger Backpack — {slots} slots  —  {cost}g", _invBtn)) buyIdx = -100 - nextTier;
                 GUI.enabled = true;
             }
             else GUILayout.Label("Backpack: fully upgraded!", _invSmall);
             GUILayout.EndScrollView();
-            GUILayout.Label(party.BagFull ? "Bag full! Sell or equip gear to make room." : "Bought gear lands in your bag — equip with G or I.", _invSmall);
+            GUILayout.Label(_party.BagFull ? "Bag full! Sell or equip gear to make room." : "Bought gear lands in your bag — equip with G or I.", _invSmall);
             if (GUILayout.Button("Manage Gear  (G)", _invBtn)) OpenMenu(Menu.Gear);
             if (GUILayout.Button("Close   (Esc)", _invBtn)) CloseMenu();
             GUILayout.EndArea();
@@ -245,37 +242,36 @@ namespace QuataZo
             if (buyIdx <= -100)
             {
                 var (slots, cost) = Combat.PlayerParty.BackpackTiers[-100 - buyIdx];
-                if (party.Gold >= cost) { party.Gold -= cost; party.BagCapacity = slots; Toast($"Backpack upgraded to {slots} slots!"); }
+                if (_party.Gold >= cost) { _party.Gold -= cost; _party.BagCapacity = slots; Toast($"Backpack upgraded to {slots} slots!"); }
             }
             else if (buyIdx >= 0)
             {
                 var s = Professions.Loot.Stock[buyIdx];
-                if (party.Gold >= s.Price && !party.BagFull) { party.Gold -= s.Price; party.Wares.Add(s.Ware); Toast($"Bought {s.Ware.Name} (-{s.Price}g)"); }
+                if (_party.Gold >= s.Price && !_party.BagFull) { _party.Gold -= s.Price; _party.Wares.Add(s.Ware); Toast($"Bought {s.Ware.Name} (-{s.Price}g)"); }
             }
         }
 
         private void DrawMystic()
         {
-            var party = _party;
             GUILayout.BeginArea(BeginGuildPanel("✦   M Y S T E R I O U S   T R A D E R   ✦", 520, 460));
             GUILayout.Label("\"Rare wonders, drawn from the deep places of the world...\"", _invSmall);
-            GUILayout.Label($"Gold  {party.Gold}        Bag  {party.Wares.Count}/{party.BagCapacity}", _invGold);
+            GUILayout.Label($"Gold  {_party.Gold}        Bag  {_party.Wares.Count}/{_party.BagCapacity}", _invGold);
             GUILayout.Space(6);
             int buyIdx = -1;
             _bizScroll = GUILayout.BeginScrollView(_bizScroll);
             for (int i = 0; i < Professions.Loot.MysticStock.Length; i++)
             {
                 var s = Professions.Loot.MysticStock[i]; var d = s.Ware;
-                if (party.Hero.Level < s.ReqLevel) { GUILayout.Label($"   · {d.Name}   (needs Level {s.ReqLevel})", _invSmall); continue; }
-                GUI.enabled = party.Gold >= s.Price && !party.BagFull;
+                if (_party.Hero.Level < s.ReqLevel) { GUILayout.Label($"   · {d.Name}   (needs Level {s.ReqLevel})", _invSmall); continue; }
+                GUI.enabled = _party.Gold >= s.Price && !_party.BagFull;
                 if (GUILayout.Button($"Buy {d.Name}  {WareBonusText(d.Atk, d.Def, d.Hp)}  —  {s.Price}g", _invBtn)) buyIdx = i;
                 GUI.enabled = true;
             }
             GUILayout.EndScrollView();
-            if (party.BagFull) GUILayout.Label("(bag full — make room to buy)", _invSmall);
+            if (_party.BagFull) GUILayout.Label("(bag full — make room to buy)", _invSmall);
 
             // Sell crystals for gold.
-            int crystals = party.MaterialCount("Crystal Shard");
+            int crystals = _party.MaterialCount("Crystal Shard");
             bool sellCrystals = false;
             GUILayout.Label($"Crystal Shards: {crystals}   (I'll pay 25g each)", _invText);
             GUI.enabled = crystals > 0;
@@ -286,41 +282,40 @@ namespace QuataZo
             if (buyIdx >= 0)
             {
                 var s = Professions.Loot.MysticStock[buyIdx];
-                if (party.Gold >= s.Price && party.TryAddWare(s.Ware)) { party.Gold -= s.Price; Toast($"Acquired {s.Ware.Name} (-{s.Price}g)"); }
+                if (_party.Gold >= s.Price && _party.TryAddWare(s.Ware)) { _party.Gold -= s.Price; Toast($"Acquired {s.Ware.Name} (-{s.Price}g)"); }
             }
             else if (sellCrystals && crystals > 0)
             {
-                party.Gold += crystals * 25;
-                party.SpendMaterial("Crystal Shard", crystals);
+                _party.Gold += crystals * 25;
+                _party.SpendMaterial("Crystal Shard", crystals);
                 Toast($"Sold {crystals} crystal shards (+{crystals * 25}g)");
             }
         }
 
         private void DrawTraining()
         {
-            var party = _party;
             GUILayout.BeginArea(BeginGuildPanel("✦   B A T T L E   T R A I N E R   ✦", 560, 560));
             GUILayout.Label("\"Strength is bought with sweat and gold. Bring both.\"", _invSmall);
-            GUILayout.Label($"Gold  {party.Gold}        Level  {party.Hero.Level}", _invGold);
+            GUILayout.Label($"Gold  {_party.Gold}        Level  {_party.Hero.Level}", _invGold);
             GUILayout.Space(6);
             string chosen = null;
             _trainScroll = GUILayout.BeginScrollView(_trainScroll);
             foreach (var s in Combat.Skills.All)
             {
-                int rank = party.SkillRank(s.Id);
+                int rank = _party.SkillRank(s.Id);
                 if (rank >= s.MaxRank) GUILayout.Label($"★ {s.Name} {Combat.Skills.Roman(rank)}   —   mastered", _invGold);
                 else if (rank > 0)
                 {
                     int cost = s.RankCosts[rank];
-                    GUI.enabled = party.Gold >= cost;
+                    GUI.enabled = _party.Gold >= cost;
                     if (GUILayout.Button($"Upgrade {s.Name} {Combat.Skills.Roman(rank)} → {Combat.Skills.Roman(rank + 1)}   ·   {s.RankBlurb[rank]}   —   {cost}g", _invBtn)) chosen = s.Id;
                     GUI.enabled = true;
                 }
-                else if (party.Hero.Level < s.UnlockLevel) GUILayout.Label($"   · {s.Name}   —   requires Level {s.UnlockLevel}", _invSmall);
+                else if (_party.Hero.Level < s.UnlockLevel) GUILayout.Label($"   · {s.Name}   —   requires Level {s.UnlockLevel}", _invSmall);
                 else
                 {
                     int c0 = s.RankCosts[0];
-                    GUI.enabled = party.Gold >= c0;
+                    GUI.enabled = _party.Gold >= c0;
                     if (GUILayout.Button($"Learn {s.Name}   ·   {s.RankBlurb[0]}   —   {c0}g", _invBtn)) chosen = s.Id;
                     GUI.enabled = true;
                 }
@@ -335,11 +330,11 @@ namespace QuataZo
             if (chosen != null)
             {
                 var s = Combat.Skills.Get(chosen);
-                int rank = party.SkillRank(chosen); int cost = s.RankCosts[rank];
-                if (party.Gold >= cost)
+                int rank = _party.SkillRank(chosen); int cost = s.RankCosts[rank];
+                if (_party.Gold >= cost)
                 {
-                    party.Gold -= cost;
-                    party.SkillRanks[chosen] = rank + 1;
+                    _party.Gold -= cost;
+                    _party.SkillRanks[chosen] = rank + 1;
                     AudioManager.Instance.PlaySfx("levelup");
                     Toast(rank == 0 ? $"Learned {s.Name}!  (-{cost}g)" : $"{s.Name} is now rank {Combat.Skills.Roman(rank + 1)}!  (-{cost}g)");
                 }

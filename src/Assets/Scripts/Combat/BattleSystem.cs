@@ -633,53 +633,53 @@ namespace QuataZo.Combat
 
             // enemy (idle sway + attack lunge)
             Rect eba = new Rect(GameManager.SW - 200f - 60f, 60f, 200f, 200f);
-            this._enemyCenter = new Vector2(eba.center.x, eba.y + 30f);
-            Sprite spr = this._enemy.Portrait;
-            bool hasFrames = this._enemy.PortraitFrames != null && this._enemy.PortraitFrames.Length != 0;
+            _enemyCenter = new Vector2(eba.center.x, eba.y + 30f);
+            Sprite spr = _enemy.Portrait;
+            bool hasFrames = _enemy.PortraitFrames != null && _enemy.PortraitFrames.Length != 0;
             if (hasFrames)
             {
-                float eps = (this._enemy.PortraitFps > 0f) ? this._enemy.PortraitFps : 6f;
-                int eframe = Mathf.FloorToInt(Time.unscaledTime * eps) % this._enemy.PortraitFrames.Length;
-                if (this._enemy.PortraitFrames[eframe] != null) spr = this._enemy.PortraitFrames[eframe];
+                float eps = (_enemy.PortraitFps > 0f) ? _enemy.PortraitFps : 6f;
+                int eframe = Mathf.FloorToInt(Time.unscaledTime * eps) % _enemy.PortraitFrames.Length;
+                if (_enemy.PortraitFrames[eframe] != null) spr = _enemy.PortraitFrames[eframe];
             }
             float sway = hasFrames ? (Mathf.Sin(Time.unscaledTime * 2f) * 8f) : 0f; // sprites: sway via code; Kenney portraits already bob
             Rect eRect = new Rect(eba.x, eba.y + sway, 200f, 200f);
-            float eAtk = Time.unscaledTime - this._enemyAnimStart;
+            float eAtk = Time.unscaledTime - _enemyAnimStart;
             if (eAtk >= 0f && eAtk < 0.5f)
             {
-                Vector2 dir = this._heroCenter - this._enemyCenter;
+                Vector2 dir = _heroCenter - _enemyCenter;
                 dir = (dir.sqrMagnitude > 1f) ? dir.normalized : new Vector2(-0.4f, 1f);
                 float off = Mathf.Sin(eAtk / 0.5f * Mathf.PI) * 45f; // down to the hero and back
                 eRect.x += dir.x * off; eRect.y += dir.y * off;
                 // step through the attack frames during the lunge
-                if (this._enemy.AttackFrames != null && this._enemy.AttackFrames.Length > 0)
+                if (_enemy.AttackFrames != null && _enemy.AttackFrames.Length > 0)
                 {
-                    int af = Mathf.Min(this._enemy.AttackFrames.Length - 1,
-                        Mathf.FloorToInt(eAtk / 0.5f * this._enemy.AttackFrames.Length));
-                    if (this._enemy.AttackFrames[af] != null) spr = this._enemy.AttackFrames[af];
+                    int af = Mathf.Min(_enemy.AttackFrames.Length - 1,
+                        Mathf.FloorToInt(eAtk / 0.5f * _enemy.AttackFrames.Length));
+                    if (_enemy.AttackFrames[af] != null) spr = _enemy.AttackFrames[af];
                 }
             }
-            if (!this._enemy.IsAlive && this._enemy.DeathFrames != null && this._enemy.DeathFrames.Length > 0)
+            if (!_enemy.IsAlive && _enemy.DeathFrames != null && _enemy.DeathFrames.Length > 0)
             {
-                if (this._enemyDeathTime < 0f) this._enemyDeathTime = Time.unscaledTime;
-                int df = Mathf.Min(this._enemy.DeathFrames.Length - 1, Mathf.FloorToInt((Time.unscaledTime - this._enemyDeathTime) / 0.15f));
-                if (this._enemy.DeathFrames[df] != null) spr = this._enemy.DeathFrames[df];
+                if (_enemyDeathTime < 0f) _enemyDeathTime = Time.unscaledTime;
+                int df = Mathf.Min(_enemy.DeathFrames.Length - 1, Mathf.FloorToInt((Time.unscaledTime - _enemyDeathTime) / 0.15f));
+                if (_enemy.DeathFrames[df] != null) spr = _enemy.DeathFrames[df];
                 eRect = new Rect(eba.x, eba.y, 200f, 200f);
             }
             if (spr != null)
             {
                 Color eCol = GUI.color;
-                if (this._enemy.Tint != Color.white) GUI.color = this._enemy.Tint; // per-enemy tint
-                DrawSpriteFX(eRect, spr, this._enemyHitTime);
+                if (_enemy.Tint != Color.white) GUI.color = _enemy.Tint; // per-enemy tint
+                DrawSpriteFX(eRect, spr, _enemyHitTime);
                 GUI.color = eCol;
             }
             else
             {
-                Texture2D etex = Art.GetTexture(EnemyKey(this._enemy.Name));    // Kenney portrait fallback
-                if (etex != null) GUI.DrawTexture(ShakeRect(eRect, this._enemyHitTime), etex, ScaleMode.ScaleToFit, true);
+                Texture2D etex = Art.GetTexture(EnemyKey(_enemy.Name));    // Kenney portrait fallback
+                if (etex != null) GUI.DrawTexture(ShakeRect(eRect, _enemyHitTime), etex, ScaleMode.ScaleToFit, true);
             }
-            GUI.Label(new Rect(eba.x, eba.y - 24f, 200f, 22f), $"{this._enemy.Name}  Lv {this._enemy.Level}", this._bSmall);
-            DrawBar(new Rect(eba.x + 30f, eba.yMax - 6f, 140f, 16f), (float)this._enemy.HP / this._enemy.Stats.maxHP, new Color(0.85f, 0.2f, 0.2f));
+            GUI.Label(new Rect(eba.x, eba.y - 24f, 200f, 22f), $"{_enemy.Name}  Lv {_enemy.Level}", _bSmall);
+            DrawBar(new Rect(eba.x + 30f, eba.yMax - 6f, 140f, 16f), (float)_enemy.HP / _enemy.Stats.maxHP, new Color(0.85f, 0.2f, 0.2f));
 
             // the pet stands beside the hero and lunges at the foe
             if (_pet != null)
@@ -745,14 +745,14 @@ namespace QuataZo.Combat
                 hmr = new Rect(rm.x - 55f + lunge.x, rm.yMax - 240f + 30f + lunge.y, 240f, 240f);
             else
                 hmr = new Rect(rm.x + lunge.x, rm.y + lunge.y, 150f, 150f);
-            if (hSpr != null) DrawSpriteFX(hmr, hSpr, this._heroHitTime);
+            if (hSpr != null) DrawSpriteFX(hmr, hSpr, _heroHitTime);
             else
             {
                 Texture2D htex = Art.GetTexture("hero"); // Kenney portrait fallback
-                if (htex != null) GUI.DrawTexture(ShakeRect(hmr, this._heroHitTime), htex, ScaleMode.ScaleToFit, true);
+                if (htex != null) GUI.DrawTexture(ShakeRect(hmr, _heroHitTime), htex, ScaleMode.ScaleToFit, true);
             }
-            DrawBar(new Rect(rm.x + 15f, rm.yMax + 6f, 120f, 14f), (float)this._hero.HP / this._hero.Stats.maxHP, new Color(0.3f, 0.8f, 0.3f));
-            float ehf = (this._hero.Stats.maxMP > 0) ? ((float)this._hero.MP / this._hero.Stats.maxMP) : 0f;
+            DrawBar(new Rect(rm.x + 15f, rm.yMax + 6f, 120f, 14f), (float)_hero.HP / _hero.Stats.maxHP, new Color(0.3f, 0.8f, 0.3f));
+            float ehf = (_hero.Stats.maxMP > 0) ? ((float)_hero.MP / _hero.Stats.maxMP) : 0f;
             DrawBar(new Rect(rm.x + 15f, rm.yMax + 24f, 120f, 10f), ehf, new Color(0.3f, 0.5f, 0.9f));
         }
 
@@ -1088,24 +1088,23 @@ namespace QuataZo.Combat
             DrawLevelUpBanner();
 
             float cw = GameManager.SW, ch = GameManager.SH;
-            Combatant hero = _hero, enemy = _enemy;
 
             // ---- enemy header (compact, top-center) ----
             float ew = 440f, ex = cw / 2 - ew / 2, ey = 22f;
             BPanel(new Rect(ex, ey, ew, 60));
-            GUI.Label(new Rect(ex + 14, ey + 6, ew - 28, 22), enemy.Name + "   ·   Lv " + enemy.Level, _bTitle);
+            GUI.Label(new Rect(ex + 14, ey + 6, ew - 28, 22), _enemy.Name + "   ·   Lv " + _enemy.Level, _bTitle);
             DrawAilChips(ex + ew - 14, ey + 8, _enemySt);
-            BBar(new Rect(ex + 14, ey + 32, ew - 28, 18), (float)enemy.HP / Mathf.Max(1, enemy.Stats.maxHP), new Color(0.82f, 0.22f, 0.22f), "HP  " + enemy.HP + " / " + enemy.Stats.maxHP);
+            BBar(new Rect(ex + 14, ey + 32, ew - 28, 18), (float)_enemy.HP / Mathf.Max(1, _enemy.Stats.maxHP), new Color(0.82f, 0.22f, 0.22f), "HP  " + _enemy.HP + " / " + _enemy.Stats.maxHP);
 
             // ---- hero block (bottom-left, HUD-style stacked bars) ----
             float hw = 300f, hh = 132f, hx = 24f, hy = ch - hh - 24f;
             BPanel(new Rect(hx, hy, hw, hh));
-            GUI.Label(new Rect(hx + 14, hy + 8, hw - 28, 22), hero.Name + "   ·   Lv " + hero.Level, _bTitle);
+            GUI.Label(new Rect(hx + 14, hy + 8, hw - 28, 22), _hero.Name + "   ·   Lv " + _hero.Level, _bTitle);
             DrawAilChips(hx + hw - 14, hy + 10, _heroSt);
             float bx = hx + 14, bw = hw - 28, by = hy + 36;
-            BBar(new Rect(bx, by, bw, 16), (float)hero.HP / Mathf.Max(1, hero.Stats.maxHP), new Color(0.82f, 0.22f, 0.22f), "HP  " + hero.HP + " / " + hero.Stats.maxHP);
-            BBar(new Rect(bx, by + 20, bw, 16), hero.Stats.maxMP > 0 ? (float)hero.MP / hero.Stats.maxMP : 0f, new Color(0.26f, 0.46f, 0.92f), "MP  " + hero.MP + " / " + hero.Stats.maxMP);
-            BBar(new Rect(bx, by + 40, bw, 14), (float)hero.XP / Mathf.Max(1, hero.XPToNext), new Color(0.86f, 0.7f, 0.22f), "XP  " + hero.XP + " / " + hero.XPToNext);
+            BBar(new Rect(bx, by, bw, 16), (float)_hero.HP / Mathf.Max(1, _hero.Stats.maxHP), new Color(0.82f, 0.22f, 0.22f), "HP  " + _hero.HP + " / " + _hero.Stats.maxHP);
+            BBar(new Rect(bx, by + 20, bw, 16), _hero.Stats.maxMP > 0 ? (float)_hero.MP / _hero.Stats.maxMP : 0f, new Color(0.26f, 0.46f, 0.92f), "MP  " + _hero.MP + " / " + _hero.Stats.maxMP);
+            BBar(new Rect(bx, by + 40, bw, 14), (float)_hero.XP / Mathf.Max(1, _hero.XPToNext), new Color(0.86f, 0.7f, 0.22f), "XP  " + _hero.XP + " / " + _hero.XPToNext);
             GUI.Label(new Rect(bx, by + 58, bw, 16), "◈ " + _party.Gold + "g   ·   Potions " + (_party.Potions + _party.GreaterPotions + _party.ManaPotions) + (_defending ? "   ·   GUARDING" : "") + BuffStr(), _bSmall);
 
             // ---- battle log (bottom-center) ----
@@ -1122,20 +1121,19 @@ namespace QuataZo.Combat
                 string head = _fled ? "ESCAPED" : (won ? "V I C T O R Y" : "D E F E A T E D");
                 Color hc = _fled ? new Color(0.85f, 0.85f, 0.6f) : (won ? new Color(1f, 0.84f, 0.42f) : new Color(0.95f, 0.4f, 0.4f));
                 if (_bBig == null) _bBig = new GUIStyle(_bTitle) { fontSize = 46, alignment = TextAnchor.MiddleCenter };
-                GUIStyle big = _bBig;
-                big.normal.textColor = hc;
+                _bBig.normal.textColor = hc;
                 float w = 480f, x = cw / 2 - w / 2, y = ch * 0.30f;
                 BPanel(new Rect(x, y, w, 78));
                 BRect(new Rect(x + 20, y + 62, w - 40, 2), hc);
-                GUI.Label(new Rect(x, y + 12, w, 54), head, big);
+                GUI.Label(new Rect(x, y + 12, w, 54), head, _bBig);
             }
 
             // ---- turn order (top-left) ----
             float qw = 210f, qh = 64f, qx = 24f, qy = 24f;
             BPanel(new Rect(qx, qy, qw, qh));
             GUI.Label(new Rect(qx + 12, qy + 5, qw - 20, 16), "TURN ORDER", _bSmall);
-            bool heroFirst = HeroSpeed() >= enemy.Stats.speed;
-            string[] names = heroFirst ? new[] { hero.Name, enemy.Name } : new[] { enemy.Name, hero.Name };
+            bool heroFirst = HeroSpeed() >= _enemy.Stats.speed;
+            string[] names = heroFirst ? new[] { _hero.Name, _enemy.Name } : new[] { _enemy.Name, _hero.Name };
             int[] order = heroFirst ? new[] { 1, 2 } : new[] { 2, 1 };
             for (int i = 0; i < 2; i++)
             {
