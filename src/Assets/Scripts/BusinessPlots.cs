@@ -152,7 +152,7 @@ namespace QuataZo.World
             int plotIdx = plotsUsed;
             if (worldShops != null)
             {
-                var sc = new Color(0.78f, 0.85f, 1f);
+                var visitorTint = new Color(0.78f, 0.85f, 1f);
                 int shown = 0;
                 foreach (var ws in worldShops.Values)
                 {
@@ -171,7 +171,7 @@ namespace QuataZo.World
                         go.transform.SetParent(root.transform);
                         go.transform.position = center;
                         var s = go.AddComponent<SpriteRenderer>();
-                        s.sprite = sp; s.sortingOrder = 0; s.color = sc; // tinted = not yours
+                        s.sprite = sp; s.sortingOrder = 0; s.color = visitorTint; // tinted = not yours
                     }
                     if (solid != null && marker != null)
                         for (int d = 1; d <= 4; d++)

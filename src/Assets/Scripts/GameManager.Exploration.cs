@@ -71,46 +71,46 @@ namespace QuataZo
                 // and the region banner at the top left.
                 if (rect.Overlaps(new Rect(SW - 264f, 0f, 264f, 200f))) y = 204f;
                 if (rect.Overlaps(new Rect(0f, 0f, 360f, 120f))) y = 124f;
-                if (_mmOn) { var mm2 = new Rect(SW - 240f, SH - 178f, 240f, 178f); if (new Rect(x - 100, y, 200, 20).Overlaps(mm2)) y = SH - 200f; }
+                if (_mmOn) { var minimap = new Rect(SW - 240f, SH - 178f, 240f, 178f); if (new Rect(x - 100, y, 200, 20).Overlaps(minimap)) y = SH - 200f; }
                 _pcQueue.Add((x, y, label));
             }
 
             // --- quest waypoint: the tracked objective's place, when it isn't on this screen ---
-            var q0 = Quests.Get(_party != null ? _party.TrackedQuest : "");
-            if (!string.IsNullOrEmpty(q0.Id) && Quests.IsActive(_party, q0.Id) && Quests.TargetFor(_party, q0, out string retScene, out Vector2 here, out bool coordsOk))
+            var tracked = Quests.Get(_party != null ? _party.TrackedQuest : "");
+            if (!string.IsNullOrEmpty(tracked.Id) && Quests.IsActive(_party, tracked.Id) && Quests.TargetFor(_party, tracked, out string targetScene, out Vector2 targetPos, out bool coordsOk))
             {
                 string curS = SceneManager.GetActiveScene().name;
                 Vector3 wt = default;
                 bool have = false;
                 string qlabel = null;
-                if (retScene == curS && coordsOk)
+                if (targetScene == curS && coordsOk)
                 {
-                    wt = new Vector3(here.x, here.y, 0f); qlabel = "◆ QUEST"; have = true;
+                    wt = new Vector3(targetPos.x, targetPos.y, 0f); qlabel = "◆ QUEST"; have = true;
                 }
-                else if (retScene != curS)
+                else if (targetScene != curS)
                 {
                     // Regions reached through a neighbour: point at the neighbour's portal
                     // when no portal leads straight there.
-                    string[] via = retScene == "Rivermoot" ? new[] { "Greenwood" }
-                                 : retScene == "Duskmoor" ? new[] { "Rivermoot", "Greenwood" }
-                                 : retScene == "Mirefen" ? new[] { "Sunmeadow" }
-                                 : retScene == "Ashfall" ? new[] { "Ironpeak" }
+                    string[] via = targetScene == "Rivermoot" ? new[] { "Greenwood" }
+                                 : targetScene == "Duskmoor" ? new[] { "Rivermoot", "Greenwood" }
+                                 : targetScene == "Mirefen" ? new[] { "Sunmeadow" }
+                                 : targetScene == "Ashfall" ? new[] { "Ironpeak" }
                                  : new string[0];
-                    ScenePortal gotTo = null, fallback = null;
+                    ScenePortal towards = null, fallback = null;
                     var viaPortals = new ScenePortal[via.Length];
                     foreach (var p in _portals)
                     {
                         if (p == null) continue;
-                        if (p.TargetScene == retScene) { gotTo = p; break; }
+                        if (p.TargetScene == targetScene) { towards = p; break; }
                         for (int v = 0; v < via.Length; v++)
                             if (p.TargetScene == via[v]) viaPortals[v] = p;
                         if (p.TargetScene == "NewWorld") fallback = p;
                     }
-                    if (gotTo == null)
+                    if (towards == null)
                         foreach (var vp in viaPortals)
-                            if (vp != null) { gotTo = vp; break; }
-                    if (gotTo == null) gotTo = fallback;
-                    if (gotTo != null) { wt = gotTo.transform.position; qlabel = "◆ QUEST → " + (RegionDisplayName(retScene) ?? retScene).ToUpperInvariant(); have = true; }
+                            if (vp != null) { towards = vp; break; }
+                    if (towards == null) towards = fallback;
+                    if (towards != null) { wt = towards.transform.position; qlabel = "◆ QUEST → " + (RegionDisplayName(targetScene) ?? targetScene).ToUpperInvariant(); have = true; }
                 }
                 if (have)
                 {
@@ -125,7 +125,7 @@ namespace QuataZo
                     var qr = new Rect(x - 100, y, 200, 20);
                     if (qr.Overlaps(new Rect(SW - 264f, 0f, 264f, 200f))) y = 204f;
                     if (qr.Overlaps(new Rect(0f, 0f, 360f, 120f))) y = 124f;
-                    if (_mmOn) { var mm2 = new Rect(SW - 240f, SH - 178f, 240f, 178f); if (new Rect(x - 100, y, 200, 20).Overlaps(mm2)) y = SH - 200f; }
+                    if (_mmOn) { var minimap = new Rect(SW - 240f, SH - 178f, 240f, 178f); if (new Rect(x - 100, y, 200, 20).Overlaps(minimap)) y = SH - 200f; }
                     _pcQueue.Add((x, y, qlabel));
                 }
             }
@@ -551,14 +551,14 @@ namespace QuataZo
             {
                 for (int i = 0; i < 18; i++)
                 {
-                    Vector2 off = new Vector2(home.x + (float)(rng.NextDouble() * 2 - 1) * rx,
+                    Vector2 spot = new Vector2(home.x + (float)(rng.NextDouble() * 2 - 1) * rx,
                                                home.y + (float)(rng.NextDouble() * 2 - 1) * ry);
-                    if (!IsWalkablePainted(off)) continue;
+                    if (!IsWalkablePainted(spot)) continue;
                     bool nearWarp = false;
                     foreach (var d in FindObjectsByType<DoorWarp>(FindObjectsSortMode.None))
-                        if (((Vector2)d.transform.position - off).sqrMagnitude < 4f) { nearWarp = true; break; }
+                        if (((Vector2)d.transform.position - spot).sqrMagnitude < 4f) { nearWarp = true; break; }
                     if (nearWarp) continue;
-                    var c = _ground.WorldToCell(off);
+                    var c = _ground.WorldToCell(spot);
                     return new Vector3(c.x + 0.5f, c.y + 0.5f, 0f);
                 }
                 return home;

@@ -361,17 +361,17 @@ namespace QuataZo
                     var go = new GameObject("Infest_" + q.Id + "_" + i);
                     go.AddComponent<SpriteRenderer>();
                     go.transform.localScale = Vector3.one * FieldScale(q.Kind);
-                    var mm = go.AddComponent<OverworldEnemy>();
-                    mm.CreateCombatant = create;
-                    mm.Kind = q.Kind;
-                    mm.DisplayLevel = enemy.Level;
-                    mm.BadgeText = "◈ Lv " + enemy.Level;
-                    mm.wanderRadius = 1.6f; mm.triggerDistance = 0.8f;
-                    mm.IsWalkable = IsWalkablePainted;
-                    mm.Init(new Vector2(p.x, p.y), sprite, _player, OnEnemyContact);
-                    if (frames != null && frames.Length > 0) mm.SetAnimation(frames, enemy.PortraitFps > 0f ? enemy.PortraitFps : 6f);
-                    _enemies.Add(mm);
-                    _infest.Add((q.Id, mm));
+                    var foe = go.AddComponent<OverworldEnemy>();
+                    foe.CreateCombatant = create;
+                    foe.Kind = q.Kind;
+                    foe.DisplayLevel = enemy.Level;
+                    foe.BadgeText = "◈ Lv " + enemy.Level;
+                    foe.wanderRadius = 1.6f; foe.triggerDistance = 0.8f;
+                    foe.IsWalkable = IsWalkablePainted;
+                    foe.Init(new Vector2(p.x, p.y), sprite, _player, OnEnemyContact);
+                    if (frames != null && frames.Length > 0) foe.SetAnimation(frames, enemy.PortraitFps > 0f ? enemy.PortraitFps : 6f);
+                    _enemies.Add(foe);
+                    _infest.Add((q.Id, foe));
                 }
             }
         }

@@ -130,16 +130,16 @@ namespace QuataZo
             DrawRect(new Rect(0, 0, SW, SH), new Color(0, 0, 0, 0.80f));
 
             // 840x600 panel.
-            const float pw = 840, phd = 600;
-            float px = SW / 2f - pw / 2f, py = SH / 2f - phd / 2f;
-            DrawPanel(new Rect(px, py, pw, phd), new Color(0.11f, 0.10f, 0.09f, .99f), new Color(0.78f, 0.60f, 0.26f));
+            const float pw = 840, ph = 600;
+            float px = SW / 2f - pw / 2f, py = SH / 2f - ph / 2f;
+            DrawPanel(new Rect(px, py, pw, ph), new Color(0.11f, 0.10f, 0.09f, .99f), new Color(0.78f, 0.60f, 0.26f));
             GUI.Label(new Rect(px, py + 12, pw, 34), "❖   I N V E N T O R Y   ❖", _invTitle);
             DrawRect(new Rect(px + 26, py + 50, pw - 52, 2f), new Color(0.60f, 0.45f, 0.20f, .85f));
 
             // Left column: character summary.
             float lx = px + 24, ly = py + 64;
             const float leftW = 244;
-            DrawPanel(new Rect(lx, ly, leftW, phd - 96), new Color(0.06f, 0.06f, 0.07f, .7f), new Color(0.42f, 0.34f, 0.17f));
+            DrawPanel(new Rect(lx, ly, leftW, ph - 96), new Color(0.06f, 0.06f, 0.07f, .7f), new Color(0.42f, 0.34f, 0.17f));
 
             // The hero's sprite — same art you see in the world, front and centre.
             Rect card = new Rect(lx + leftW/2f - 48, ly + 14, 96, 116);
@@ -161,12 +161,12 @@ namespace QuataZo
             DrawBar(new Rect(rx, by + 22, barW, 16), hero.Stats.maxMP > 0 ? (float)hero.MP / hero.Stats.maxMP : 0, new Color(0.26f, 0.46f, 0.92f), "MP  " + hero.MP + "/" + hero.Stats.maxMP);
             DrawBar(new Rect(rx, by + 44, barW, 16), (float)hero.XP / Mathf.Max(1, hero.XPToNext), new Color(0.86f, 0.70f, 0.22f), "XP  " + hero.XP + "/" + hero.XPToNext);
 
-            float rows = by + 74;
-            GUI.Label(new Rect(rx, rows,      barW, 20), "ATK  " + hero.Stats.attack + (p.EquipAtk > 0 ? "  (+" + p.EquipAtk + ")" : ""), _invText);
-            GUI.Label(new Rect(rx, rows + 20, barW, 20), "DEF  " + hero.Stats.defense + (p.EquipDef > 0 ? "  (+" + p.EquipDef + ")" : ""), _invText);
-            GUI.Label(new Rect(rx, rows + 40, barW, 20), "SPD  " + hero.Stats.speed + (p.EquipSpd > 0 ? " (+" + p.EquipSpd + ")" : "") + "   MAG  " + hero.Stats.magic + (p.EquipMag > 0 ? " (+" + p.EquipMag + ")" : ""), _invText);
-            GUI.Label(new Rect(rx, rows + 66, barW, 22), "◈  " + p.Gold + " gold", _invGold);
-            GUI.Label(new Rect(rx, rows + 90, barW, 18), "Smithing Lv " + p.SmithLevel + "      Alchemy Lv " + p.AlchemyLevel, _invSmall);
+            float statsY = by + 74;
+            GUI.Label(new Rect(rx, statsY,      barW, 20), "ATK  " + hero.Stats.attack + (p.EquipAtk > 0 ? "  (+" + p.EquipAtk + ")" : ""), _invText);
+            GUI.Label(new Rect(rx, statsY + 20, barW, 20), "DEF  " + hero.Stats.defense + (p.EquipDef > 0 ? "  (+" + p.EquipDef + ")" : ""), _invText);
+            GUI.Label(new Rect(rx, statsY + 40, barW, 20), "SPD  " + hero.Stats.speed + (p.EquipSpd > 0 ? " (+" + p.EquipSpd + ")" : "") + "   MAG  " + hero.Stats.magic + (p.EquipMag > 0 ? " (+" + p.EquipMag + ")" : ""), _invText);
+            GUI.Label(new Rect(rx, statsY + 66, barW, 22), "◈  " + p.Gold + " gold", _invGold);
+            GUI.Label(new Rect(rx, statsY + 90, barW, 18), "Smithing Lv " + p.SmithLevel + "      Alchemy Lv " + p.AlchemyLevel, _invSmall);
 
             // ------------------------------------------------ Equipped slot board.
             float erx = lx + leftW + 18;   // right column starts here
@@ -186,17 +186,17 @@ namespace QuataZo
             for (int s = 0; s < 10; s++)
             {
                 float sgx = erx + (s < 5 ? 0 : sgW + 16);
-                float sy2 = sgy + (s % 5) * sgH;
+                float slotY = sgy + (s % 5) * sgH;
                 var slotWare = p.Equipped[s];
-                DrawRect(new Rect(sgx, sy2, sgW, sgH - 3), new Color(0.05f, 0.05f, 0.06f, .60f));
-                GUI.Label(new Rect(sgx + 4, sy2, 52, sgH), slotNames[s], _invSmall);
+                DrawRect(new Rect(sgx, slotY, sgW, sgH - 3), new Color(0.05f, 0.05f, 0.06f, .60f));
+                GUI.Label(new Rect(sgx + 4, slotY, 52, sgH), slotNames[s], _invSmall);
                 if (slotWare != null)
                 {
-                    GUI.Label(new Rect(sgx + 56, sy2, sgW - 80, sgH), slotWare.Value.Name, Styled(RarityColor(slotWare.Value.Name)));
-                    if (GUI.Button(new Rect(sgx + sgW - 22, sy2, 20, sgH - 4), "✕", _invBtn)) removeIdx = s;
+                    GUI.Label(new Rect(sgx + 56, slotY, sgW - 80, sgH), slotWare.Value.Name, Styled(RarityColor(slotWare.Value.Name)));
+                    if (GUI.Button(new Rect(sgx + sgW - 22, slotY, 20, sgH - 4), "✕", _invBtn)) removeIdx = s;
                 }
                 else
-                    GUI.Label(new Rect(sgx + 56, sy2, sgW - 60, sgH), "—", _invSmall);
+                    GUI.Label(new Rect(sgx + 56, slotY, sgW - 60, sgH), "—", _invSmall);
             }
             float botY = sgy + 5 * sgH + 10;
 
@@ -237,7 +237,7 @@ namespace QuataZo
             // -------------------------------------------------- Materials + Consumables side-by-side.
             float matTop = bagArea.yMax + 12;
             float matW   = erw / 2f - 6;
-            float infoY  = py + phd - 40;
+            float infoY  = py + ph - 40;
             GUI.Label(new Rect(erx, matTop, matW, 20), "MATERIALS", _invHead);
             int matRows = 0; foreach (var kvp in p.Materials) if (kvp.Value > 0) matRows++;
             Rect matArea = new Rect(erx, matTop + 22, matW, infoY - (matTop + 22));
@@ -282,7 +282,7 @@ namespace QuataZo
             }
 
             // ------------------------------------------------ Help line + close hint.
-            GUI.Label(new Rect(px, py + phd - 26, pw, 20), "[ I ] / [ Esc ] close      •      Equip to wear (look changes!)      •      Sell here for 70%", new GUIStyle(_invSmall) { alignment = TextAnchor.MiddleCenter });
+            GUI.Label(new Rect(px, py + ph - 26, pw, 20), "[ I ] / [ Esc ] close      •      Equip to wear (look changes!)      •      Sell here for 70%", new GUIStyle(_invSmall) { alignment = TextAnchor.MiddleCenter });
             // Draw the tooltip now, after every panel, so it overlaps the equipped/materials panels.
             if (hoverIdx >= 0 && hoverIdx < p.Wares.Count) DrawItemTooltip(p.Wares[hoverIdx], mse, p);
 

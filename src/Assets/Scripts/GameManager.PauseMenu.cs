@@ -84,7 +84,7 @@ namespace QuataZo
             _menu = Menu.None;
             _encounterFlashUntil = Time.unscaledTime + 0.25f;
             _overworld.enabled = false;
-            foreach (var f0 in _enemies) if (f0 != null) f0.enabled = false;
+            foreach (var f in _enemies) if (f != null) f.enabled = false;
             if (!string.IsNullOrEmpty(battleMusicTrack)) AudioManager.Instance.PlayMusic(battleMusicTrack);
             _battle.enabled = true;
             _battle.SetPet(Pets.BuildCompanion(_party));

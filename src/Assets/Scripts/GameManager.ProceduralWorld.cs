@@ -306,13 +306,13 @@ namespace QuataZo
             else
             {
                 // 2) LPC sprite sheet (fallback)
-                Sprite[] s, w, a, d;
-                if (LpcArt.TryLoadWalk("Sprites/Hero2", out s, out w, out a, out d, LpcArt.HeroCols, LpcArt.HeroRows))
+                Sprite[] up, left, down, right;
+                if (LpcArt.TryLoadWalk("Sprites/Hero2", out up, out left, out down, out right, LpcArt.HeroCols, LpcArt.HeroRows))
                 {
                     Destroy(doll);
                     spriteObj.transform.localScale = Vector3.one * 1.3f;
                     SpriteWalkAnimator anim = spriteObj.AddComponent<SpriteWalkAnimator>();
-                    anim.Setup(sr, s, w, a, d, 8f);
+                    anim.Setup(sr, up, left, down, right, 8f);
                     _playerAnim = anim;
                     Debug.Log("QuataZo: using LPC hero sprite sheet.");
                 }

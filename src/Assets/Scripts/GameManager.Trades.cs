@@ -20,9 +20,9 @@ public partial class GameManager : MonoBehaviour
         GUILayout.Space(10);
         if (GUILayout.Button($"Buy Potion  —  {PotionPrice}g", _invBtn) && _party.Gold >= PotionPrice)
         { _party.Gold -= PotionPrice; _party.Potions++; }
-        const int dozenPrice = 50;
-        if (GUILayout.Button($"Buy 5 Potions  —  {dozenPrice}g", _invBtn) && _party.Gold >= dozenPrice)
-        { _party.Gold -= dozenPrice; _party.Potions += 5; }
+        const int fivePotionsPrice = 50;
+        if (GUILayout.Button($"Buy 5 Potions  —  {fivePotionsPrice}g", _invBtn) && _party.Gold >= fivePotionsPrice)
+        { _party.Gold -= fivePotionsPrice; _party.Potions += 5; }
         if (GUILayout.Button("Buy Scroll of Passage  —  60g   (T warps you to Town)", _invBtn) && _party.Gold >= 60)
         { _party.Gold -= 60; _party.PassageScrolls++; }
         GUILayout.Label($"Scrolls of Passage owned:  {_party.PassageScrolls}", _invSmall);

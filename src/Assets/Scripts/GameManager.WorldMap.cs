@@ -72,11 +72,11 @@ namespace QuataZo
             Color path = new Color(0.75f, 0.62f, 0.35f, 0.55f);
             foreach (var pr in new[] { new[] { 4, 1 }, new[] { 4, 3 }, new[] { 4, 5 }, new[] { 4, 6 }, new[] { 4, 7 }, new[] { 4, 10 }, new[] { 5, 2 }, new[] { 3, 0 }, new[] { 6, 9 }, new[] { 2, 8 } })
             {
-                Vector2 p = regions[pr[0]].r.center, q2 = regions[pr[1]].r.center;
-                int n = Mathf.Max(8, Mathf.RoundToInt(Vector2.Distance(p, q2) / 9f));
+                Vector2 p = regions[pr[0]].r.center, q = regions[pr[1]].r.center;
+                int n = Mathf.Max(8, Mathf.RoundToInt(Vector2.Distance(p, q) / 9f));
                 for (int t = 0; t <= n; t++)
                 {
-                    Vector2 v = Vector2.Lerp(p, q2, t / (float)n);
+                    Vector2 v = Vector2.Lerp(p, q, t / (float)n);
                     bool onCard = false;
                     foreach (var w in regions) if (w.r.Contains(v)) { onCard = true; break; }
                     if (onCard) continue;  // hide dots hidden behind card fills
@@ -135,26 +135,26 @@ namespace QuataZo
                   string.Join(", ", names.GetRange(0, Mathf.Min(4, names.Count))) +
                   (names.Count > 4 ? " +" + (names.Count - 4) : "")
                 : "◉ you are alone in the realm";
-            Rect online2 = new Rect(panel.x + 20, panel.yMax - 96, panel.width - 40, 44);
-            DrawPanel(online2, new Color(0.08f, 0.07f, 0.06f, 0.95f), new Color(0.45f, 0.36f, 0.2f));
-            GUI.Label(new Rect(online2.x + 10, online2.y + 4, online2.width - 20, 17), online,
+            Rect onlinePanel = new Rect(panel.x + 20, panel.yMax - 96, panel.width - 40, 44);
+            DrawPanel(onlinePanel, new Color(0.08f, 0.07f, 0.06f, 0.95f), new Color(0.45f, 0.36f, 0.2f));
+            GUI.Label(new Rect(onlinePanel.x + 10, onlinePanel.y + 4, onlinePanel.width - 20, 17), online,
                 Styled(names.Count > 0 ? new Color(0.5f, 0.95f, 0.55f) : new Color(0.75f, 0.7f, 0.6f)));
             var boss = CoopClient.Instance.Boss;
             if (boss != null && !string.IsNullOrEmpty(boss.name))
             {
                 if (boss.defeated)
-                    GUI.Label(new Rect(online2.x + 10, online2.y + 22, online2.width - 20, 17),
+                    GUI.Label(new Rect(onlinePanel.x + 10, onlinePanel.y + 22, onlinePanel.width - 20, 17),
                         "☠ " + boss.name + " lies slain — the next terror stirs in " + Mathf.Max(1, Mathf.RoundToInt(boss.nextInHours)) + "h", _invSmall);
                 else
                 {
                     float bf = boss.maxHP > 0 ? boss.hp / (float)boss.maxHP : 0f;
-                    GUI.Label(new Rect(online2.x + 10, online2.y + 22, 240, 17), "♦ " + boss.name + "  (rift in Town)", _invSmall);
-                    DrawBar(new Rect(online2.x + 254, online2.y + 24, online2.width - 268, 13), bf,
+                    GUI.Label(new Rect(onlinePanel.x + 10, onlinePanel.y + 22, 240, 17), "♦ " + boss.name + "  (rift in Town)", _invSmall);
+                    DrawBar(new Rect(onlinePanel.x + 254, onlinePanel.y + 24, onlinePanel.width - 268, 13), bf,
                         new Color(0.62f, 0.20f, 0.62f), Mathf.RoundToInt(bf * 100) + "%  realm boss");
                 }
             }
             else
-                GUI.Label(new Rect(online2.x + 10, online2.y + 22, online2.width - 20, 17),
+                GUI.Label(new Rect(onlinePanel.x + 10, onlinePanel.y + 22, onlinePanel.width - 20, 17),
                     "♦ realm boss: connecting…", _invSmall);
 
             GUI.Label(new Rect(panel.x + 20, panel.yMax - 46, panel.width - 40, 20),

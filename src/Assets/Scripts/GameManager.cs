@@ -163,8 +163,8 @@ namespace QuataZo
             if (!string.IsNullOrEmpty(musicTrack)) AudioManager.Instance.PlayMusic(musicTrack);
             _bannerText = RegionDisplayName(SceneManager.GetActiveScene().name);
             if (_bannerText != null) _bannerUntil = Time.unscaledTime + 4f;
-            var deedMsg = Rivals.TickPressure(_party);
-            if (deedMsg != null) Toast(deedMsg, 5f);
+            var marketNews = Rivals.TickPressure(_party);
+            if (marketNews != null) Toast(marketNews, 5f);
             foreach (var q in Quests.OnVisitScene(_party, SceneManager.GetActiveScene().name))
                 Toast("◈ " + q, 4.5f);
             // Tell the hero about the world boss: spoils waiting to be claimed, or a

@@ -148,22 +148,22 @@ namespace QuataZo
             var rsVals = new int[p.RivalStrength.Count];
             int ri = 0;
             foreach (var kv in p.RivalStrength) { rsIds[ri]=kv.Key; rsVals[ri]=kv.Value; ri++; }
-            var rsaIds = new string[p.RivalSabTicks.Count];
-            var rsaT = new string[p.RivalSabTicks.Count];
-            int rsi = 0;
-            foreach (var kv in p.RivalSabTicks) { rsaIds[rsi]=kv.Key; rsaT[rsi]=kv.Value.ToString(); rsi++; }
-            var rsbIds = new string[p.RivalWrathUntil.Count];
-            var rsbT = new string[p.RivalWrathUntil.Count];
-            int rbi = 0;
-            foreach (var kv in p.RivalWrathUntil) { rsbIds[rbi]=kv.Key; rsbT[rbi]=kv.Value.ToString(); rbi++; }
+            var sabIds = new string[p.RivalSabTicks.Count];
+            var sabTicks = new string[p.RivalSabTicks.Count];
+            int si = 0;
+            foreach (var kv in p.RivalSabTicks) { sabIds[si]=kv.Key; sabTicks[si]=kv.Value.ToString(); si++; }
+            var wrathIds = new string[p.RivalWrathUntil.Count];
+            var wrathTicks = new string[p.RivalWrathUntil.Count];
+            int wi = 0;
+            foreach (var kv in p.RivalWrathUntil) { wrathIds[wi]=kv.Key; wrathTicks[wi]=kv.Value.ToString(); wi++; }
 
             // Camp animals: every owned creature, active index relative to this list
-            var pIds = new string[p.Pets.Count];
+            var pKinds = new string[p.Pets.Count];
             var pNames = new string[p.Pets.Count];
             var pKills = new int[p.Pets.Count];
             for (int i = 0; i < p.Pets.Count; i++)
             {
-                pIds[i] = p.Pets[i].Kind;
+                pKinds[i] = p.Pets[i].Kind;
                 pNames[i] = p.Pets[i].Name;
                 pKills[i] = p.Pets[i].Kills;
             }
@@ -219,14 +219,14 @@ namespace QuataZo
                 passageScrolls = p.PassageScrolls,
                 rivalStrIds    = rsIds,
                 rivalStrVals   = rsVals,
-                rivalSabIds    = rsaIds,
-                rivalSabTicks  = rsaT,
-                rivalWrathIds  = rsbIds,
-                rivalWrathTicks = rsbT,
+                rivalSabIds    = sabIds,
+                rivalSabTicks  = sabTicks,
+                rivalWrathIds  = wrathIds,
+                rivalWrathTicks = wrathTicks,
                 petKind  = p.PetKind,
                 petName  = p.PetName,
                 petKills = p.PetKills,
-                petKinds  = pIds,
+                petKinds  = pKinds,
                 petNames  = pNames,
                 petKillsAll = pKills,
                 activePet = p.ActivePet

@@ -73,13 +73,13 @@ namespace QuataZo
         public static void DrawPanel(Rect r, Color bg, Color border)
         {
             Ensure();
-            var a = GUI.color;
+            var prev = GUI.color;
             GUI.color = bg; GUI.DrawTexture(new Rect(r.x + 2f, r.y + 2f, r.width - 4f, r.height - 4f), _px);
             GUI.color = new Color(1f, 1f, 1f, 0.05f); // cheap top sheen
             GUI.DrawTexture(new Rect(r.x + 4f, r.y + 4f, r.width - 8f, 1f), _px);
             GUI.color = new Color(0f, 0f, 0f, 0.25f);
             GUI.DrawTexture(new Rect(r.x + 4f, r.yMax - 5f, r.width - 8f, 1f), _px);
-            GUI.color = a;
+            GUI.color = prev;
             // Frame, drawn on top: a tint template recoloured by the border colour.
             GUI.DrawTexture(r, _frame, ScaleMode.StretchToFill, true, 0f, border,
                             new Vector4(9f, 9f, 9f, 9f), 0f);

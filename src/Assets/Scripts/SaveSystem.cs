@@ -166,9 +166,9 @@ namespace QuataZo
         {
             var d = Load(slot);
             if (d == null) return null;
-            int kinds = d.bizKinds != null ? d.bizKinds.Length : 0;
+            int shops = d.bizKinds != null ? d.bizKinds.Length : 0;
             int quests = d.questsDone != null ? d.questsDone.Length : 0;
-            return $"Lv {d.level}   ·   {d.gold}g   ·   {kinds} shops   ·   {quests} quests";
+            return $"Lv {d.level}   ·   {d.gold}g   ·   {shops} shops   ·   {quests} quests";
         }
     }
 }

@@ -632,18 +632,18 @@ namespace QuataZo.Combat
 
 
             // enemy (idle sway + attack lunge)
-            Rect eba = new Rect(GameManager.SW - 200f - 60f, 60f, 200f, 200f);
-            _enemyCenter = new Vector2(eba.center.x, eba.y + 30f);
+            Rect enemyBox = new Rect(GameManager.SW - 200f - 60f, 60f, 200f, 200f);
+            _enemyCenter = new Vector2(enemyBox.center.x, enemyBox.y + 30f);
             Sprite spr = _enemy.Portrait;
             bool hasFrames = _enemy.PortraitFrames != null && _enemy.PortraitFrames.Length != 0;
             if (hasFrames)
             {
-                float eps = (_enemy.PortraitFps > 0f) ? _enemy.PortraitFps : 6f;
-                int eframe = Mathf.FloorToInt(Time.unscaledTime * eps) % _enemy.PortraitFrames.Length;
+                float efps = (_enemy.PortraitFps > 0f) ? _enemy.PortraitFps : 6f;
+                int eframe = Mathf.FloorToInt(Time.unscaledTime * efps) % _enemy.PortraitFrames.Length;
                 if (_enemy.PortraitFrames[eframe] != null) spr = _enemy.PortraitFrames[eframe];
             }
             float sway = hasFrames ? (Mathf.Sin(Time.unscaledTime * 2f) * 8f) : 0f; // sprites: sway via code; Kenney portraits already bob
-            Rect eRect = new Rect(eba.x, eba.y + sway, 200f, 200f);
+            Rect eRect = new Rect(enemyBox.x, enemyBox.y + sway, 200f, 200f);
             float eAtk = Time.unscaledTime - _enemyAnimStart;
             if (eAtk >= 0f && eAtk < 0.5f)
             {
@@ -664,7 +664,7 @@ namespace QuataZo.Combat
                 if (_enemyDeathTime < 0f) _enemyDeathTime = Time.unscaledTime;
                 int df = Mathf.Min(_enemy.DeathFrames.Length - 1, Mathf.FloorToInt((Time.unscaledTime - _enemyDeathTime) / 0.15f));
                 if (_enemy.DeathFrames[df] != null) spr = _enemy.DeathFrames[df];
-                eRect = new Rect(eba.x, eba.y, 200f, 200f);
+                eRect = new Rect(enemyBox.x, enemyBox.y, 200f, 200f);
             }
             if (spr != null)
             {
@@ -678,8 +678,8 @@ namespace QuataZo.Combat
                 Texture2D etex = Art.GetTexture(EnemyKey(_enemy.Name));    // Kenney portrait fallback
                 if (etex != null) GUI.DrawTexture(ShakeRect(eRect, _enemyHitTime), etex, ScaleMode.ScaleToFit, true);
             }
-            GUI.Label(new Rect(eba.x, eba.y - 24f, 200f, 22f), $"{_enemy.Name}  Lv {_enemy.Level}", _bSmall);
-            DrawBar(new Rect(eba.x + 30f, eba.yMax - 6f, 140f, 16f), (float)_enemy.HP / _enemy.Stats.maxHP, new Color(0.85f, 0.2f, 0.2f));
+            GUI.Label(new Rect(enemyBox.x, enemyBox.y - 24f, 200f, 22f), $"{_enemy.Name}  Lv {_enemy.Level}", _bSmall);
+            DrawBar(new Rect(enemyBox.x + 30f, enemyBox.yMax - 6f, 140f, 16f), (float)_enemy.HP / _enemy.Stats.maxHP, new Color(0.85f, 0.2f, 0.2f));
 
             // the pet stands beside the hero and lunges at the foe
             if (_pet != null)
@@ -713,8 +713,8 @@ namespace QuataZo.Combat
                 _heroPortrait = LpcArt.LoadFrame("Sprites/Hero2", 10, 0, LpcArt.HeroCols, LpcArt.HeroRows);
                 _heroPortraitTried = true;
             }
-            Rect rm = new Rect(GameManager.SW - 150f - 400f, GameManager.SH - 150f - 150f, 150f, 150f);
-            _heroCenter = new Vector2(rm.center.x, rm.y + 20f);
+            Rect heroBox = new Rect(GameManager.SW - 150f - 400f, GameManager.SH - 150f - 150f, 150f, 150f);
+            _heroCenter = new Vector2(heroBox.center.x, heroBox.y + 20f);
             Sprite hSpr = _heroPortrait;
             Vector2 lunge = Vector2.zero;
             if (_heroAnim == HeroAnim.Slash)
@@ -740,20 +740,20 @@ namespace QuataZo.Combat
                 }
             }
             // slash: bigger cell so the swing reads at portrait size, foot held put
-            Rect hmr;
+            Rect heroRect;
             if (_heroAnim == HeroAnim.Slash && _heroSlash != null)
-                hmr = new Rect(rm.x - 55f + lunge.x, rm.yMax - 240f + 30f + lunge.y, 240f, 240f);
+                heroRect = new Rect(heroBox.x - 55f + lunge.x, heroBox.yMax - 240f + 30f + lunge.y, 240f, 240f);
             else
-                hmr = new Rect(rm.x + lunge.x, rm.y + lunge.y, 150f, 150f);
-            if (hSpr != null) DrawSpriteFX(hmr, hSpr, _heroHitTime);
+                heroRect = new Rect(heroBox.x + lunge.x, heroBox.y + lunge.y, 150f, 150f);
+            if (hSpr != null) DrawSpriteFX(heroRect, hSpr, _heroHitTime);
             else
             {
                 Texture2D htex = Art.GetTexture("hero"); // Kenney portrait fallback
-                if (htex != null) GUI.DrawTexture(ShakeRect(hmr, _heroHitTime), htex, ScaleMode.ScaleToFit, true);
+                if (htex != null) GUI.DrawTexture(ShakeRect(heroRect, _heroHitTime), htex, ScaleMode.ScaleToFit, true);
             }
-            DrawBar(new Rect(rm.x + 15f, rm.yMax + 6f, 120f, 14f), (float)_hero.HP / _hero.Stats.maxHP, new Color(0.3f, 0.8f, 0.3f));
-            float ehf = (_hero.Stats.maxMP > 0) ? ((float)_hero.MP / _hero.Stats.maxMP) : 0f;
-            DrawBar(new Rect(rm.x + 15f, rm.yMax + 24f, 120f, 10f), ehf, new Color(0.3f, 0.5f, 0.9f));
+            DrawBar(new Rect(heroBox.x + 15f, heroBox.yMax + 6f, 120f, 14f), (float)_hero.HP / _hero.Stats.maxHP, new Color(0.3f, 0.8f, 0.3f));
+            float mpFrac = (_hero.Stats.maxMP > 0) ? ((float)_hero.MP / _hero.Stats.maxMP) : 0f;
+            DrawBar(new Rect(heroBox.x + 15f, heroBox.yMax + 24f, 120f, 10f), mpFrac, new Color(0.3f, 0.5f, 0.9f));
         }
 
         // ---------- combat FX ----------
@@ -969,8 +969,8 @@ namespace QuataZo.Combat
         private void DrawLevelUpBanner()
         {
             if (Time.unscaledTime > _levelUpUntil) return;
-            float age = _levelUpUntil - Time.unscaledTime;      // time remaining
-            float t = Mathf.Clamp01((2.2f - age) / FlashTime);  // 0..1 as it appears
+            float remaining = _levelUpUntil - Time.unscaledTime;
+            float t = Mathf.Clamp01((2.2f - remaining) / FlashTime);  // 0..1 as it appears
             float offsetY = (1f - t) * 28f;                     // slides in from above
             if (_bnrTex == null) { _bnrTex = new Texture2D(1, 1); _bnrTex.SetPixel(0, 0, Color.white); _bnrTex.Apply(); }
             float w = 540f, h = 72f;

@@ -203,8 +203,8 @@ namespace QuataZo.World
             }
             if (_player != null)
             {
-                Vector3 dA = _player.position - _lastPlayerPos;
-                float speed = dA.magnitude / Mathf.Max(dt, 0.0001f);
+                Vector3 moved = _player.position - _lastPlayerPos;
+                float speed = moved.magnitude / Mathf.Max(dt, 0.0001f);
                 _lastPlayerPos = _player.position;
                 _lastSpeed = speed;
                 if (speed > 3.4f && Time.time >= _nextPuff)
@@ -298,11 +298,11 @@ namespace QuataZo.World
                         if (t == null) continue;
                         Vector3Int c0 = t.WorldToCell(cam.transform.position - new Vector3(hw, hh, 0));
                         Vector3Int c1 = t.WorldToCell(cam.transform.position + new Vector3(hw, hh, 0));
-                        for (int x = c0.y; x <= c1.y && _lavaCells.Count < 40; x++)
-                        for (int y = c0.x; y <= c1.x && _lavaCells.Count < 40; y++)
+                        for (int y = c0.y; y <= c1.y && _lavaCells.Count < 40; y++)
+                        for (int x = c0.x; x <= c1.x && _lavaCells.Count < 40; x++)
                         {
-                            TileBase tb = t.GetTile(new Vector3Int(y, x, 0));
-                            if (tb != null && tb.name.Contains("Lava")) _lavaCells.Add(t.GetCellCenterWorld(new Vector3Int(y, x, 0)));
+                            TileBase tb = t.GetTile(new Vector3Int(x, y, 0));
+                            if (tb != null && tb.name.Contains("Lava")) _lavaCells.Add(t.GetCellCenterWorld(new Vector3Int(x, y, 0)));
                         }
                     }
                 }
@@ -414,9 +414,9 @@ namespace QuataZo.World
                     GUI.DrawTexture(new Rect(0, 0, sw, sh), _px);
                 }
                 // Fuentes de luz cálida extra (antorchas de mazmorra): un casco ámbar pequeño.
-                foreach (var sp3 in _glowSpots)
+                foreach (var spot in _glowSpots)
                 {
-                    Vector3 gp = cam.WorldToScreenPoint(sp3);
+                    Vector3 gp = cam.WorldToScreenPoint(spot);
                     if (gp.z < 0f) continue;
                     float gx = gp.x / s, gy = (Screen.height - gp.y) / s;
                     float gr = 3.0f * ppu;
@@ -467,9 +467,9 @@ namespace QuataZo.World
                         GUI.DrawTexture(new Rect(0, 0, sw, sh), _px);
                     }
                     // Otras fuentes de luz (antorchas del pueblo, braseros): un casco cálido cada una.
-                    foreach (var sp3 in _glowSpots)
+                    foreach (var spot in _glowSpots)
                     {
-                        Vector3 gp = cam.WorldToScreenPoint(sp3 + new Vector3(0, 0.2f, 0));
+                        Vector3 gp = cam.WorldToScreenPoint(spot + new Vector3(0, 0.2f, 0));
                         if (gp.z < 0f) continue;
                         float gx = gp.x / s, gy = (Screen.height - gp.y) / s;
                         float gr = 4.2f * ppu;

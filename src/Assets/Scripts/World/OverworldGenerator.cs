@@ -229,7 +229,7 @@ namespace QuataZo.World
             }
 
             // ---- 1c. map edge wall ----
-            bool cliffs = mountainBorder && mtnFill != null && mtnFill.Length > 0;   // tier 2: real cliff plateau
+            bool cliffs = mountainBorder && mtnFill != null && mtnFill.Length > 0;   // real cliff plateau
             bool useBorder = borderEdges && overlay != null && (borderTile != null || cliffs);
             int thickness = Mathf.Clamp(borderThickness, cliffs ? 3 : 1, Mathf.Min(W, H) / 2);
             if (useBorder)
@@ -256,7 +256,7 @@ namespace QuataZo.World
             // otherwise plain water tiles are painted on the ground.
             bool useRule = waterRuleTile != null && overlay != null;
 
-            var water = new List<Vector3Int>();
+            var openCells = new List<Vector3Int>();
             for (int y = 0; y < H; y++)
             for (int x = 0; x < W; x++)
             {
@@ -285,13 +285,13 @@ namespace QuataZo.World
                         break;
                     case Terr.Border:
                         ground.SetTile(c, PickVariant(baseTile, baseDetail, rng));
-                        // Cliff plateau (tier 2) when enabled; otherwise the flat blend border.
+                        // Cliff plateau when enabled; otherwise the flat blend border.
                         overlay.SetTile(c, cliffs ? MountainTileFor(x, y, W, H, thickness) : borderTile);
                         MarkSolid(c, grassTile);
                         break;
                     default:
                         ground.SetTile(c, PickVariant(baseTile, baseDetail, rng));
-                        water.Add(c);
+                        openCells.Add(c);
                         break;
                 }
             }
@@ -334,7 +334,7 @@ namespace QuataZo.World
             // Ground-level props (rock, flower) go on the overlay so they render
             // ABOVE the shared ground base. Same layer as the RuleTile shoreline.
             Tilemap above = overlay != null ? overlay : objects;
-            foreach (var c in water)
+            foreach (var c in openCells)
             {
                 int gx = c.x - a.xMin, gy = c.y - a.yMin;
                 if (occupied[gx, gy]) continue;
@@ -346,14 +346,14 @@ namespace QuataZo.World
             }
 
             // ---- 5. enemy markers on open, unblocked ground ----
-            if (scatterEnemies != null && scatterEnemies.Length > 0 && water.Count > 0)
+            if (scatterEnemies != null && scatterEnemies.Length > 0 && openCells.Count > 0)
             {
                 Transform pack = new GameObject("GeneratedEnemies").transform;
                 pack.SetParent(transform, false);
                 foreach (EnemyScatter es in scatterEnemies)
                     for (int i = 0, tries = 0; i < es.count && tries < es.count * 20; tries++)
                     {
-                        Vector3Int c = water[rng.Next(water.Count)];
+                        Vector3Int c = openCells[rng.Next(openCells.Count)];
                         if (occupied[c.x - a.xMin, c.y - a.yMin] || (solid != null && solid.HasTile(c))) continue;
                         occupied[c.x - a.xMin, c.y - a.yMin] = true;
                         var spawn = new GameObject(es.kind + "Spawn").AddComponent<EnemySpawn>();
@@ -541,16 +541,16 @@ namespace QuataZo.World
         TileBase MountainTileFor(int gx, int gy, int W, int H, int bt)
         {
             int westX = bt, eastX = W - 1 - bt;           // first / last map column inside the border
-            int topY = bt, botY = H - 1 - bt;             // first / last map row inside the border
+            int southY = bt, northY = H - 1 - bt;         // first / last map row inside the border
             bool inSpanX = gx >= westX && gx <= eastX;
-            bool inSpanRow = gy >= topY && gy <= botY + 2;   // flanks run up alongside the cliff face
+            bool inSpanRow = gy >= southY && gy <= northY + 2;   // flanks run up alongside the cliff face
 
             TileBase r;
-            if (inSpanX && gy == botY + 1)   // cliff face, bottom row (adjoins the map)
+            if (inSpanX && gy == northY + 1)   // cliff face, bottom row (adjoins the map)
                 if ((r = PickVariant(mtnFaceBot, gx, 0)) != null) return r;
-            if (inSpanX && gy == botY + 2)   // cliff face, top row
+            if (inSpanX && gy == northY + 2)   // cliff face, top row
                 if ((r = PickVariant(mtnFaceTop, gx, 0)) != null) return r;
-            if (inSpanX && gy == topY - 1)   // plateau back edge: grassy rim
+            if (inSpanX && gy == southY - 1)   // plateau back edge: grassy rim
                 if ((r = PickVariant(mtnRimBack, gx, 37)) != null) return r;
 
             if (inSpanRow && gx == westX - 1)   // west flank, inner column (hugs the map)

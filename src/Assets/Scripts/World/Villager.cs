@@ -62,10 +62,10 @@ namespace QuataZo.World
                     else if (tm.name == "Solid") _solid = tm;
                 }
 
-            if (Compose(variant, out Sprite[] uD, out Sprite[] lD, out Sprite[] dD, out Sprite[] rD))
+            if (Compose(variant, out Sprite[] up, out Sprite[] left, out Sprite[] down, out Sprite[] right))
             {
                 _anim = gameObject.AddComponent<SpriteWalkAnimator>();
-                _anim.Setup(_sr, uD, lD, dD, rD, 8f);
+                _anim.Setup(_sr, up, left, down, right, 8f);
             }
             _pauseUntil = Time.time + Random.Range(0f, 2.5f);
         }

@@ -166,8 +166,8 @@ namespace QuataZo.World
             float halfH = cam.orthographicSize;
             float halfW = halfH * cam.aspect;
             Vector3 c = cam.transform.position;
-            bool fromRight = UnityEngine.Random.value < 0.5f;
-            float x = c.x + (fromRight ? -halfW - 1f : halfW + 1f);
+            bool fromLeft = UnityEngine.Random.value < 0.5f;
+            float x = c.x + (fromLeft ? -halfW - 1f : halfW + 1f);
             float y = c.y - halfH + UnityEngine.Random.Range(0.4f, halfH * 1.4f);
 
             var go = new GameObject("Tumbleweed");
@@ -176,7 +176,7 @@ namespace QuataZo.World
             sr.sprite = Sprite.Create(_tumble, new Rect(0, 0, _tumble.width, _tumble.height), new Vector2(0.5f, 0.5f), 24f);
             sr.sortingOrder = 9000;
             var deb = go.AddComponent<WindDebris>();
-            deb.velocityX = (fromRight ? 1f : -1f) * UnityEngine.Random.Range(3.5f, 6.5f);
+            deb.velocityX = (fromLeft ? 1f : -1f) * UnityEngine.Random.Range(3.5f, 6.5f);
             deb.lifetime = ((halfW * 2f) + 4f) / Mathf.Abs(deb.velocityX) + 1f;
         }
 
