@@ -29,7 +29,7 @@ namespace QuataZo
         public const int HeroRows = 78;
 
         /// <summary>Load + slice the walk frames from a 13×54 sheet at the given Resources path,
-        /// with the default cell size (64px) and no padding. Kept for every existing base-body caller.</summary>
+        /// with the default cell size (64px) and no padding.</summary>
         public static bool TryLoadWalk(
             string resourcePath,
             out Sprite[] up, out Sprite[] left, out Sprite[] down, out Sprite[] right,

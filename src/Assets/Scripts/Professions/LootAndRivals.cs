@@ -7,13 +7,13 @@ namespace QuataZo.Professions
 {
     public static class Loot
     {
-        // ---- the loot model: canonical gear, loot-book art, coined value ----
+        // ---- the loot model: canonical gear, LPC art, coined value ----
 
         static readonly string[] Tiers = { "Worn", "Iron", "Steel", "Silver", "Mithril" };
 
         public static int TierReqLevel(int tier) { return tier * 3 + 1; }
 
-        /// Which loot-book sprite a slot+tier can wear (null = no canon art; falls back to UI icon).
+        /// Which LPC sprite a slot+tier can wear (null = no canon art; falls back to UI icon).
         public static string ArmorArt(GearSlot slot, int tier)
         {
             int band = tier <= 1 ? 0 : tier <= 3 ? 1 : 2; // leather / chain / plate
